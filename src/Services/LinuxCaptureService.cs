@@ -38,15 +38,16 @@ public class LinuxCaptureService : ICaptureService
 	private struct XRRMonitorInfo
 	{
 		public nuint name;
+		public int primary;
 		public int automatic;
 		public int noutput;
-		public nint outputs;
 		public int x;
 		public int y;
 		public int width;
 		public int height;
 		public int mwidth;
 		public int mheight;
+		public nint outputs;
 	}
 
 	[DllImport(LibXrandrName, EntryPoint = "XRRGetMonitors")]
@@ -505,7 +506,7 @@ public class LinuxCaptureService : ICaptureService
 				int imageWidth = ximage.width;
 				int imageHeight = ximage.height;
 
-				// Copy pixels, swapping the first and third channel and forcing alpha to opaque.
+				// Copy pixels (a ZPixmap is B,G,R,X in memory, like the bitmap), forcing alpha to opaque.
 				using var original = new SKBitmap(imageWidth, imageHeight, isOpaque: false);
 				byte* srcPtr = (byte*)ximage.data;
 				byte* dstPtr = (byte*)original.GetPixels();
@@ -518,9 +519,9 @@ public class LinuxCaptureService : ICaptureService
 						// bytes_per_line because the server may pad rows beyond width*4.
 						int srcIdx = y * ximage.bytes_per_line + x * 4;
 						int dstIdx = (y * imageWidth + x) * 4;
-						dstPtr[dstIdx + 0] = srcPtr[srcIdx + 2]; // B
+						dstPtr[dstIdx + 0] = srcPtr[srcIdx + 0]; // B
 						dstPtr[dstIdx + 1] = srcPtr[srcIdx + 1]; // G
-						dstPtr[dstIdx + 2] = srcPtr[srcIdx + 0]; // R
+						dstPtr[dstIdx + 2] = srcPtr[srcIdx + 2]; // R
 						// The fourth source byte is not used. Writing 255 keeps every thumbnail
 						// pixel opaque.
 						dstPtr[dstIdx + 3] = 255;

@@ -14,6 +14,8 @@ public class MockCaptureService : ICaptureService
     private readonly string _platform;
     private bool _isCapturing = false;
     private CaptureSource? _currentSource;
+    private CancellationTokenSource? _captureLoopCts;
+    private const int TargetFrameRate = 30;
 
     public string CaptureMethodName => $"Mock ({_platform})";
 
@@ -86,11 +88,26 @@ public class MockCaptureService : ICaptureService
 
         _currentSource = source;
         _isCapturing = true;
+
+        // Like the real services, frames are pushed to FrameCaptured at the target rate.
+        _captureLoopCts = new CancellationTokenSource();
+        var token = _captureLoopCts.Token;
+        _ = Task.Run(async () =>
+        {
+            using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(1000.0 / TargetFrameRate));
+            while (await timer.WaitForNextTickAsync(token).ConfigureAwait(false))
+            {
+                if (await CaptureFrameAsync() is { } frame)
+                    OnFrameCaptured(new FrameCapturedEventArgs { Frame = frame });
+            }
+        }, token);
         return Task.CompletedTask;
     }
 
     public Task StopCaptureAsync()
     {
+        _captureLoopCts?.Cancel();
+        _captureLoopCts = null;
         _isCapturing = false;
         _currentSource = null;
         return Task.CompletedTask;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using CyreMex.Avalonia.Models;
 using CyreMex.Avalonia.Models.Configuration;
+using CyreMex.Avalonia.Services.Api;
 using CyreMex.Avalonia.Services.WebRTC;
 
 namespace CyreMex.Avalonia.Services;
@@ -50,7 +51,7 @@ public class StreamingCoordinator : IStreamingCoordinator
 
     public async Task<IReadOnlyList<CaptureSource>> GetCaptureSourcesAsync()
     {
-        var sources = await _captureService.GetCaptureSourcesAsync(includeMultiDisplay: true);
+        var sources = await _captureService.GetCaptureSourcesAsync(includeThumbnails: true);
 
         // Apply capture source filter from configuration
         var filter = _configurationService.Configuration.Capture.SourceFilter;
@@ -97,7 +98,8 @@ public class StreamingCoordinator : IStreamingCoordinator
                 await StopStreamingCoreAsync();
             }
 
-            // Start capture from new source
+            // Start capture from new source; a capture service ignores a start while it captures
+            await _captureService.StopCaptureAsync();
             await _captureService.StartCaptureAsync(source);
             _selectedSource = source;
 

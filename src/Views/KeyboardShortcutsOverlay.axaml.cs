@@ -32,27 +32,3 @@ public partial class KeyboardShortcutsOverlay : UserControl
         this.IsVisible = false;
     }
 }
-
-/// <summary>
-/// Simple control for displaying a keyboard shortcut row.
-/// </summary>
-public class ShortcutItem : UserControl
-{
-    public static readonly StyledProperty<string> KeyProperty =
-        AvaloniaProperty.Register<ShortcutItem, string>(nameof(Key));
-    
-    public static readonly StyledProperty<string> DescriptionProperty =
-        AvaloniaProperty.Register<ShortcutItem, string>(nameof(Description));
-    
-    public string Key
-    {
-        get => GetValue(KeyProperty);
-        set => SetValue(KeyProperty, value);
-    }
-    
-    public string Description
-    {
-        get => GetValue(DescriptionProperty);
-        set => SetValue(DescriptionProperty, value);
-    }
-}

@@ -3,6 +3,14 @@ using CyreMex.Avalonia.Models;
 namespace CyreMex.Avalonia.Services.Api;
 
 /// <summary>
-/// Positional record, so equality compares every field; ErrorMessage defaults to null.
+/// Positional record, so equality compares every field; every field but ChangeType defaults to null.
 /// </summary>
-public record StreamingStateChange(StreamingChangeType ChangeType, CaptureSource Source, bool? IsStreaming, string? StreamUrl, string? ErrorMessage = null);
+public record StreamingStateChange(StreamingChangeType ChangeType, CaptureSource? Source = null, bool? IsStreaming = null, string? StreamUrl = null, string? ErrorMessage = null);
+
+public enum StreamingChangeType
+{
+    SourceSelected,
+    StreamingStarted,
+    StreamingStopped,
+    StreamingError
+}

@@ -19,7 +19,7 @@ public sealed class RtpClock
     {
         // Overflows the 32-bit range and wraps, as RTP timestamps should; at 90000 Hz that happens
         // after about 13.25 hours.
-        return (uint)((double)_stopwatch.ElapsedTicks / Stopwatch.Frequency * clockRate);
+        return (uint)(ulong)((double)_stopwatch.ElapsedTicks / Stopwatch.Frequency * clockRate);
     }
 
     /// <summary>
