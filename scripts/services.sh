@@ -6,3 +6,16 @@ if [ -z "${DISPLAY:-}" ]; then
         for _ in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done
     fi
 fi
+
+# Issue [audio]: when no PulseAudio server answers, starts one (root allowed, no idle exit) on a fixed
+# socket, with a null sink at 48 kHz whose monitor is the default source (@DEFAULT_MONITOR@).
+if ! pactl info >/dev/null 2>&1; then
+    export PULSE_SERVER=unix:/tmp/cyremex-pulse/native
+    if ! pactl info >/dev/null 2>&1; then
+        mkdir -p /tmp/cyremex-pulse
+        pulseaudio --daemonize=yes --exit-idle-time=-1 --disallow-exit -n \
+            --load="module-native-protocol-unix socket=/tmp/cyremex-pulse/native auth-anonymous=1" \
+            --load="module-null-sink sink_name=cyremex rate=48000" >/dev/null 2>&1 ||
+            echo "PulseAudio did not start" >&2
+    fi
+fi

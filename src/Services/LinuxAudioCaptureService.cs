@@ -25,6 +25,7 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
 
     private const int PA_CONTEXT_NOFLAGS = 0;
     private const int PA_CONTEXT_READY = 4;
+    private const int PA_STREAM_CREATING = 1;
     private const int PA_STREAM_READY = 2;
     private const int PA_STREAM_ADJUST_LATENCY = 0x2000;
 
@@ -318,11 +319,15 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
                 return;
             }
 
-            // Capture loop
-            while (_isCapturing && pa_stream_get_state(_paStream) == PA_STREAM_READY)
+            // Capture loop: the stream is still CREATING right after connecting, so the mainloop
+            // runs until stop or until the stream leaves CREATING/READY (failed or terminated).
+            while (_isCapturing && pa_stream_get_state(_paStream) is PA_STREAM_CREATING or PA_STREAM_READY)
             {
                 pa_mainloop_iterate(_paMainLoop, 1, IntPtr.Zero);
             }
+
+            if (_isCapturing)
+                _logger?.LogError("PulseAudio recording stream from {Source} failed", device.Id);
         }
         catch (Exception ex)
         {
