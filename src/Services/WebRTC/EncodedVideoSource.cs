@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using CyreMex.Avalonia.Models;
 using CyreMex.Avalonia.Models.Configuration;
+using CyreMex.Avalonia.Services.Linux;
 using CyreMex.Avalonia.Services.VideoEncoding;
 
 namespace CyreMex.Avalonia.Services.WebRTC;
@@ -66,7 +67,7 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         int maxWidth = _streamingConfig.MaxStreamWidth;
         // With several displays the cap is multiplied by the display count, so two displays and a
         // 1920 cap allow a 3840-wide virtual desktop. A missing layout counts as one display.
-        if (maxWidth > 0 && _captureService is MultiDisplayCaptureService multiCap && multiCap.IsMultiDisplayActive)
+        if (maxWidth > 0 && _captureService is LinuxMultiDisplayCaptureService multiCap && multiCap.IsMultiDisplayActive)
         {
             var displayCount = multiCap.CurrentLayout?.DisplayCount ?? 1;
             maxWidth *= displayCount;

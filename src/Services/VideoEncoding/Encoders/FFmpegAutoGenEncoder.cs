@@ -13,7 +13,7 @@ public sealed class FFmpegAutoGenEncoder : FFmpegEncoderBase
     {
         // RootPath is logged to help diagnose failures to load the native FFmpeg libraries.
         _logger?.LogInformation("FFmpegAutoGenEncoder constructor called, FFmpeg root path: {RootPath}",
-            FFmpeg.AutoGen.ffmpeg.RootPath);
+            global::FFmpeg.AutoGen.ffmpeg.RootPath);
     }
 
     public override string Name => "FFmpeg";
@@ -40,26 +40,26 @@ public sealed class FFmpegAutoGenEncoder : FFmpegEncoderBase
 
         if (codec == VideoCodec.H264)
         {
-            FFmpeg.AutoGen.ffmpeg.av_opt_set(
+            global::FFmpeg.AutoGen.ffmpeg.av_opt_set(
                 _codecContext->priv_data, "preset",
                 GetX264Preset(settings.Preset), 0);
             // zerolatency is applied for every H264 preset, whatever quality is chosen.
-            FFmpeg.AutoGen.ffmpeg.av_opt_set(
+            global::FFmpeg.AutoGen.ffmpeg.av_opt_set(
                 _codecContext->priv_data, "tune", "zerolatency", 0);
             // Example: Fast maps to preset "superfast" with profile "baseline", and Quality maps
             // to "slow" with "high".
-            FFmpeg.AutoGen.ffmpeg.av_opt_set(
+            global::FFmpeg.AutoGen.ffmpeg.av_opt_set(
                 _codecContext->priv_data, "profile",
                 GetX264Profile(settings.Preset), 0);
         }
         else if (codec == VideoCodec.VP8 || codec == VideoCodec.VP9)
         {
-            FFmpeg.AutoGen.ffmpeg.av_opt_set_int(
+            global::FFmpeg.AutoGen.ffmpeg.av_opt_set_int(
                 _codecContext->priv_data, "cpu-used",
                 GetVpxCpuUsed(settings.Preset), 0);
             // A deadline value of 1 selects realtime mode and is applied whatever preset is
             // chosen.
-            FFmpeg.AutoGen.ffmpeg.av_opt_set_int(
+            global::FFmpeg.AutoGen.ffmpeg.av_opt_set_int(
                 _codecContext->priv_data, "deadline", 1, 0); // realtime mode
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using CyreMex.Avalonia.Services.FFmpeg;
 using FFmpeg.AutoGen;
 using Microsoft.Extensions.Logging;
 
@@ -15,8 +16,9 @@ public abstract unsafe class FFmpegEncoderBase : VideoEncoderBase
     {
         try
         {
-            // Null arguments use the loader's default search. A load failure is only written to
-            // stderr, so later calls into ffmpeg fail at use time.
+            // Null arguments find nothing, so the libraries are looked for in the program's folder
+            // until App's call with real paths. A load failure is only written to stderr, so later
+            // calls into ffmpeg fail at use time.
             FFmpegNativeLibraryLoader.Initialize(null, null, null);
         }
         catch (Exception ex)
@@ -333,11 +335,12 @@ public abstract unsafe class FFmpegEncoderBase : VideoEncoderBase
     /// </summary>
     protected void CopyI420ToFrame(byte[] data, AVFrame* frame)
     {
-        // This is the I420 layout: a full-size Y plane, then quarter-size U and V planes. For
-        // example, 1920x1080 gives Y 2,073,600, U and V 518,400 each, and 3,110,400 bytes in
-        // total.
-        int yPlaneSize = frame->width * frame->height;
-        int uvPlaneSize = yPlaneSize / 4;
+        // This is the tight I420 layout: a full-size Y plane, then U and V planes of half width
+        // and height (rounded up). For example, 1920x1080 gives Y 2,073,600, U and V 518,400 each.
+        int width = frame->width, height = frame->height;
+        int chromaWidth = (width + 1) / 2, chromaHeight = (height + 1) / 2;
+        int yPlaneSize = width * height;
+        int uvPlaneSize = chromaWidth * chromaHeight;
         int expectedSize = yPlaneSize + uvPlaneSize * 2;
 
         // A short buffer throws rather than copying partial planes. EncodeFrameInternalAsync
@@ -349,14 +352,16 @@ public abstract unsafe class FFmpegEncoderBase : VideoEncoderBase
             throw new ArgumentException($"Input buffer too small for I420 frame: expected {expectedSize} bytes, got {data.Length} bytes", nameof(data));
         }
 
-        // Copy Y plane
-        Marshal.Copy(data, 0, (nint)frame->data[0], yPlaneSize);
+        // Rows are copied one by one, because FFmpeg pads each row of a plane to its linesize.
+        CopyPlane(data, 0, width, height, frame->data[0], frame->linesize[0]);
+        CopyPlane(data, yPlaneSize, chromaWidth, chromaHeight, frame->data[1], frame->linesize[1]);
+        CopyPlane(data, yPlaneSize + uvPlaneSize, chromaWidth, chromaHeight, frame->data[2], frame->linesize[2]);
+    }
 
-        // Copy U plane
-        Marshal.Copy(data, yPlaneSize, (nint)frame->data[1], uvPlaneSize);
-
-        // Copy V plane
-        Marshal.Copy(data, yPlaneSize + uvPlaneSize, (nint)frame->data[2], uvPlaneSize);
+    private static void CopyPlane(byte[] data, int offset, int width, int height, byte* destination, int linesize)
+    {
+        for (int row = 0; row < height; row++)
+            Marshal.Copy(data, offset + row * width, (nint)(destination + (long)row * linesize), width);
     }
 
     /// <summary>

@@ -1,0 +1,137 @@
+using System.Diagnostics;
+using CyreMex.Avalonia.Models.Configuration;
+using CyreMex.Avalonia.Services;
+using CyreMex.Avalonia.Services.FFmpeg;
+using CyreMex.Avalonia.Services.VideoEncoding;
+using CyreMex.Avalonia.Services.VideoEncoding.Encoders;
+using CyreMex.Avalonia.Services.WebRTC;
+using FFmpeg.AutoGen;
+using Xunit;
+
+namespace CyreMex.Avalonia.Tests;
+
+/// <summary>
+/// Video encoding against FFmpeg 7.1 in CYREMEX_FFMPEG_DIR (default /var/cache/cyremex/ffmpeg-7.1:
+/// bin/ffmpeg and lib/), the folder that Advanced.FFmpegPath names.
+/// </summary>
+public sealed class VideoEncodingTests
+{
+    internal static readonly string FFmpegDir =
+        Environment.GetEnvironmentVariable("CYREMEX_FFMPEG_DIR") ?? "/var/cache/cyremex/ffmpeg-7.1";
+
+    public VideoEncodingTests() => FFmpegNativeLibraryLoader.Initialize(null, FFmpegDir, null);
+
+    [Fact]
+    public void LoaderBindsFFmpeg71FromTheConfiguredFolder()
+    {
+        Assert.Equal(Path.Combine(FFmpegDir, "lib"), ffmpeg.RootPath);
+        Assert.StartsWith("7.1", ffmpeg.av_version_info());
+        Assert.Equal(61u, ffmpeg.avcodec_version() >> 16);
+    }
+
+    /// <summary>
+    /// Mock capture (1920x1080, R = (x+y)*255/3000, G = y*255/1080, B = x*255/1920) through
+    /// EncodedVideoSource, capped to 1366 wide, a width whose rows FFmpeg pads; decoded pixels match
+    /// the source at the same place.
+    /// </summary>
+    [Fact]
+    public async Task CapturedFramesBecomeScaledH264ThatDecodesUnsheared()
+    {
+        var capture = new MockCaptureService("test");
+        using var encoder = (await new VideoEncoderFactory().CreateEncoderAsync("ffmpeg"))!;
+        Assert.IsType<FFmpegAutoGenEncoder>(encoder);
+        var source = new EncodedVideoSource(capture, encoder, new StreamingConfiguration { MaxStreamWidth = 1366, Preset = "UltraFast" });
+        source.SetCaptureSource((await capture.GetCaptureSourcesAsync()).First());
+        var stream = new MemoryStream();
+        source.OnEncodedSample += (sample, _) => { lock (stream) stream.Write(sample); };
+
+        await source.StartVideo();
+        for (var i = 0; i < 100 && stream.Length == 0; i++) await Task.Delay(50);
+        await source.DisposeAsync();
+        await capture.StopCaptureAsync();
+
+        var rgb = DecodeFirstFrame(stream.ToArray(), 1366, 768);
+        for (var y = 20; y < 768; y += 150)
+            for (var x = 20; x < 1366; x += 150)
+            {
+                var (sx, sy, p) = (x * 1920 / 1366, y * 1080 / 768, (y * 1366 + x) * 3);
+                Assert.InRange(rgb[p] - (sx + sy) * 255 / 3000, -12, 12);
+                Assert.InRange(rgb[p + 1] - sy * 255 / 1080, -12, 12);
+                Assert.InRange(rgb[p + 2] - sx * 255 / 1920, -12, 12);
+            }
+    }
+
+    [Fact]
+    public void ConverterScalesBgra1080pTo720pI420WithBt601Colours()
+    {
+        // Quadrants red, green / blue, white; I420 values per BT.601 limited range.
+        (byte R, byte G, byte B)[] colours = [(255, 0, 0), (0, 255, 0), (0, 0, 255), (255, 255, 255)];
+        (int Y, int U, int V)[] expected = [(82, 90, 240), (144, 54, 34), (41, 240, 110), (235, 128, 128)];
+        var bgra = Bgra(1920, 1080, (x, y) => colours[(y < 540 ? 0 : 2) + (x < 960 ? 0 : 1)]);
+
+        using var converter = new NativePixelFormatConverter();
+        var i420 = converter.Convert(bgra, 1920, 1080, 1920 * 4, VideoPixelFormat.BGRA32, VideoPixelFormat.I420, 1280, 720);
+
+        Assert.Equal(1280 * 720 * 3 / 2, i420.Length);
+        for (var q = 0; q < 4; q++)
+        {
+            var (x, y) = (q % 2 * 640 + 320, q / 2 * 360 + 180);
+            var chroma = y / 2 * 640 + x / 2;
+            Assert.InRange(i420[y * 1280 + x] - expected[q].Y, -1, 1);
+            Assert.InRange(i420[1280 * 720 + chroma] - expected[q].U, -1, 1);
+            Assert.InRange(i420[1280 * 720 * 5 / 4 + chroma] - expected[q].V, -1, 1);
+        }
+    }
+
+    [Fact]
+    public void ManagedConversionMatchesSwscale()
+    {
+        var bgra = Bgra(64, 32, (x, y) => ((byte)(x * 4), (byte)(y * 8), (byte)((x + y) * 2)));
+        var managed = new byte[64 * 32 * 3 / 2];
+
+        EncodedVideoSource.ConvertBGRAToI420Core(bgra, managed, 64, 32, 64 * 4, 64 * 32, 64 * 32 / 4);
+        using var converter = new NativePixelFormatConverter();
+        var native = converter.ConvertBGRAToI420(bgra, 64, 32, 64 * 4);
+
+        Assert.InRange(managed.Zip(native).Max(pair => Math.Abs(pair.First - pair.Second)), 0, 1);
+    }
+
+    /// <summary>
+    /// With no GPU the factory's first pick (a hardware encoder; constructors don't probe) and the
+    /// other hardware encoders refuse to initialize, and the software fallback "ffmpeg" starts.
+    /// </summary>
+    [Fact]
+    public async Task WithoutAGpuOnlyTheSoftwareEncoderInitializes()
+    {
+        var factory = new VideoEncoderFactory();
+        var settings = new VideoEncoderSettings { Codec = VideoCodec.H264, Width = 640, Height = 360, FrameRate = 30, Bitrate = 1_000_000, KeyFrameInterval = 30 };
+        var best = await factory.CreateEncoderAsync(new EncoderRequirements { Codec = VideoCodec.H264 });
+
+        Assert.True(best!.IsHardwareAccelerated);
+        foreach (var hardware in new[] { best, await factory.CreateEncoderAsync("ffmpeg-nvenc"), await factory.CreateEncoderAsync("ffmpeg-qsv"), await factory.CreateEncoderAsync("ffmpeg-vaapi") })
+            using (hardware)
+                Assert.False(await hardware!.InitializeAsync(settings));
+        using var software = await factory.CreateEncoderAsync("ffmpeg");
+        Assert.True(await software!.InitializeAsync(settings));
+    }
+
+    private static byte[] Bgra(int width, int height, Func<int, int, (byte R, byte G, byte B)> colour) =>
+        Enumerable.Range(0, width * height)
+            .SelectMany(i => colour(i % width, i / width) is var (r, g, b) ? new[] { b, g, r, (byte)255 } : []).ToArray();
+
+    /// <summary>Decodes the first picture of an H.264 Annex-B stream with bin/ffmpeg, as packed RGB24.</summary>
+    internal static byte[] DecodeFirstFrame(byte[] h264, int width, int height)
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, h264);
+        using var ffmpegProcess = Process.Start(new ProcessStartInfo(Path.Combine(FFmpegDir, "bin", "ffmpeg"),
+            ["-v", "error", "-f", "h264", "-i", path, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgb24", "-"])
+            { RedirectStandardOutput = true })!;
+        var rgb = new MemoryStream();
+        ffmpegProcess.StandardOutput.BaseStream.CopyTo(rgb);
+        ffmpegProcess.WaitForExit();
+        File.Delete(path);
+        Assert.Equal(width * height * 3, rgb.Length);
+        return rgb.ToArray();
+    }
+}
