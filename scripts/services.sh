@@ -2,7 +2,7 @@
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:99
     if ! xdpyinfo >/dev/null 2>&1; then
-        Xvfb "$DISPLAY" -screen 0 1920x1080x24 -nolisten tcp >/dev/null 2>&1 &
+        Xvfb "$DISPLAY" -screen 0 1920x1080x24 -nolisten tcp -noreset >/dev/null 2>&1 &
         for _ in $(seq 50); do xdpyinfo >/dev/null 2>&1 && break; sleep 0.1; done
     fi
 fi
@@ -19,3 +19,14 @@ if ! pactl info >/dev/null 2>&1; then
             echo "PulseAudio did not start" >&2
     fi
 fi
+
+# Issue [streaming]: the program finds FFmpeg 7.1 (scripts/build-ffmpeg.sh) through its Advanced.FFmpegPath
+# setting; the libdatachannel stand-in is built from stubs/libdatachannel when missing or older than its
+# source, and DllImport("datachannel") finds it through LD_LIBRARY_PATH.
+export CyreMex__Advanced__FFmpegPath=${CyreMex__Advanced__FFmpegPath-${CYREMEX_FFMPEG_DIR:-/var/cache/cyremex/ffmpeg-7.1}}
+datachannel_dir=${CYREMEX_DATACHANNEL_DIR:-/var/cache/cyremex/libdatachannel}
+datachannel_src=$(cd "$(dirname "${BASH_SOURCE[0]}")/../stubs/libdatachannel" && pwd)
+if [ ! "$datachannel_dir/libdatachannel.so" -nt "$datachannel_src/datachannel_stub.c" ]; then
+    sh "$datachannel_src/build.sh" "$datachannel_dir"
+fi
+export LD_LIBRARY_PATH="$datachannel_dir${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"

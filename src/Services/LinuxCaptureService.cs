@@ -117,6 +117,7 @@ public class LinuxCaptureService : ICaptureService
 	private bool _shmProbed;
 	private bool _shmInitialized;
 	private XShmSegmentInfo _shmInfo;
+	private nint _shmInfoNative;
 	private nint _shmImage;
 	private int _shmWidth, _shmHeight;
 
@@ -727,6 +728,12 @@ public class LinuxCaptureService : ICaptureService
 			// Mark segment for deletion — freed when last client detaches
 			shmctl(_shmInfo.shmid, IPC_RMID, IntPtr.Zero);
 
+			// XShmCreateImage kept a pointer to _shmInfo in obdata, but the GC moves this object's
+			// fields: XShmGetImage reads the segment from a native copy instead.
+			_shmInfoNative = Marshal.AllocHGlobal(Marshal.SizeOf<XShmSegmentInfo>());
+			Marshal.StructureToPtr(_shmInfo, _shmInfoNative, false);
+			Marshal.WriteIntPtr(_shmImage, (int)Marshal.OffsetOf<X11Interop.XImage>("obdata"), _shmInfoNative);
+
 			// After IPC_RMID the segment disappears once both sides detach, which is why
 			// CleanupShm only calls shmdt and never shmctl.
 			_shmWidth = width;
@@ -824,6 +831,8 @@ public class LinuxCaptureService : ICaptureService
 		// Resetting to the default state makes a second call a no-op and forces the next
 		// TryInitializeShm to build a new segment.
 		_shmInfo = default;
+		Marshal.FreeHGlobal(_shmInfoNative);
+		_shmInfoNative = IntPtr.Zero;
 		_shmInitialized = false;
 		_shmWidth = 0;
 		_shmHeight = 0;

@@ -124,7 +124,7 @@ public class CertificateManager
         _logger.LogInformation("Generated new self-signed certificate (thumbprint: {Thumbprint})", Thumbprint);
     }
 
-    private static IPAddress[] GetLocalIpAddresses()
+    internal static IPAddress[] GetLocalIpAddresses()
     {
         return NetworkInterface.GetAllNetworkInterfaces()
             .Where(ni => ni.OperationalStatus == OperationalStatus.Up

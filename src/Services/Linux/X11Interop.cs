@@ -144,6 +144,7 @@ internal static class X11Interop
         public ulong red_mask;
         public ulong green_mask;
         public ulong blue_mask;
+        public IntPtr obdata;
     }
 
     /// <summary>

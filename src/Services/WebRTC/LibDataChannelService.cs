@@ -48,7 +48,7 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
 
     // IWebRTCService properties
     public bool IsRunning => _isRunning;
-    public string ServerUrl => "";
+    public string ServerUrl { get; set; } = "";
     public bool IsStreaming => _isStreaming;
     public int ConnectedClients => _peers.Count;
     
@@ -264,10 +264,10 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
                 offerInfo.VideoMid, offerInfo.H264PayloadType, offerInfo.AudioMid, offerInfo.OpusPayloadType);
 
             if (offerInfo.VideoMid == null)
-                throw new InvalidOperationException("No video m-line found in SDP offer");
+                throw new ArgumentException("No video m-line found in SDP offer");
             // A negative payload type means the offer had no H264 codec.
             if (offerInfo.H264PayloadType < 0)
-                throw new InvalidOperationException("No H264 codec found in SDP offer");
+                throw new ArgumentException("No H264 codec found in SDP offer");
 
             peer.CreateAndConfigureTracks(offerInfo);
 

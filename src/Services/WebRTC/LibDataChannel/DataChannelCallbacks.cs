@@ -48,6 +48,44 @@ internal static class DataChannelCallbacks
         return _contexts.TryGetValue(pcHandle, out var ctx) ? ctx : null;
     }
 
+    /// <summary>
+    /// Install the peer-connection-level callbacks. Call after Register, since the native side may
+    /// fire them at once.
+    /// </summary>
+    public static unsafe void InstallCallbacks(int pcHandle)
+    {
+        DataChannelInterop.RtcSetLocalDescriptionCallback(pcHandle, &OnLocalDescription);
+        DataChannelInterop.RtcSetLocalCandidateCallback(pcHandle, &OnLocalCandidate);
+        DataChannelInterop.RtcSetStateChangeCallback(pcHandle, &OnStateChange);
+        DataChannelInterop.RtcSetIceStateChangeCallback(pcHandle, &OnIceStateChange);
+        DataChannelInterop.RtcSetGatheringStateChangeCallback(pcHandle, &OnGatheringStateChange);
+    }
+
+    /// <summary>
+    /// Chain a PLI handler on a video track so keyframe requests reach the owning context.
+    /// </summary>
+    public static unsafe void InstallPliHandler(int trackHandle)
+    {
+        DataChannelInterop.RtcChainPliHandler(trackHandle, &OnPliReceived);
+    }
+
+    /// <summary>
+    /// Chain a REMB handler on a video track so bitrate feedback reaches the owning context.
+    /// </summary>
+    public static unsafe void InstallRembHandler(int trackHandle)
+    {
+        DataChannelInterop.RtcChainRembHandler(trackHandle, &OnRembReceived);
+    }
+
+    /// <summary>
+    /// Install the track open/closed callbacks; no media is sent on a track until it opens.
+    /// </summary>
+    public static unsafe void InstallTrackCallbacks(int trackHandle)
+    {
+        DataChannelInterop.RtcSetOpenCallback(trackHandle, &OnTrackOpen);
+        DataChannelInterop.RtcSetClosedCallback(trackHandle, &OnTrackClosed);
+    }
+
     // ───────────────────────────────────────────────────────────
     // Unmanaged callback functions
     // ───────────────────────────────────────────────────────────

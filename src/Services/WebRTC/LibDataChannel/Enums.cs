@@ -9,6 +9,34 @@ namespace CyreMex.Avalonia.Services.WebRTC.LibDataChannel
     public enum RtcState { New, Connecting, Connected, Disconnected, Failed, Closed }
     public enum RtcGatheringState { New, InProgress, Complete }
 
+    /// <summary>
+    /// ICE transport state, numbered as rtc.h's rtcIceState.
+    /// </summary>
+    public enum RtcIceState
+    {
+        New = 0,
+        Checking = 1,
+        Connected = 2,
+        Completed = 3,
+        Failed = 4,
+        Disconnected = 5,
+        Closed = 6
+    }
+
+    /// <summary>
+    /// Native log severity, numbered as rtc.h's rtcLogLevel; a higher value is more verbose.
+    /// </summary>
+    public enum RtcLogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 3,
+        Info = 4,
+        Debug = 5,
+        Verbose = 6
+    }
+
     // Track & Media Specifics
     public enum RtcDirection { Unknown, SendOnly, RecvOnly, SendRecv, Inactive }
 

@@ -1,0 +1,295 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using Avalonia.Headless.XUnit;
+using CyreMex.Avalonia.Models;
+using CyreMex.Avalonia.Models.Configuration;
+using CyreMex.Avalonia.Services;
+using CyreMex.Avalonia.Services.Api;
+using CyreMex.Avalonia.Services.FFmpeg;
+using CyreMex.Avalonia.Services.WebRTC;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace CyreMex.Avalonia.Tests;
+
+/// <summary>
+/// The streaming path as the program joins it: X11 capture of Xvfb (a red 200x150 window at 100,120),
+/// StreamingCoordinator, LibDataChannelService on the libdatachannel stand-in and ApiService over
+/// HTTPS. scripts/services.sh builds the stand-in, puts it on LD_LIBRARY_PATH and names FFmpeg 7.1
+/// (CyreMex__Advanced__FFmpegPath); the stand-in appends each H.264 message it is sent to the file
+/// CYREMEX_DATACHANNEL_VIDEO_DUMP names, which FFmpeg's own programs then decode.
+/// </summary>
+[Collection("X11")]
+public sealed class StreamingTests : IDisposable
+{
+    private const string WhepPath = "/api/whep/live/whep";
+    private readonly string _dump = Path.Combine(Path.GetTempPath(), $"cyremex-{Guid.NewGuid():N}.h264");
+    private readonly ConfigurationService _config = new(Path.GetTempPath(), X11CaptureTests.TempFile());
+    private readonly LinuxCaptureService _capture = new(NullLogger<LinuxCaptureService>.Instance);
+    private readonly CertificateManager _certificates = new(NullLogger<CertificateManager>.Instance);
+    private readonly LibDataChannelService _webRtc;
+    private readonly ApiService _api;
+    private readonly StreamingCoordinator _coordinator;
+    private readonly HttpClient _http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+    private readonly nint _display = XOpenDisplay(null);
+
+    public StreamingTests()
+    {
+        setenv("CYREMEX_DATACHANNEL_VIDEO_DUMP", _dump, 1); // read natively, so not through Environment
+        _config.SetValue("Server:DefaultPort", FreePort());
+        _certificates.EnsureCertificate();
+        _webRtc = new LibDataChannelService(_capture, _config, NullLogger<LibDataChannelService>.Instance);
+        _api = new ApiService(_webRtc, _config, _certificates, NullLogger<ApiService>.Instance);
+        _coordinator = new StreamingCoordinator(_capture, _webRtc, _config, NullLogger<StreamingCoordinator>.Instance);
+        FFmpegNativeLibraryLoader.Initialize(null, _config.Configuration.Advanced.FFmpegPath, null);
+
+        var window = XCreateSimpleWindow(_display, XDefaultRootWindow(_display), 100, 120, 200, 150, 0, 0, 0xFF0000);
+        XStoreName(_display, window, "cyremex-streaming-test");
+        XMapWindow(_display, window);
+        XSync(_display, false);
+        Thread.Sleep(200);
+    }
+
+    public void Dispose()
+    {
+        Task.Run(async () =>
+        {
+            await _api.DisposeAsync();
+            await _webRtc.DisposeAsync();
+            await _capture.StopCaptureAsync();
+        }).Wait();
+        XCloseDisplay(_display);
+        setenv("CYREMEX_DATACHANNEL_VIDEO_DUMP", "", 1); // later streams in this process dump nothing
+        File.Delete(_dump);
+    }
+
+    [AvaloniaFact]
+    public async Task StreamsTheCapturedDisplayAsH264ThatDecodesToWhatTheScreenShows()
+    {
+        var url = await StreamTheDisplayToAViewerAsync();
+        await WaitForVideoAsync();
+
+        Assert.Equal(_webRtc.ServerUrl, url);
+        Assert.Equal(url, await _coordinator.StartStreamingAsync()); // a second start changes nothing
+        await _coordinator.StopStreamingAsync();
+        var (width, height, rgb) = LastDecodedFrame();
+        Assert.Equal((1280, 720), (width, height)); // MaxStreamWidth scales 1920x1080 down
+        Assert.True(IsRed(rgb, width, 200 * 2 / 3, 195 * 2 / 3)); // the window's centre
+        Assert.False(IsRed(rgb, width, 30, 30));
+    }
+
+    [AvaloniaFact]
+    public async Task SwitchingSourcesWhileStreamingEncodesTheNewSource()
+    {
+        await StreamTheDisplayToAViewerAsync();
+        await WaitForVideoAsync();
+
+        await SelectAsync(CaptureSourceType.Window, "cyremex-streaming-test");
+        Assert.True(_coordinator.IsStreaming); // restarted on the new source
+        await Task.Delay(1500);
+        await _coordinator.StopStreamingAsync();
+
+        var (width, height, rgb) = LastDecodedFrame();
+        Assert.Equal((200, 150), (width, height));
+        Assert.True(IsRed(rgb, width, 100, 75));
+    }
+
+    [AvaloniaFact]
+    public async Task TheSourceFilterKeepsScreensOrWindows()
+    {
+        _config.SetValue("Capture:SourceFilter", CaptureSourceFilter.ScreensOnly);
+        var screens = await _coordinator.GetCaptureSourcesAsync();
+        _config.SetValue("Capture:SourceFilter", CaptureSourceFilter.WindowsOnly);
+        var windows = await _coordinator.GetCaptureSourcesAsync();
+
+        Assert.Contains(screens, s => s.Type == CaptureSourceType.Display);
+        Assert.DoesNotContain(screens, s => s.Type == CaptureSourceType.Window);
+        Assert.Contains(windows, s => s.Name == "cyremex-streaming-test");
+        Assert.DoesNotContain(windows, s => s.Type == CaptureSourceType.Display);
+        await Assert.ThrowsAsync<ArgumentException>(() => _coordinator.SelectSourceAsync(screens.First(s => s.Type == CaptureSourceType.Display).Id));
+    }
+
+    [AvaloniaFact]
+    public async Task ReportsFrameRateCodecAndViewersWhileAViewerIsConnected()
+    {
+        var stats = new TaskCompletionSource<StreamingStats>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _webRtc.StatsUpdated += (_, e) => { if (e.Stats.FrameRate > 0) stats.TrySetResult(e.Stats); };
+        await StreamTheDisplayToAViewerAsync();
+
+        var reported = await stats.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("FFmpeg", reported.CodecName);
+        Assert.Equal("FFmpeg video encoder (software)", _webRtc.ActiveEncoderDescription);
+        Assert.Equal(1, _webRtc.ConnectedClients);
+        Assert.Single(reported.ClientStats);
+    }
+
+    [Fact]
+    public async Task ServesTheTestPageWhoseScriptPostsToTheWhepRoute()
+    {
+        Assert.True(await _api.StartAsync());
+        var page = await _http.GetAsync(_webRtc.ServerUrl);
+
+        Assert.Equal("text/html", page.Content.Headers.ContentType!.MediaType);
+        var html = await page.Content.ReadAsStringAsync();
+        Assert.Contains("const whepUrl = `${window.location.origin}" + WhepPath + "`", html);
+        Assert.Contains("fetch(whepUrl, {\n                    method: 'POST'", html.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public async Task WhepOfferIsAnsweredAndDeletingItsLocationRemovesTheViewer()
+    {
+        Assert.True(await _api.StartAsync());
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _webRtc.ClientConnected += (_, _) => connected.TrySetResult();
+
+        var response = await PostOfferAsync(Offer);
+        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+        Assert.Equal("application/sdp", response.Content.Headers.ContentType!.MediaType);
+        var answer = await response.Content.ReadAsStringAsync();
+        Assert.Contains("m=video 9 UDP/TLS/RTP/SAVPF 102\r\n", answer); // the packetization-mode=1 H.264
+        Assert.Contains("a=rtpmap:111 opus/48000/2", answer);
+        Assert.StartsWith(WhepPath + "/", response.Headers.Location!.OriginalString);
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(1, _webRtc.ConnectedClients);
+
+        var deleted = await _http.DeleteAsync(new Uri(new Uri(_webRtc.ServerUrl), response.Headers.Location));
+        Assert.Equal(HttpStatusCode.NoContent, deleted.StatusCode);
+        Assert.Equal(0, _webRtc.ConnectedClients);
+    }
+
+    [Fact]
+    public async Task RefusesAnOfferWithoutH264AndOnePastMaxViewers()
+    {
+        _config.SetValue("WebRTC:MaxViewers", 1);
+        Assert.True(await _api.StartAsync());
+
+        var noH264 = await PostOfferAsync(Offer.Replace("H264/90000", "VP9/90000"));
+        Assert.Equal(HttpStatusCode.Created, (await PostOfferAsync(Offer)).StatusCode);
+        var full = await PostOfferAsync(Offer);
+
+        Assert.Equal((HttpStatusCode.BadRequest, "No H264 codec found in SDP offer"), (noH264.StatusCode, await noH264.Content.ReadAsStringAsync()));
+        Assert.Equal((HttpStatusCode.ServiceUnavailable, "Maximum viewers (1) reached"), (full.StatusCode, await full.Content.ReadAsStringAsync()));
+        Assert.Equal(1, _webRtc.ConnectedClients);
+    }
+
+    [Fact]
+    public async Task ApiTakesTheNextFreePortOfTheRangeAndFailsWhenNoneBinds()
+    {
+        using var taken = new TcpListener(IPAddress.Any, _config.Configuration.Server.DefaultPort);
+        taken.Start();
+        var port = _config.Configuration.Server.DefaultPort;
+        _config.SetValue("Server:PortRangeStart", port);
+        _config.SetValue("Server:PortRangeEnd", port + 1);
+
+        Assert.True(await _api.StartAsync());
+        Assert.EndsWith($":{port + 1}/", _webRtc.ServerUrl);
+        Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync(_webRtc.ServerUrl)).StatusCode);
+        await using var second = new ApiService(_webRtc, _config, _certificates, NullLogger<ApiService>.Instance);
+        Assert.False(await second.StartAsync());
+    }
+
+    /// <summary>Selects the display, starts the API, connects a WHEP viewer and starts streaming.</summary>
+    private async Task<string> StreamTheDisplayToAViewerAsync()
+    {
+        await SelectAsync(CaptureSourceType.Display);
+        Assert.True(await _api.StartAsync());
+        Assert.Equal(HttpStatusCode.Created, (await PostOfferAsync(Offer)).StatusCode);
+        return await _coordinator.StartStreamingAsync();
+    }
+
+    private async Task SelectAsync(CaptureSourceType type, string? name = null)
+    {
+        var sources = await _coordinator.GetCaptureSourcesAsync();
+        await _coordinator.SelectSourceAsync(sources.First(s => s.Type == type && (name == null || s.Name == name)).Id);
+    }
+
+    private Task<HttpResponseMessage> PostOfferAsync(string sdp) =>
+        _http.PostAsync(new Uri(new Uri(_webRtc.ServerUrl), WhepPath), new StringContent(sdp, Encoding.UTF8, "application/sdp"));
+
+    private async Task WaitForVideoAsync()
+    {
+        for (var i = 0; i < 100 && !(File.Exists(_dump) && new FileInfo(_dump).Length > 20_000); i++)
+            await Task.Delay(100);
+        Assert.True(new FileInfo(_dump).Length > 20_000, "the stand-in received no video");
+    }
+
+    /// <summary>Decodes the dump with FFmpeg 7.1's programs; returns its last frame as RGB24.</summary>
+    private (int Width, int Height, byte[] Rgb) LastDecodedFrame()
+    {
+        var size = Run("ffprobe", "-v", "error", "-show_entries", "frame=width,height", "-of", "csv=p=0", _dump);
+        var wh = Encoding.ASCII.GetString(size).Split('\n', StringSplitOptions.RemoveEmptyEntries)[^1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+        var rgb = Run("ffmpeg", "-v", "error", "-i", _dump, "-noautoscale", "-f", "rawvideo", "-pix_fmt", "rgb24", "-");
+        return (wh[0], wh[1], rgb[^(wh[0] * wh[1] * 3)..]);
+    }
+
+    private byte[] Run(string program, params string[] args)
+    {
+        var path = Path.Combine(_config.Configuration.Advanced.FFmpegPath, "bin", program);
+        using var process = Process.Start(new ProcessStartInfo(path, args) { RedirectStandardOutput = true })!;
+        using var output = new MemoryStream();
+        process.StandardOutput.BaseStream.CopyTo(output);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        return output.ToArray();
+    }
+
+    private static bool IsRed(byte[] rgb, int width, int x, int y)
+    {
+        var i = (y * width + x) * 3;
+        return rgb[i] > 200 && rgb[i + 1] < 60 && rgb[i + 2] < 60;
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Any, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>A browser's recvonly offer: VP8 and two H.264 entries for video, Opus and PCMU for audio.</summary>
+    private const string Offer = """
+        v=0
+        o=- 4611731400430051336 2 IN IP4 127.0.0.1
+        s=-
+        t=0 0
+        a=group:BUNDLE 0 1
+        a=msid-semantic: WMS
+        m=video 9 UDP/TLS/RTP/SAVPF 96 102 103
+        c=IN IP4 0.0.0.0
+        a=ice-ufrag:Xy7q
+        a=ice-pwd:0123456789abcdefghijklmn
+        a=fingerprint:sha-256 6B:8B:F0:65:5F:78:E2:51:3B:AC:6F:F3:3F:46:1B:35:DC:B8:5F:64:1A:24:C2:43:F0:A1:58:D0:A1:2C:19:08
+        a=setup:actpass
+        a=mid:0
+        a=recvonly
+        a=rtcp-mux
+        a=rtpmap:96 VP8/90000
+        a=rtcp-fb:96 nack pli
+        a=rtpmap:102 H264/90000
+        a=rtcp-fb:102 nack pli
+        a=fmtp:102 level-asymmetry-allowed=1;packetization-mode=1;profile-level-id=42e01f
+        a=rtpmap:103 H264/90000
+        a=fmtp:103 level-asymmetry-allowed=1;packetization-mode=0;profile-level-id=42e01f
+        m=audio 9 UDP/TLS/RTP/SAVPF 111 0
+        c=IN IP4 0.0.0.0
+        a=mid:1
+        a=recvonly
+        a=rtcp-mux
+        a=rtpmap:111 opus/48000/2
+        a=fmtp:111 minptime=10;useinbandfec=1
+        a=rtpmap:0 PCMU/8000
+
+        """;
+
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
+    [DllImport("libX11.so.6")] private static extern nint XDefaultRootWindow(nint display);
+    [DllImport("libX11.so.6")] private static extern nint XCreateSimpleWindow(nint display, nint parent, int x, int y, uint width, uint height, uint borderWidth, ulong border, ulong background);
+    [DllImport("libX11.so.6")] private static extern int XStoreName(nint display, nint window, string name);
+    [DllImport("libX11.so.6")] private static extern int XMapWindow(nint display, nint window);
+    [DllImport("libX11.so.6")] private static extern int XSync(nint display, bool discard);
+}
