@@ -11,3 +11,4 @@ apt-get install -y -qq --no-install-recommends \
     nftables libnftables1 \
     gcc libc6-dev ca-certificates >/dev/null
 bash "$here/build-ffmpeg.sh"
+bash "$here/pack-ffmpeg.sh"

@@ -36,7 +36,9 @@ public partial class NotificationToast : UserControl
 
     public async Task ShowAsync(string message, NotificationType type, int durationMs)
     {
-        // Without the named parts, the call does nothing: no text, no animation, no timer.
+        // A toast that starts hidden has never been laid out, so its template (and the named parts
+        // OnApplyTemplate fetches) is applied here. Without the parts, the call does nothing.
+        ApplyTemplate();
         if (_toastBorder == null || _messageText == null)
             return;
 

@@ -137,6 +137,9 @@ public class NotificationDurationConfiguration
 public class AdvancedConfiguration
 {
     public string FFmpegPath { get; set; } = string.Empty;
+
+    /// <summary>The GitHub API that FFmpeg's release is looked up at (a stand-in's address in a test run).</summary>
+    public string GitHubApiBaseUrl { get; set; } = "https://api.github.com";
 }
 
 public class AdbConfiguration

@@ -19,20 +19,21 @@ public static class GitHubReleaseHelper
     }
 
     /// <summary>
-    /// Fetches release metadata from GitHub API.
+    /// Fetches release metadata from GitHub API (<paramref name="apiBaseUrl"/>).
     /// </summary>
     public static async Task<GitHubRelease?> GetReleaseAsync(
         string owner,
         string repo,
         string? tag = null,
         CancellationToken ct = default,
-        ILogger? logger = null)
+        ILogger? logger = null,
+        string apiBaseUrl = "https://api.github.com")
     {
         try
         {
             var url = tag != null
-                ? $"https://api.github.com/repos/{owner}/{repo}/releases/tags/{tag}"
-                : $"https://api.github.com/repos/{owner}/{repo}/releases/latest";
+                ? $"{apiBaseUrl}/repos/{owner}/{repo}/releases/tags/{tag}"
+                : $"{apiBaseUrl}/repos/{owner}/{repo}/releases/latest";
 
             using var response = await Client.GetAsync(url, ct);
             response.EnsureSuccessStatusCode();

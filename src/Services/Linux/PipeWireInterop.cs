@@ -108,6 +108,21 @@ internal static class PipeWireInterop
     [DllImport(LibPipeWire)]
     public static extern IntPtr pw_stream_new_simple(IntPtr loop, string name, IntPtr props, ref PwStreamEvents events, IntPtr userData);
 
+    /// <summary>A stream on an already connected core (such as the portal's remote); props are taken over.</summary>
+    [DllImport(LibPipeWire)]
+    public static extern IntPtr pw_stream_new(IntPtr core, string name, IntPtr props);
+
+    /// <summary>
+    /// PipeWire keeps both pointers: listener (a zeroed struct spa_hook) and events must stay in
+    /// place until the stream is destroyed.
+    /// </summary>
+    [DllImport(LibPipeWire)]
+    public static extern void pw_stream_add_listener(IntPtr stream, IntPtr listener, IntPtr events, IntPtr userData);
+
+    /// <summary>paramArray is a const struct spa_pod **; the pods are copied.</summary>
+    [DllImport(LibPipeWire)]
+    public static extern int pw_stream_update_params(IntPtr stream, IntPtr paramArray, uint nParams);
+
     [DllImport(LibPipeWire)]
     public static extern void pw_stream_destroy(IntPtr stream);
 
@@ -139,10 +154,6 @@ internal static class PipeWireInterop
 
     [DllImport(LibPipeWire)]
     public static extern int pw_properties_set(IntPtr props, string key, string value);
-
-    // SPA Pod handling and building
-    [DllImport("libspa-0.2.so.0")]
-    public static extern void spa_pod_builder_init(IntPtr builder, IntPtr data, uint size);
 }
 
 /// <summary>
@@ -155,7 +166,7 @@ internal enum PwStreamFlags : uint
     None = 0,
     Autoconnect = 1 << 0,
     MapBuffers = 1 << 2,
-    DontReconnect = 1 << 6
+    DontReconnect = 1 << 7
 }
 
 internal static class PwDirection
@@ -179,7 +190,9 @@ internal static class PwStreamState
 /// </summary>
 internal struct SpaBuffer
 {
+    public uint NMetas;
     public uint NDatas;
+    public IntPtr Metas;
     public IntPtr Datas;
 }
 
@@ -236,9 +249,10 @@ internal static class SpaFormatKey
 {
     public const uint MediaType = 1;
     public const uint MediaSubtype = 2;
-    public const uint VideoFormat = 3;
-    public const uint VideoSize = 4;
-    public const uint VideoFramerate = 5;
+    public const uint VideoFormat = 0x20001;
+    public const uint VideoModifier = 0x20002;
+    public const uint VideoSize = 0x20003;
+    public const uint VideoFramerate = 0x20004;
 }
 
 /// <summary>
@@ -248,11 +262,11 @@ internal static class SpaFormatKey
 internal static class SpaVideoFormat
 {
     public const uint Unknown = 0;
-    public const uint BGRA = 4;
-    public const uint BGRx = 20;
-    public const uint RGBA = 1;
-    public const uint RGBx = 17;
-    public const uint NV12 = 25;
-    public const uint I420 = 28;
-    public const uint YUY2 = 22;
+    public const uint BGRA = 12;
+    public const uint BGRx = 8;
+    public const uint RGBA = 11;
+    public const uint RGBx = 7;
+    public const uint NV12 = 23;
+    public const uint I420 = 2;
+    public const uint YUY2 = 4;
 }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using Microsoft.Win32.SafeHandles;
 using Tmds.DBus.Protocol;
 
 namespace CyreMex.Avalonia.Services.Linux;
@@ -96,16 +97,19 @@ internal sealed class ScreenCastPortal : IAsyncDisposable
         }
 
         // CallMethodAsync with a reader that extracts the file descriptor
-        nint handle = await _connection.CallMethodAsync(
+        var handle = await _connection.CallMethodAsync(
             msg,
             static (Message message, object? state) =>
             {
                 var reader = message.GetBodyReader();
-                // The reply body is a single file descriptor; the raw handle is taken and passed
-                // on as an int.
-                return reader.ReadHandleRaw();
+                // The reply body is a single file descriptor. ReadHandle takes it out of the reply
+                // (a raw read would leave it to be closed with the message).
+                return reader.ReadHandle<SafeFileHandle>()
+                    ?? throw new InvalidOperationException("OpenPipeWireRemote returned no fd");
             }).ConfigureAwait(false);
-        int fd = handle.ToInt32();
+        int fd = (int)handle.DangerousGetHandle();
+        // The caller owns the fd from here (PipeWire closes it on disconnect).
+        handle.SetHandleAsInvalid();
 
         _logger.LogDebug("Received PipeWire fd: {Fd}", fd);
         return fd;

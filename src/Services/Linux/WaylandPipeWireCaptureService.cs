@@ -27,6 +27,9 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
     // Settings-persisted configuration
     private readonly IConfigurationService? _configService;
 
+    // XWayland windows listed beside the picker are X11 windows, grabbed by the X11 path
+    private readonly LinuxCaptureService _xwaylandCapture;
+
     // DMA-BUF GPU acceleration state
     private bool _dmaBufAvailable;
     private string? _renderNodePath;
@@ -38,9 +41,10 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
     public event EventHandler<FrameCapturedEventArgs>? FrameCaptured;
     public event EventHandler<GpuFrameCapturedEventArgs>? GpuFrameCaptured;
 
-    public WaylandPipeWireCaptureService(ILogger<WaylandPipeWireCaptureService> logger, IConfigurationService? configService = null)
+    public WaylandPipeWireCaptureService(ILogger<WaylandPipeWireCaptureService> logger, LinuxCaptureService xwaylandCapture, IConfigurationService? configService = null)
     {
         _logger = logger;
+        _xwaylandCapture = xwaylandCapture;
         _configService = configService;
         LoadRestoreToken();
     }
@@ -96,6 +100,15 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
 
         try
         {
+            if (source.Type == CaptureSourceType.Window)
+            {
+                _xwaylandCapture.FrameCaptured += OnXWaylandFrameCaptured;
+                await _xwaylandCapture.StartCaptureAsync(source).ConfigureAwait(false);
+                _isCapturing = true;
+                _logger.LogInformation("XWayland window capture started: {Window}", source.Name);
+                return;
+            }
+
             // Create portal session (handles D-Bus + picker UI)
             _portal = new ScreenCastPortal(_logger);
 
@@ -158,7 +171,7 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
 
     public Task<CaptureFrame?> CaptureFrameAsync()
     {
-        return Task.FromResult(_latestFrame);
+        return _xwaylandCapture.IsCapturing ? _xwaylandCapture.CaptureFrameAsync() : Task.FromResult(_latestFrame);
     }
 
     public string? GetRenderNodePath()
@@ -184,6 +197,11 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
 
         _latestFrame = frame;
         FrameCaptured?.Invoke(this, new FrameCapturedEventArgs { Frame = frame });
+    }
+
+    private void OnXWaylandFrameCaptured(object? sender, FrameCapturedEventArgs e)
+    {
+        if (_isCapturing) FrameCaptured?.Invoke(this, e);
     }
 
     private void OnPipeWireDmaBufFrameReceived(object? sender, PipeWireDmaBufFrameEventArgs e)
@@ -231,6 +249,10 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
 
     private async Task CleanupCaptureResourcesAsync()
     {
+        _xwaylandCapture.FrameCaptured -= OnXWaylandFrameCaptured;
+        if (_xwaylandCapture.IsCapturing)
+            await _xwaylandCapture.StopCaptureAsync().ConfigureAwait(false);
+
         if (_consumer != null)
         {
             // Handlers are detached before disposing the consumer so no event reaches this service

@@ -293,7 +293,6 @@ public class VideoEncoderRegistry
     {
         _logger.LogInformation("Windows platform detected - registering available encoders");
 
-#if MEDIA_FOUNDATION // defined once Encoders/MediaFoundation is compiled
         // Media Foundation encoder (native Windows, automatic hardware acceleration)
         _encoderFactories["media-foundation"] = () => new Encoders.MediaFoundation.MediaFoundationEncoder();
         // Media Foundation supports only H264. Every other codec on Windows goes to the ffmpeg
@@ -315,7 +314,6 @@ public class VideoEncoderRegistry
             Priority = 200 // Highest priority for native Windows encoding
         };
         _logger.LogInformation("Registered Media Foundation encoder");
-#endif
 
         // FFmpeg fallback (software encoding)
         _encoderFactories["ffmpeg"] = () => new Encoders.FFmpegAutoGenEncoder();

@@ -96,7 +96,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     // Stream output type constants
     private const long SCStreamOutputTypeScreen = 0;
 
-    // Classes
+    // Classes: objc_getClass finds them only once the framework is loaded, so this initializer comes first.
+    private static readonly bool ScreenCaptureKitLoaded =
+        NativeLibrary.TryLoad("/System/Library/Frameworks/ScreenCaptureKit.framework/ScreenCaptureKit", out _);
     private static readonly nint SCShareableContentClass = ObjCInterop.objc_getClass("SCShareableContent");
     private static readonly nint SCStreamClass = ObjCInterop.objc_getClass("SCStream");
     private static readonly nint SCStreamConfigurationClass = ObjCInterop.objc_getClass("SCStreamConfiguration");

@@ -354,7 +354,8 @@ internal sealed class MacOSVideoToolboxEncoder : VideoEncoderBase, IGpuVideoEnco
             if (dataBuffer == IntPtr.Zero) return;
 
             int err = VideoToolboxInterop.CMBlockBufferGetDataPointer(
-                dataBuffer, 0, out uint _, out uint totalLength, out nint dataPointer);
+                dataBuffer, 0, out nuint _, out nuint length, out nint dataPointer);
+            var totalLength = (uint)length;
 
             // The whole encoded frame is read through one pointer from offset 0, with totalLength
             // as its size.
@@ -531,7 +532,7 @@ internal sealed class MacOSVideoToolboxEncoder : VideoEncoderBase, IGpuVideoEnco
         int err = VideoToolboxInterop.CMVideoFormatDescriptionGetH264ParameterSetAtIndex(
             formatDesc, index,
             out nint paramSetPtr,
-            out uint paramSetSize,
+            out nuint paramSetSize,
             out _,
             out _);
 

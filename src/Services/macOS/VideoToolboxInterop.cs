@@ -111,27 +111,27 @@ internal static class VideoToolboxInterop
 
     /// <summary>
     /// The returned pointer may cover only lengthAtOffset bytes when the block buffer is not
-    /// contiguous, so that can be less than totalLength.
+    /// contiguous, so that can be less than totalLength. Offset and lengths are size_t.
     /// </summary>
     [DllImport(CoreMediaLib)]
     internal static extern int CMBlockBufferGetDataPointer(
         nint blockBuffer,
-        uint offset,
-        out uint lengthAtOffset,
-        out uint totalLength,
+        nuint offset,
+        out nuint lengthAtOffset,
+        out nuint totalLength,
         out nint dataPointer);
 
     /// <summary>
     /// Setting parameterSetIndex to 0 also reports the count, and nalUnitHeaderLengthOut gives the
-    /// length-prefix size of the NAL units in the sample data.
+    /// length-prefix size of the NAL units in the sample data. Index, size and count are size_t.
     /// </summary>
     [DllImport(CoreMediaLib)]
     internal static extern int CMVideoFormatDescriptionGetH264ParameterSetAtIndex(
         nint videoDesc,
-        uint parameterSetIndex,
+        nuint parameterSetIndex,
         out nint parameterSetPointerOut,
-        out uint parameterSetSizeOut,
-        out uint parameterSetCountOut,
+        out nuint parameterSetSizeOut,
+        out nuint parameterSetCountOut,
         out int nalUnitHeaderLengthOut);
 
     // ---------------------------------------------------------------
@@ -293,6 +293,9 @@ internal static class VideoToolboxInterop
             return ptr;
         return nint.Zero;
     }
+
+    /// <summary>noErr: the OSStatus every VideoToolbox call returns on success.</summary>
+    internal const int kVTSuccess = 0;
 
     // Codec types
     internal const uint kCMVideoCodecType_H264 = 0x61766331; // 'avc1'

@@ -326,7 +326,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
             try
             {
                 activate.GetAllocatedString(
-                    new Guid("c7a19e78-4f27-4a1d-8cae-07b9a0a7ef0e"), // MFT_FRIENDLY_NAME_Attribute
+                    new Guid("314ffbae-5b41-4c95-9c19-4e7d586face3"), // MFT_FRIENDLY_NAME_Attribute
                     out var friendlyName,
                     out var _);
                 _hardwareDeviceName = friendlyName;

@@ -1,0 +1,60 @@
+using Avalonia.Controls.ApplicationLifetimes;
+using CommunityToolkit.Mvvm.Input;
+using CyreMex.Avalonia.Models;
+using CyreMex.Avalonia.Services;
+
+namespace CyreMex.Avalonia.ViewModels;
+
+/// <summary>
+/// The main window's content (the Debug page), the notifications its toast shows, and the commands of
+/// its keyboard shortcuts.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    private readonly IStreamingCoordinator _streamingCoordinator;
+
+    public MainWindowViewModel(MainContentViewModel mainContent, INotificationService notificationService, IStreamingCoordinator streamingCoordinator)
+    {
+        MainContent = mainContent;
+        NotificationService = notificationService;
+        _streamingCoordinator = streamingCoordinator;
+    }
+
+    public MainContentViewModel MainContent { get; }
+
+    public INotificationService NotificationService { get; }
+
+    /// <summary>The address the QR code shows; until streaming first starts there is none, and this warns.</summary>
+    public string? GetStreamUrlForQRCode()
+    {
+        if (!string.IsNullOrEmpty(_streamingCoordinator.StreamUrl))
+            return _streamingCoordinator.StreamUrl;
+        NotificationService.ShowWarning("The stream has no address yet.");
+        return null;
+    }
+
+    /// <summary>As the tray's Quit: TryShutdown lets App dispose the services and flush the log.</summary>
+    [RelayCommand]
+    private void Quit() =>
+        (global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.TryShutdown();
+
+    [RelayCommand]
+    private void PreviousSource() => StepSource(-1);
+
+    [RelayCommand]
+    private void NextSource() => StepSource(1);
+
+    /// <summary>Moves the Debug page's choice to the nearest source in that direction, skipping separators.</summary>
+    private void StepSource(int step)
+    {
+        var sources = MainContent.CaptureSources;
+        for (var i = sources.IndexOf(MainContent.SelectedCaptureSource!) + step; i >= 0 && i < sources.Count; i += step)
+        {
+            if (sources[i].Type != CaptureSourceType.Separator)
+            {
+                MainContent.SelectedCaptureSource = sources[i];
+                return;
+            }
+        }
+    }
+}

@@ -1,0 +1,130 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using CyreMex.Avalonia.Services;
+using CyreMex.Avalonia.Services.BinaryManagement;
+using CyreMex.Avalonia.Services.FFmpeg;
+using CyreMex.Avalonia.ViewModels;
+using CyreMex.Avalonia.Views;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace CyreMex.Avalonia.Tests;
+
+/// <summary>
+/// App's FFmpeg check at start-up (CheckDependenciesOnStartupAsync) over FFmpegManager, with the FFmpeg 7.1
+/// build as a good folder. It swaps Program.Services, so it shares a collection with StartupTests.
+/// </summary>
+[Collection("Program.Services")]
+public sealed class FFmpegCheckTests
+{
+    /// <summary>
+    /// A desktop lifetime whose Shutdown, as App calls it, only records the code (the real one would end
+    /// the test session's dispatcher); the splash is its main window.
+    /// </summary>
+    private sealed class Lifetime : ClassicDesktopStyleApplicationLifetime, IClassicDesktopStyleApplicationLifetime
+    {
+        public Lifetime() => MainWindow = new Window();
+
+        public int? ExitCode { get; private set; }
+
+        public new void Shutdown(int exitCode = 0) => ExitCode = exitCode;
+    }
+
+    private static FFmpegManager Manager(string configured, string managed)
+    {
+        var config = new ConfigurationService(Path.GetTempPath(), X11CaptureTests.TempFile());
+        config.Configuration.Advanced.FFmpegPath = configured;
+        return new FFmpegManager(config, NullLogger<FFmpegManager>.Instance, managed);
+    }
+
+    private static string Folder() => Directory.CreateTempSubdirectory("cyremex-ffmpeg-").FullName;
+
+    /// <summary>Starts App's check with the splash shown as the main window; runs until the check first waits.</summary>
+    private static Task CheckAsync(IFFmpegManager manager, Lifetime desktop)
+    {
+        Program.Services = new ServiceCollection().AddSingleton(manager).BuildServiceProvider();
+        desktop.MainWindow!.Show();
+        return (Task)typeof(App).GetMethod("CheckDependenciesOnStartupAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(Application.Current, [desktop, new SplashViewModel()])!;
+    }
+
+    [AvaloniaFact]
+    public async Task AValidFolderPassesAndAnInvalidOneEndsInTheErrorDialogEvenWithAManagedCopy()
+    {
+        var saved = Program.Services;
+        try
+        {
+            var valid = new Lifetime();
+            await CheckAsync(Manager(VideoEncodingTests.FFmpegDir, Folder()), valid);
+            var invalid = new Lifetime();
+            await CheckAsync(Manager(Folder(), VideoEncodingTests.FFmpegDir), invalid);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Empty(valid.MainWindow!.OwnedWindows);
+            var dialog = Assert.Single(invalid.MainWindow!.OwnedWindows);
+            Assert.Equal(new[]
+            {
+                "FFmpeg Not Available",
+                "The configured FFmpeg path is invalid or does not contain the required binaries.\n\n" +
+                "Please update the FFmpeg path in settings or clear it to use automatic download."
+            }, ((StackPanel)dialog.Content!).Children.OfType<TextBlock>().Select(t => t.Text));
+            dialog.Close();
+            Assert.Equal(1, invalid.ExitCode);
+            valid.MainWindow.Close();
+            invalid.MainWindow.Close();
+        }
+        finally
+        {
+            Program.Services = saved;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task WithNoFFmpegTheCheckShowsTheDownloadDialog()
+    {
+        var saved = Program.Services;
+        var desktop = new Lifetime();
+        try
+        {
+            var check = CheckAsync(Manager("", Folder()), desktop);
+
+            var dialog = Assert.IsType<BinaryDownloadDialog>(Assert.Single(desktop.MainWindow!.OwnedWindows));
+            var download = Assert.IsType<BinaryDownloadViewModel>(dialog.DataContext);
+            Assert.Equal(("FFmpeg Setup", "FFmpeg Required"), (dialog.Title, download.HeaderText));
+            dialog.Close();
+            await check;
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            foreach (var window in desktop.MainWindow!.OwnedWindows.ToList())
+                window.Close();
+            desktop.MainWindow.Close();
+            Program.Services = saved;
+        }
+    }
+
+    [Fact]
+    public async Task AFolderNeedsTheFFmpeg71LibrariesAndAnFFmpegThatRuns()
+    {
+        var noLibraries = Folder();
+        Directory.CreateSymbolicLink(Path.Combine(noLibraries, "bin"), Path.Combine(VideoEncodingTests.FFmpegDir, "bin"));
+        var failingProgram = Folder();
+        Directory.CreateSymbolicLink(Path.Combine(failingProgram, "lib"), Path.Combine(VideoEncodingTests.FFmpegDir, "lib"));
+        Directory.CreateDirectory(Path.Combine(failingProgram, "bin"));
+        File.WriteAllText(Path.Combine(failingProgram, "bin", "ffmpeg"), "#!/bin/sh\nexit 1\n");
+        File.SetUnixFileMode(Path.Combine(failingProgram, "bin", "ffmpeg"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var managed = Manager("", VideoEncodingTests.FFmpegDir);
+
+        Assert.Equal(BinaryCheckResult.CustomPathInvalid, await Manager(noLibraries, "").EnsureAvailableAsync());
+        Assert.Equal(BinaryCheckResult.CustomPathInvalid, await Manager(failingProgram, "").EnsureAvailableAsync());
+        Assert.Equal(BinaryCheckResult.Available, await managed.EnsureAvailableAsync());
+        Assert.Equal(VideoEncodingTests.FFmpegDir, managed.FFmpegPath);
+        Assert.Null(Manager("", noLibraries).FFmpegPath);
+    }
+}
