@@ -31,11 +31,8 @@ public sealed class PlatformTests
     [Fact]
     public async Task XWaylandWindowsBesideThePickerAreCapturedThroughX11()
     {
-        var display = XOpenDisplay(null);
-        var window = XCreateSimpleWindow(display, XDefaultRootWindow(display), 40, 40, 160, 90, 0, 0, 0x00FF00);
-        XStoreName(display, window, "cyremex-xwayland-window");
-        XMapWindow(display, window);
-        XSync(display, false);
+        var display = X11CaptureTests.XOpenDisplay(null);
+        var window = X11CaptureTests.ShowWindow(display, "cyremex-xwayland-window", 40, 40, 160, 90, 0x00FF00);
         using var session = new Session("wayland", "wayland-0", Environment.GetEnvironmentVariable("DISPLAY"));
         var wayland = new WaylandPipeWireCaptureService(NullLogger<WaylandPipeWireCaptureService>.Instance,
             new LinuxCaptureService(NullLogger<LinuxCaptureService>.Instance));
@@ -52,8 +49,8 @@ public sealed class PlatformTests
         finally
         {
             await wayland.DisposeAsync();
-            XDestroyWindow(display, window);
-            XCloseDisplay(display);
+            X11CaptureTests.XDestroyWindow(display, window);
+            X11CaptureTests.XCloseDisplay(display);
         }
         Assert.False(wayland.IsCapturing);
     }
@@ -186,12 +183,4 @@ public sealed class PlatformTests
         }
     }
 
-    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
-    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
-    [DllImport("libX11.so.6")] private static extern nint XDefaultRootWindow(nint display);
-    [DllImport("libX11.so.6")] private static extern nint XCreateSimpleWindow(nint display, nint parent, int x, int y, uint width, uint height, uint borderWidth, ulong border, ulong background);
-    [DllImport("libX11.so.6")] private static extern int XStoreName(nint display, nint window, string name);
-    [DllImport("libX11.so.6")] private static extern int XMapWindow(nint display, nint window);
-    [DllImport("libX11.so.6")] private static extern int XDestroyWindow(nint display, nint window);
-    [DllImport("libX11.so.6")] private static extern int XSync(nint display, bool discard);
 }

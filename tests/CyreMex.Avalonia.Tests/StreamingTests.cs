@@ -34,7 +34,7 @@ public sealed class StreamingTests : IDisposable
     private readonly ApiService _api;
     private readonly StreamingCoordinator _coordinator;
     private readonly HttpClient _http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-    private readonly nint _display = XOpenDisplay(null);
+    private readonly nint _display = X11CaptureTests.XOpenDisplay(null);
 
     public StreamingTests()
     {
@@ -46,11 +46,7 @@ public sealed class StreamingTests : IDisposable
         _coordinator = new StreamingCoordinator(_capture, _webRtc, _config, NullLogger<StreamingCoordinator>.Instance);
         FFmpegNativeLibraryLoader.Initialize(null, _config.Configuration.Advanced.FFmpegPath, null);
 
-        var window = XCreateSimpleWindow(_display, XDefaultRootWindow(_display), 100, 120, 200, 150, 0, 0, 0xFF0000);
-        XStoreName(_display, window, "cyremex-streaming-test");
-        XMapWindow(_display, window);
-        XSync(_display, false);
-        Thread.Sleep(200);
+        X11CaptureTests.ShowWindow(_display, "cyremex-streaming-test", 100, 120, 200, 150, 0xFF0000);
     }
 
     public void Dispose()
@@ -61,7 +57,7 @@ public sealed class StreamingTests : IDisposable
             await _webRtc.DisposeAsync();
             await _capture.StopCaptureAsync();
         }).Wait();
-        XCloseDisplay(_display);
+        X11CaptureTests.XCloseDisplay(_display);
         setenv("CYREMEX_DATACHANNEL_VIDEO_DUMP", "", 1); // later streams in this process dump nothing
         File.Delete(_dump);
     }
@@ -285,11 +281,4 @@ public sealed class StreamingTests : IDisposable
         """;
 
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
-    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
-    [DllImport("libX11.so.6")] private static extern nint XDefaultRootWindow(nint display);
-    [DllImport("libX11.so.6")] private static extern nint XCreateSimpleWindow(nint display, nint parent, int x, int y, uint width, uint height, uint borderWidth, ulong border, ulong background);
-    [DllImport("libX11.so.6")] private static extern int XStoreName(nint display, nint window, string name);
-    [DllImport("libX11.so.6")] private static extern int XMapWindow(nint display, nint window);
-    [DllImport("libX11.so.6")] private static extern int XSync(nint display, bool discard);
 }

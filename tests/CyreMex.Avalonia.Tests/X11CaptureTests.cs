@@ -24,12 +24,19 @@ public sealed class X11CaptureTests : IDisposable
 
     public X11CaptureTests()
     {
-        Assert.NotEqual(nint.Zero, _display);
-        _window = XCreateSimpleWindow(_display, XDefaultRootWindow(_display), 100, 120, 200, 150, 0, 0, 0xFF0000);
-        XStoreName(_display, _window, WindowName);
-        XMapWindow(_display, _window);
-        XSync(_display, false);
+        _window = ShowWindow(_display, WindowName, 100, 120, 200, 150, 0xFF0000);
+    }
+
+    /// <summary>Maps a named top-level window filled with one colour and waits until it shows.</summary>
+    internal static nint ShowWindow(nint display, string name, int x, int y, uint width, uint height, ulong colour)
+    {
+        Assert.NotEqual(nint.Zero, display);
+        var window = XCreateSimpleWindow(display, XDefaultRootWindow(display), x, y, width, height, 0, 0, colour);
+        XStoreName(display, window, name);
+        XMapWindow(display, window);
+        XSync(display, false);
         Thread.Sleep(200);
+        return window;
     }
 
     public void Dispose()
@@ -139,12 +146,12 @@ public sealed class X11CaptureTests : IDisposable
         Assert.Equal(0, process.ExitCode);
     }
 
-    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
-    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
-    [DllImport("libX11.so.6")] private static extern nint XDefaultRootWindow(nint display);
-    [DllImport("libX11.so.6")] private static extern nint XCreateSimpleWindow(nint display, nint parent, int x, int y, uint width, uint height, uint borderWidth, ulong border, ulong background);
-    [DllImport("libX11.so.6")] private static extern int XStoreName(nint display, nint window, string name);
-    [DllImport("libX11.so.6")] private static extern int XMapWindow(nint display, nint window);
-    [DllImport("libX11.so.6")] private static extern int XDestroyWindow(nint display, nint window);
-    [DllImport("libX11.so.6")] private static extern int XSync(nint display, bool discard);
+    [DllImport("libX11.so.6")] internal static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] internal static extern int XCloseDisplay(nint display);
+    [DllImport("libX11.so.6")] internal static extern nint XDefaultRootWindow(nint display);
+    [DllImport("libX11.so.6")] internal static extern nint XCreateSimpleWindow(nint display, nint parent, int x, int y, uint width, uint height, uint borderWidth, ulong border, ulong background);
+    [DllImport("libX11.so.6")] internal static extern int XStoreName(nint display, nint window, string name);
+    [DllImport("libX11.so.6")] internal static extern int XMapWindow(nint display, nint window);
+    [DllImport("libX11.so.6")] internal static extern int XDestroyWindow(nint display, nint window);
+    [DllImport("libX11.so.6")] internal static extern int XSync(nint display, bool discard);
 }
