@@ -98,16 +98,8 @@ public class FFmpegManager : IFFmpegManager
 
     private static bool HasFiles(string directory)
     {
-        var libraries = Path.Combine(directory, PlatformInfo.IsWindows ? "bin" : "lib");
+        var libraries = FFmpegNativeLibraryLoader.LibraryFolder(directory);
         return File.Exists(Path.Combine(directory, "bin", ExecutableName))
-            && RequiredLibraries.All(name => File.Exists(Path.Combine(libraries, LibraryFileName(name))));
-    }
-
-    private static string LibraryFileName(string name)
-    {
-        var version = global::FFmpeg.AutoGen.ffmpeg.LibraryVersionMap[name];
-        return PlatformInfo.IsWindows ? $"{name}-{version}.dll"
-            : PlatformInfo.IsMacOS ? $"lib{name}.{version}.dylib"
-            : $"lib{name}.so.{version}";
+            && RequiredLibraries.All(name => File.Exists(Path.Combine(libraries, FFmpegNativeLibraryLoader.LibraryFileName(name))));
     }
 }

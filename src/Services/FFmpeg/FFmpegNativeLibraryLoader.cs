@@ -28,8 +28,8 @@ public static class FFmpegNativeLibraryLoader
 
             var folder = new[] { configuredFFmpegPath, managedFFmpegPath }
                 .Where(p => !string.IsNullOrWhiteSpace(p))
-                .Select(p => Path.GetFullPath(Path.Combine(p!, OperatingSystem.IsWindows() ? "bin" : "lib")))
-                .FirstOrDefault(d => File.Exists(Path.Combine(d, AvcodecFileName())));
+                .Select(p => Path.GetFullPath(LibraryFolder(p!)))
+                .FirstOrDefault(d => File.Exists(Path.Combine(d, LibraryFileName("avcodec"))));
             if (folder == null)
             {
                 logger?.LogWarning("FFmpeg libraries not found (configured: {Configured}, managed: {Managed})",
@@ -46,10 +46,15 @@ public static class FFmpegNativeLibraryLoader
         }
     }
 
-    private static string AvcodecFileName()
+    /// <summary>Where an FFmpeg folder keeps its shared libraries.</summary>
+    internal static string LibraryFolder(string ffmpegFolder) =>
+        Path.Combine(ffmpegFolder, OperatingSystem.IsWindows() ? "bin" : "lib");
+
+    /// <summary>The file of an FFmpeg library at the version FFmpeg.AutoGen binds to.</summary>
+    internal static string LibraryFileName(string name)
     {
-        var major = ffmpeg.LibraryVersionMap["avcodec"];
-        return OperatingSystem.IsWindows() ? $"avcodec-{major}.dll"
-            : OperatingSystem.IsMacOS() ? $"libavcodec.{major}.dylib" : $"libavcodec.so.{major}";
+        var major = ffmpeg.LibraryVersionMap[name];
+        return OperatingSystem.IsWindows() ? $"{name}-{major}.dll"
+            : OperatingSystem.IsMacOS() ? $"lib{name}.{major}.dylib" : $"lib{name}.so.{major}";
     }
 }
