@@ -155,15 +155,21 @@ public partial class MainContentViewModel : ObservableObject
         }
     }
 
+    /// <summary>The stream URL the coordinator publishes; until streaming first starts there is none, and this warns.</summary>
+    public string? GetStreamUrl()
+    {
+        var url = _streamingCoordinator.StreamUrl;
+        if (!string.IsNullOrEmpty(url))
+            return url;
+        _notificationService.ShowWarning("The stream has no address yet.");
+        return null;
+    }
+
     [RelayCommand]
     private void OpenInBrowser()
     {
-        var url = _streamingCoordinator.StreamUrl;
-        if (string.IsNullOrEmpty(url))
-        {
-            _notificationService.ShowWarning("The stream has no address yet.");
+        if (GetStreamUrl() is not { } url)
             return;
-        }
 
         try
         {

@@ -11,27 +11,15 @@ namespace CyreMex.Avalonia.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel
 {
-    private readonly IStreamingCoordinator _streamingCoordinator;
-
-    public MainWindowViewModel(MainContentViewModel mainContent, INotificationService notificationService, IStreamingCoordinator streamingCoordinator)
+    public MainWindowViewModel(MainContentViewModel mainContent, INotificationService notificationService)
     {
         MainContent = mainContent;
         NotificationService = notificationService;
-        _streamingCoordinator = streamingCoordinator;
     }
 
     public MainContentViewModel MainContent { get; }
 
     public INotificationService NotificationService { get; }
-
-    /// <summary>The address the QR code shows; until streaming first starts there is none, and this warns.</summary>
-    public string? GetStreamUrlForQRCode()
-    {
-        if (!string.IsNullOrEmpty(_streamingCoordinator.StreamUrl))
-            return _streamingCoordinator.StreamUrl;
-        NotificationService.ShowWarning("The stream has no address yet.");
-        return null;
-    }
 
     /// <summary>As the tray's Quit: TryShutdown lets App dispose the services and flush the log.</summary>
     [RelayCommand]

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
     /// <summary>The stream's address as a QR code, full screen on the monitor this window is on.</summary>
     private void ShowQRCode()
     {
-        if ((DataContext as MainWindowViewModel)?.GetStreamUrlForQRCode() is { } url
+        if ((DataContext as MainWindowViewModel)?.MainContent.GetStreamUrl() is { } url
             && (Screens.ScreenFromWindow(this) ?? Screens.Primary) is { } screen)
             new QRCodeDialog(url, screen.Bounds, screen.Scaling).Show(this);
     }

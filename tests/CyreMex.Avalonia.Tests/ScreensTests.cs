@@ -41,7 +41,7 @@ public sealed class ScreensTests : IDisposable
         var notifications = new NotificationService(config);
         notifications.NotificationRequested += (_, e) => _shown.Add(e);
         _page = new MainContentViewModel(_coordinator, _webRtc, _capture, config, notifications, NullLogger<MainContentViewModel>.Instance);
-        _window = new MainWindow { DataContext = new MainWindowViewModel(_page, notifications, _coordinator) };
+        _window = new MainWindow { DataContext = new MainWindowViewModel(_page, notifications) };
         FFmpegNativeLibraryLoader.Initialize(null, config.Configuration.Advanced.FFmpegPath, null);
     }
 

@@ -181,7 +181,7 @@ public class StartupTests
         var notifications = new NotificationService(config);
         var durations = new List<int>();
         notifications.NotificationRequested += (_, e) => durations.Add(e.Duration);
-        var window = new MainWindow { DataContext = new MainWindowViewModel(Program.Services.GetRequiredService<MainContentViewModel>(), notifications, Program.Services.GetRequiredService<IStreamingCoordinator>()) };
+        var window = new MainWindow { DataContext = new MainWindowViewModel(Program.Services.GetRequiredService<MainContentViewModel>(), notifications) };
         window.Show();
         var border = window.Toast.FindControl<Border>("ToastBorder")!;
         var text = window.Toast.FindControl<TextBlock>("MessageText")!;
