@@ -124,7 +124,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         uint WindowId,
         string? Title,
         string? OwnerName,
-        int OwnerPid);
+        int OwnerPid,
+        int Width,
+        int Height);
 
     /// <summary>
     /// Completion handler invoke signature: void (*invoke)(block, error)
@@ -228,7 +230,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                         Name = window.Title!,
                         ProcessName = window.OwnerName,
                         Type = CaptureSourceType.Window,
-                        WindowHandle = new nint(window.WindowId)
+                        WindowHandle = new nint(window.WindowId),
+                        ScreenWidth = window.Width,
+                        ScreenHeight = window.Height
                     });
                 }
             }
@@ -323,12 +327,21 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                             ownerName = GetNSString(appNameNSString);
                         }
 
+                        // frame is a CGRect: x64 needs the _stret call, arm64 plain objc_msgSend.
+                        CGRect frame;
+                        if (RuntimeInformation.ProcessArchitecture == Architecture.X64)
+                            ObjCInterop.msgSend_stret_rect(out frame, window, SelFrame);
+                        else
+                            frame = ObjCInterop.msgSend_rect(window, SelFrame);
+
                         windows.Add(new SCWindowInfo(
                             ObjCInterop.Retain(window),
                             windowId,
                             title,
                             ownerName,
-                            0));
+                            0,
+                            (int)frame.Width,
+                            (int)frame.Height));
                     }
                 }
 
@@ -429,8 +442,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
         // 2. Create stream configuration
         var streamConfig = ObjCInterop.AllocInit(SCStreamConfigurationClass);
-        // Falls back to 1920x1080 when the source has no positive size. Window sources from
-        // GetCaptureSourcesAsync carry no size, so they always get 1920x1080.
+        // Falls back to 1920x1080 when the source has no positive size.
         var captureWidth = source.ScreenWidth is > 0 ? source.ScreenWidth.Value : 1920;
         var captureHeight = source.ScreenHeight is > 0 ? source.ScreenHeight.Value : 1080;
         ObjCInterop.msgSend_void_ulong(streamConfig, SelSetWidth, (ulong)captureWidth);
@@ -676,8 +688,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                 }
             }
 
-            // Also emit CPU frame for preview/fallback
-            if (FrameCaptured != null)
+            // Also keep a CPU frame for CaptureFrameAsync and emit it for preview/fallback
             {
                 // Flag 1 locks read-only. The unlock in finally must pass the same flag.
                 ObjCInterop.CVPixelBufferLockBaseAddress(pixelBuffer, 1); // kCVPixelBufferLock_ReadOnly
@@ -726,7 +737,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                     // while handlers run.
                     _latestFrame = frame;
 
-                    FrameCaptured(this, new FrameCapturedEventArgs { Frame = frame });
+                    FrameCaptured?.Invoke(this, new FrameCapturedEventArgs { Frame = frame });
                 }
                 finally
                 {
@@ -744,8 +755,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     private static MacOSScreenCaptureKitService? _currentInstance;
 
     /// <summary>
-    /// Returns null before the first frame, after stop, and whenever FrameCaptured has no
-    /// subscribers, because _latestFrame is only set in that branch.
+    /// Returns null before the first frame and after stop.
     /// </summary>
     public Task<CaptureFrame?> CaptureFrameAsync()
     {
@@ -758,7 +768,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     [DllImport(CoreGraphicsLib)]
     private static extern nint CGWindowListCreateImage(CGRect screenBounds, uint listOption, uint windowID, uint imageOption);
 
-    private struct CGRect
+    internal struct CGRect
     {
         public double X;
         public double Y;
@@ -897,8 +907,14 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             if (bytes == nint.Zero) return null;
 
             var bitmapInfo = CGImageGetBitmapInfo(cgImage);
-            var alphaInfo = bitmapInfo & 0x7000u;
-            var isBGRA = alphaInfo == 0x1000;
+            // PremultipliedFirst (2), First (4) and NoneSkipFirst (6) put alpha first, the rest last.
+            var alphaInfo = bitmapInfo & 0x1Fu;
+            var alphaFirst = alphaInfo is 2 or 4 or 6;
+            // Only 32-bit little-endian (0x2000) reverses the bytes; any other order is read as big.
+            // Memory order: B,G,R,A or A,B,G,R when little; A,R,G,B or R,G,B,A when big.
+            var little = (bitmapInfo & 0x7000u) == 0x2000;
+            var bIdx = little ? (alphaFirst ? 0 : 1) : (alphaFirst ? 3 : 2);
+            var step = little ? 1 : -1;
 
             // Destination indexing assumes rows packed at width*4 bytes with no padding.
             using var skBitmap = new SKBitmap(width, height, false);
@@ -917,21 +933,10 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                         int srcIdx = y * bytesPerRow + x * 4;
                         int dstIdx = (y * width + x) * 4;
 
-                        if (isBGRA)
-                        {
-                            dst[dstIdx + 0] = src[srcIdx + 1]; // B
-                            dst[dstIdx + 1] = src[srcIdx + 2]; // G
-                            dst[dstIdx + 2] = src[srcIdx + 3]; // R
-                            dst[dstIdx + 3] = 255;             // A (opaque)
-                        }
-                        else
-                        {
-                            // RGBA → BGRA
-                            dst[dstIdx + 0] = src[srcIdx + 2]; // B
-                            dst[dstIdx + 1] = src[srcIdx + 1]; // G
-                            dst[dstIdx + 2] = src[srcIdx + 0]; // R
-                            dst[dstIdx + 3] = 255;             // A
-                        }
+                        dst[dstIdx + 0] = src[srcIdx + bIdx];            // B
+                        dst[dstIdx + 1] = src[srcIdx + bIdx + step];     // G
+                        dst[dstIdx + 2] = src[srcIdx + bIdx + 2 * step]; // R
+                        dst[dstIdx + 3] = 255;                           // A (opaque)
                     }
                 }
             }

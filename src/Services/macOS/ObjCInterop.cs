@@ -169,6 +169,20 @@ internal static class ObjCInterop
     [return: MarshalAs(UnmanagedType.I1)]
     internal static extern bool msgSend_bool_ret(nint receiver, nint selector);
 
+    /// <summary>
+    /// On x64 a CGRect (32 bytes) is returned through a hidden pointer, the first argument of
+    /// objc_msgSend_stret.
+    /// </summary>
+    [DllImport(LibObjC, EntryPoint = "objc_msgSend_stret")]
+    internal static extern void msgSend_stret_rect(out MacOSScreenCaptureKitService.CGRect result, nint receiver, nint selector);
+
+    /// <summary>
+    /// On arm64 a CGRect comes back in four floating-point registers from plain objc_msgSend,
+    /// which has no _stret variant there.
+    /// </summary>
+    [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
+    internal static extern MacOSScreenCaptureKitService.CGRect msgSend_rect(nint receiver, nint selector);
+
     [DllImport(LibObjC)]
     internal static extern nint objc_allocateClassPair(nint superclass, string name, nint extraBytes);
 
