@@ -76,6 +76,19 @@ public sealed class PlatformTests
     }
 
     [Fact]
+    public unsafe void DmaBufBuffersAreMappedIntoMemoryFrames()
+    {
+        // PipeWire leaves a DMA-BUF unmapped (Data zero); a file stands in for its fd. Map offset 4
+        // and chunk offset 4 put the picture at byte 8.
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, [9, 9, 9, 9, 9, 9, 9, 9, 1, 2, 3, 4]);
+        using var file = File.OpenHandle(path);
+        var data = new SpaData { Type = SpaDataType.DmaBuf, Fd = file.DangerousGetHandle(), MapOffset = 4, MaxSize = 8 };
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, PipeWireStreamConsumer.CopyPixels(&data, 4, 4)![..4]);
+        File.Delete(path);
+    }
+
+    [Fact]
     public void SpaAndStreamStructsMatchTheCLayout()
     {
         // sizeof / offsetof from spa/buffer/buffer.h and pipewire/stream.h (0.3.65, x86-64)

@@ -206,7 +206,12 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
 
     private void OnPipeWireDmaBufFrameReceived(object? sender, PipeWireDmaBufFrameEventArgs e)
     {
-        if (!_isCapturing) return;
+        // The duplicated fd is this handler's to close, so a frame dropped here is released too.
+        if (!_isCapturing)
+        {
+            new GpuCaptureFrame { DmaBufFd = e.DmaBufFd }.Release();
+            return;
+        }
 
         // Mark DMA-BUF as available on first GPU frame
         if (!_dmaBufAvailable)
@@ -236,7 +241,11 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
             DmaBufOffset = e.MapOffset + e.ChunkOffset
         };
 
-        GpuFrameCaptured?.Invoke(this, new GpuFrameCapturedEventArgs { GpuFrame = gpuFrame });
+        // The handler releases the frame; with none, it is released here.
+        if (GpuFrameCaptured is { } handler)
+            handler(this, new GpuFrameCapturedEventArgs { GpuFrame = gpuFrame });
+        else
+            gpuFrame.Release();
     }
 
     private void OnPipeWireStateChanged(object? sender, PipeWireStreamStateEventArgs e)

@@ -211,6 +211,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
     ///   4. av_hwframe_map (READ | DIRECT) to map into VAAPI frame
     ///   5. Send mapped frame to encoder
     ///   6. Receive encoded packet
+    /// Like the other GPU encoders it releases the frame (closes its fd) once used or dropped.
     /// </summary>
     public unsafe Task<EncodedVideoFrame?> EncodeGpuFrameAsync(GpuCaptureFrame gpuFrame)
     {
@@ -219,6 +220,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
         if (!_gpuEncodingActive || !_initialized || _codecContext == null
             || _packet == null || _hwFramesContext == null)
         {
+            gpuFrame.Release();
             return Task.FromResult<EncodedVideoFrame?>(null);
         }
 
@@ -243,6 +245,11 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
                 // the caller.
                 RecordFrameDropped();
                 return Task.FromResult<EncodedVideoFrame?>(null);
+            }
+            finally
+            {
+                // The mapped VAAPI surface holds its own reference to the buffer, so the fd can go.
+                gpuFrame.Release();
             }
         }
     }
