@@ -77,9 +77,12 @@ public partial class App : Application
             await Task.Run(() => firewallService.EnsureFirewallRules(_logger));
 
             splashViewModel.StatusText = "Checking dependencies...";
-            // This call does not report failure to its caller. A failed check only posts an error
-            // dialog, and that dialog ends the app with exit code 1.
-            await CheckDependenciesOnStartupAsync(desktop, splashViewModel);
+            // A failed check posts an error dialog, whose Exit ends the app with exit code 1, and
+            // start-up stops here.
+            if (!await CheckDependenciesOnStartupAsync(desktop, splashViewModel))
+            {
+                return;
+            }
 
             try
             {
@@ -146,7 +149,7 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private async Task CheckDependenciesOnStartupAsync(
+    private async Task<bool> CheckDependenciesOnStartupAsync(
         IClassicDesktopStyleApplicationLifetime desktop,
         SplashViewModel splashViewModel)
     {
@@ -162,7 +165,7 @@ public partial class App : Application
         if (ffmpegResult == BinaryCheckResult.CustomPathInvalid)
         {
             ShowBinaryErrorAndExit(desktop, ffmpegManager.BinaryDisplayName, ffmpegResult);
-            return;
+            return false;
         }
 
         if (ffmpegResult != BinaryCheckResult.Available)
@@ -178,9 +181,11 @@ public partial class App : Application
             
             if (!success)
             {
-                return;
+                return false;
             }
         }
+
+        return true;
     }
 
     private async Task<bool> ShowBinaryDownloadDialogAsync(

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -45,41 +47,60 @@ public sealed class FFmpegCheckTests
     private static string Folder() => Directory.CreateTempSubdirectory("cyremex-ffmpeg-").FullName;
 
     /// <summary>Starts App's check with the splash shown as the main window; runs until the check first waits.</summary>
-    private static Task CheckAsync(IFFmpegManager manager, Lifetime desktop)
+    private static Task<bool> CheckAsync(IFFmpegManager manager, Lifetime desktop)
     {
         Program.Services = new ServiceCollection().AddSingleton(manager).BuildServiceProvider();
         desktop.MainWindow!.Show();
-        return (Task)typeof(App).GetMethod("CheckDependenciesOnStartupAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+        return (Task<bool>)typeof(App).GetMethod("CheckDependenciesOnStartupAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Application.Current, [desktop, new SplashViewModel()])!;
     }
 
     [AvaloniaFact]
-    public async Task AValidFolderPassesAndAnInvalidOneEndsInTheErrorDialogEvenWithAManagedCopy()
+    public async Task AValidFolderPassesAndAnInvalidOneStopsStartUpAtTheErrorDialogEvenWithAManagedCopy()
     {
         var saved = Program.Services;
+        var valid = new Lifetime();
+        var port = StartupTests.FreePort();
+        var config = new ConfigurationService(Path.GetTempPath(), X11CaptureTests.TempFile());
+        config.Configuration.Advanced.FFmpegPath = Folder();
+        (config.Configuration.Server.DefaultPort, config.Configuration.Server.PortRangeStart, config.Configuration.Server.PortRangeEnd) = (port, port, port);
+        var services = Program.CreateServices(config);
+        services.AddSingleton<IFFmpegManager>(new FFmpegManager(config, NullLogger<FFmpegManager>.Instance, VideoEncodingTests.FFmpegDir))
+            .AddSingleton<IFirewallService>(new UnmanagedFirewallService()).AddSingleton<ICaptureService>(new MockCaptureService("test"));
+        var invalid = new Lifetime();
         try
         {
-            var valid = new Lifetime();
-            await CheckAsync(Manager(VideoEncodingTests.FFmpegDir, Folder()), valid);
-            var invalid = new Lifetime();
-            await CheckAsync(Manager(Folder(), VideoEncodingTests.FFmpegDir), invalid);
-            Dispatcher.UIThread.RunJobs();
-
+            Assert.True(await CheckAsync(Manager(VideoEncodingTests.FFmpegDir, Folder()), valid));
             Assert.Empty(valid.MainWindow!.OwnedWindows);
-            var dialog = Assert.Single(invalid.MainWindow!.OwnedWindows);
+
+            // The whole start-up, as Program joins it.
+            Program.Services = services.BuildServiceProvider();
+            var app = new App { ApplicationLifetime = invalid };
+            app.Initialize();
+            app.OnFrameworkInitializationCompleted();
+            var splash = invalid.MainWindow!;
+            splash.Show();
+            for (var i = 0; i < 600 && splash.OwnedWindows.Count == 0; i++)
+                await Task.Delay(50);
+
+            var dialog = Assert.Single(splash.OwnedWindows);
             Assert.Equal(new[]
             {
                 "FFmpeg Not Available",
                 "The configured FFmpeg path is invalid or does not contain the required binaries.\n\n" +
                 "Please update the FFmpeg path in settings or clear it to use automatic download."
             }, ((StackPanel)dialog.Content!).Children.OfType<TextBlock>().Select(t => t.Text));
+            Assert.IsType<SplashWindow>(invalid.MainWindow);
+            Assert.Equal("Checking dependencies...", ((SplashViewModel)splash.DataContext!).StatusText);
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
             dialog.Close();
             Assert.Equal(1, invalid.ExitCode);
-            valid.MainWindow.Close();
-            invalid.MainWindow.Close();
         }
         finally
         {
+            valid.MainWindow!.Close();
+            invalid.MainWindow!.Close();
+            await Program.Services.DisposeAsync();
             Program.Services = saved;
         }
     }

@@ -141,14 +141,14 @@ public sealed class FFmpegDownloadTests
             var manager = new FFmpegManager(config, NullLogger<FFmpegManager>.Instance, Folder());
             Program.Services = new ServiceCollection().AddSingleton<IFFmpegManager>(manager).BuildServiceProvider();
             desktop.MainWindow.Show();
-            var check = (Task)typeof(App).GetMethod("CheckDependenciesOnStartupAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            var check = (Task<bool>)typeof(App).GetMethod("CheckDependenciesOnStartupAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
                 .Invoke(Application.Current, [desktop, new SplashViewModel()])!;
             var dialog = Assert.IsType<BinaryDownloadDialog>(Assert.Single(desktop.MainWindow.OwnedWindows));
             var result = new TaskCompletionSource<BinaryCheckResult>();
             ((BinaryDownloadViewModel)dialog.DataContext!).Completed += (_, r) => result.TrySetResult(r);
             if (close)
                 dialog.Close();
-            await check.WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.False(await check.WaitAsync(TimeSpan.FromSeconds(60)));
             Dispatcher.UIThread.RunJobs();
 
             Assert.Equal(expected, await result.Task.WaitAsync(TimeSpan.FromSeconds(30)));
