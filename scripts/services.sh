@@ -7,8 +7,8 @@ if [ -z "${DISPLAY:-}" ]; then
     fi
 fi
 
-# Issue [audio]: when no PulseAudio server answers, starts one (root allowed, no idle exit) on a fixed
-# socket, with a null sink at 48 kHz whose monitor is the default source (@DEFAULT_MONITOR@).
+# Starts PulseAudio when no server answers: root allowed, no idle exit, on a fixed socket, with a
+# null sink at 48 kHz whose monitor is the default source (@DEFAULT_MONITOR@).
 if ! pactl info >/dev/null 2>&1; then
     export PULSE_SERVER=unix:/tmp/cyremex-pulse/native
     if ! pactl info >/dev/null 2>&1; then
@@ -20,9 +20,9 @@ if ! pactl info >/dev/null 2>&1; then
     fi
 fi
 
-# Issue [streaming]: the program finds FFmpeg 7.1 (scripts/build-ffmpeg.sh) through its Advanced.FFmpegPath
-# setting; the libdatachannel stand-in is built from stubs/libdatachannel when missing or older than its
-# source, and DllImport("datachannel") finds it through LD_LIBRARY_PATH.
+# Points the program's Advanced.FFmpegPath setting at FFmpeg 7.1 (scripts/build-ffmpeg.sh), builds the
+# libdatachannel stand-in from stubs/libdatachannel when missing or older than its source, and puts it
+# on LD_LIBRARY_PATH for DllImport("datachannel").
 export CyreMex__Advanced__FFmpegPath=${CyreMex__Advanced__FFmpegPath-${CYREMEX_FFMPEG_DIR:-/var/cache/cyremex/ffmpeg-7.1}}
 datachannel_dir=${CYREMEX_DATACHANNEL_DIR:-/var/cache/cyremex/libdatachannel}
 datachannel_src=$(cd "$(dirname "${BASH_SOURCE[0]}")/../stubs/libdatachannel" && pwd)

@@ -37,16 +37,15 @@ public sealed class AudioTests
         var capture = new LinuxAudioCaptureService();
         var frames = new List<RawAudioFrame>();
         capture.AudioFrameCaptured += (_, f) => { lock (frames) frames.Add(f); };
+        List<float> Pcm() { lock (frames) return frames.SelectMany(f => MemoryMarshal.Cast<byte, float>(f.Data.AsSpan(0, f.Samples * 4)).ToArray()).ToList(); }
 
         await capture.StartCaptureAsync(new AudioDevice { Id = "@DEFAULT_MONITOR@", Name = "" }, new AudioCaptureSettings { Channels = 1 });
-        await PlayToneAsync();
+        await PlayToneAsync(Pcm);
         await capture.StopCaptureAsync();
 
         lock (frames)
-        {
             Assert.All(frames, f => Assert.Equal((48000, 1, AudioSampleFormat.F32), (f.SampleRate, f.Channels, f.Format)));
-            Assert.InRange(MeasureHz(frames.SelectMany(f => MemoryMarshal.Cast<byte, float>(f.Data.AsSpan(0, f.Samples * 4)).ToArray()).ToList()), 990, 1010);
-        }
+        Assert.InRange(MeasureHz(Pcm()), 990, 1010);
     }
 
     [Fact]
@@ -56,21 +55,26 @@ public sealed class AudioTests
         var source = new EncodedAudioSource(new LinuxAudioCaptureService(), encoder, new AudioStreamingConfiguration { FrameDurationMs = 10 }, null);
         var packets = new List<byte[]>();
         source.OnEncodedAudioSample += (data, _) => { lock (packets) packets.Add(data); };
+        List<float> Decode()
+        {
+            var decoder = OpusCodecFactory.CreateDecoder(48000, 1);
+            var pcm = new List<float>();
+            lock (packets)
+                foreach (var packet in packets)
+                {
+                    Assert.Equal(480, OpusPacketInfo.GetNumSamples(packet, 48000));
+                    var frame = new float[480];
+                    Assert.Equal(480, decoder.Decode(packet, frame, 480));
+                    pcm.AddRange(frame);
+                }
+            return pcm;
+        }
 
         await source.StartAudio();
-        await PlayToneAsync();
+        await PlayToneAsync(Decode);
         await source.CloseAudio();
 
-        var decoder = OpusCodecFactory.CreateDecoder(48000, 1);
-        var pcm = new List<float>();
-        foreach (var packet in packets)
-        {
-            Assert.Equal(480, OpusPacketInfo.GetNumSamples(packet, 48000));
-            var frame = new float[480];
-            Assert.Equal(480, decoder.Decode(packet, frame, 480));
-            pcm.AddRange(frame);
-        }
-        Assert.InRange(MeasureHz(pcm), 990, 1010);
+        Assert.InRange(MeasureHz(Decode()), 990, 1010);
     }
 
     [Theory]
@@ -113,20 +117,23 @@ public sealed class AudioTests
         Assert.Null(capture.Settings);
     }
 
-    /// <summary>Plays one second of the tone into the default sink; pacat returns once it has drained.</summary>
-    private static async Task PlayToneAsync()
+    /// <summary>
+    /// Plays one second of the tone into the default sink (pacat returns once it has drained) once the capture
+    /// delivers; returns once <paramref name="captured"/> holds the tone's end and 0.1 s of quiet after it.
+    /// </summary>
+    private static async Task PlayToneAsync(Func<List<float>> captured)
     {
         var path = Path.Combine(Path.GetTempPath(), $"cyremex-tone-{Guid.NewGuid():N}.raw");
         var pcm = new byte[48000 * 2];
         for (var i = 0; i < 48000; i++)
             BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 2), (short)(16000 * Math.Sin(2 * Math.PI * ToneHz * i / 48000)));
         await File.WriteAllBytesAsync(path, pcm);
-        await Task.Delay(300);
+        await DebugPageTests.WaitUntil(() => captured().Count > 0);
         using var pacat = Process.Start("pacat", $"--format=s16le --rate=48000 --channels=1 {path}");
         await pacat.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(10));
         File.Delete(path);
         Assert.Equal(0, pacat.ExitCode);
-        await Task.Delay(300);
+        await DebugPageTests.WaitUntil(() => captured() is var s && s.FindLastIndex(x => Math.Abs(x) > 0.1f) is var last && last >= 0 && s.Count - last > 4800);
     }
 
     /// <summary>Frequency from sign changes (with a dead band) between the first and last loud sample.</summary>

@@ -51,7 +51,7 @@ public sealed class DebugPageTests : IDisposable
     {
         var window = new Window { Content = new MainContentView { DataContext = _page } };
         window.Show();
-        await Task.Delay(200);
+        Dispatcher.UIThread.RunJobs();
         Assert.Empty(_page.CaptureSources);
 
         _page.AllowInitialization();
@@ -91,8 +91,7 @@ public sealed class DebugPageTests : IDisposable
         await starting;
         Assert.Equal((true, false, "Streaming"), (_page.IsStreaming, _page.IsStarting, _page.StatusText));
         await _webRtc.HandleOfferAsync("v=0\r\nm=video 9 UDP/TLS/RTP/SAVPF 102\r\na=mid:0\r\na=rtpmap:102 H264/90000\r\n", "127.0.0.1");
-        await WaitUntil(() => _page.FrameRate > 0 && _page.ConnectedClients == 1);
-        Assert.Equal("H264", _page.Codec);
+        await WaitUntil(() => _page.Codec == "H264");
         Assert.EndsWith(" Mbps", _page.NetworkStatus);
 
         // A stand-in xdg-open, the program .NET runs for UseShellExecute on Linux, records the URL.
@@ -118,7 +117,7 @@ public sealed class DebugPageTests : IDisposable
         Assert.False(_webRtc.IsStreaming);
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
+    internal static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++)
             await Task.Delay(50);

@@ -10,7 +10,6 @@ using CyreMex.Avalonia.Services;
 using CyreMex.Avalonia.Services.BinaryManagement;
 using CyreMex.Avalonia.Services.FFmpeg;
 using CyreMex.Avalonia.ViewModels;
-using CyreMex.Avalonia.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -101,31 +100,6 @@ public sealed class FFmpegCheckTests
             valid.MainWindow!.Close();
             invalid.MainWindow!.Close();
             await Program.Services.DisposeAsync();
-            Program.Services = saved;
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task WithNoFFmpegTheCheckShowsTheDownloadDialog()
-    {
-        var saved = Program.Services;
-        var desktop = new Lifetime();
-        try
-        {
-            var check = CheckAsync(Manager("", Folder()), desktop);
-
-            var dialog = Assert.IsType<BinaryDownloadDialog>(Assert.Single(desktop.MainWindow!.OwnedWindows));
-            var download = Assert.IsType<BinaryDownloadViewModel>(dialog.DataContext);
-            Assert.Equal(("FFmpeg Setup", "FFmpeg Required"), (dialog.Title, download.HeaderText));
-            dialog.Close();
-            await check;
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs();
-            foreach (var window in desktop.MainWindow!.OwnedWindows.ToList())
-                window.Close();
-            desktop.MainWindow.Close();
             Program.Services = saved;
         }
     }

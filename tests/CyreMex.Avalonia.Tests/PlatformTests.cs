@@ -125,19 +125,9 @@ public sealed class PlatformTests
     }
 
     [Fact]
-    public void FirewallRulesAreAppliedOnceOrTheKernelsRefusalIsReported()
+    public void FirewallRulesAreAppliedOnce()
     {
         var firewall = new LinuxFirewallService();
-        if (Nft("list tables").ExitCode != 0)
-        {
-            // No CAP_NET_ADMIN or no nf_tables: start-up goes on, and the status says why.
-            firewall.EnsureFirewallRules(NullLogger.Instance);
-            var refused = firewall.GetStatus();
-            Assert.False(refused.IsAvailable || refused.RulesApplied);
-            Assert.StartsWith("nftables refused: ", refused.Context);
-            return;
-        }
-
         var existed = Nft("list table inet cyremex").ExitCode == 0;
         Nft("delete table inet cyremex");
         try

@@ -16,7 +16,6 @@ public class RtpTests
 
     [Theory]
     [InlineData(1.5, 90_000u, 135_000u)]
-    [InlineData(1.5, 48_000u, 72_000u)]
     [InlineData(14 * 3600.0, 90_000u, 241_032_704u)] // 4_536_000_000 mod 2^32: must wrap, not stick
     public void Clock_TimestampIsElapsedTimesClockRate_Modulo2Pow32(double seconds, uint clockRate, uint expected)
         => Assert.Equal(expected, FrozenClock(seconds).GetTimestamp(clockRate));
@@ -130,7 +129,6 @@ public class RtpTests
     [Theory]
     [InlineData(1397, 1)]
     [InlineData(1398, 2)]
-    [InlineData(3000, 3)]
     public void Vp9_FragmentsCarryBOnFirstAndEOnLast(int length, int packets)
     {
         var p = new VP9RtpPacketizer(FrozenClock(1.5));

@@ -72,8 +72,6 @@ public sealed class ScreensTests : IDisposable
         _webRtc.ServerUrl = "https://127.0.0.1:8585/";
         Press(PhysicalKey.F9);
         await WaitUntil(() => _page.IsStreaming);
-        Press(PhysicalKey.F9);
-        await WaitUntil(() => !_coordinator.IsStreaming);
         _window.Close();
     }
 

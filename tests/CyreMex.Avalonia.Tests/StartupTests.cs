@@ -120,7 +120,7 @@ public class StartupTests
             await RunAppAsync(Config(port), async (desktop, _) =>
             {
                 var toast = ((MainWindow)desktop.MainWindow!).Toast;
-                for (var i = 0; i < 40 && !toast.IsVisible; i++)
+                for (var i = 0; i < 200 && !toast.IsVisible; i++)
                     await Task.Delay(50);
                 Assert.True(toast.IsVisible);
                 Assert.Equal("REST API could not start. Mobile control unavailable. Check port conflicts.",

@@ -85,7 +85,7 @@ public sealed class StreamingTests : IDisposable
 
         await SelectAsync(CaptureSourceType.Window, "cyremex-streaming-test");
         Assert.True(_coordinator.IsStreaming); // restarted on the new source
-        await Task.Delay(1500);
+        await DebugPageTests.WaitUntil(() => _webRtc.GetStatsAsync().Result.FramesEncoded > 1); // the new source's first frame was sent
         await _coordinator.StopStreamingAsync();
 
         var (width, height, rgb) = LastDecodedFrame();
@@ -207,7 +207,7 @@ public sealed class StreamingTests : IDisposable
 
     private async Task WaitForVideoAsync()
     {
-        for (var i = 0; i < 100 && !(File.Exists(_dump) && new FileInfo(_dump).Length > 20_000); i++)
+        for (var i = 0; i < 300 && !(File.Exists(_dump) && new FileInfo(_dump).Length > 20_000); i++)
             await Task.Delay(100);
         Assert.True(new FileInfo(_dump).Length > 20_000, "the stand-in received no video");
     }

@@ -34,8 +34,7 @@ public sealed class X11CaptureTests : IDisposable
         var window = XCreateSimpleWindow(display, XDefaultRootWindow(display), x, y, width, height, 0, 0, colour);
         XStoreName(display, window, name);
         XMapWindow(display, window);
-        XSync(display, false);
-        Thread.Sleep(200);
+        XSync(display, false); // returns once the server has mapped the window and painted its background
         return window;
     }
 

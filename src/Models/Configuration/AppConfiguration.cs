@@ -138,7 +138,7 @@ public class AdvancedConfiguration
 {
     public string FFmpegPath { get; set; } = string.Empty;
 
-    /// <summary>The GitHub API that FFmpeg's release is looked up at (a stand-in's address in a test run).</summary>
+    /// <summary>The GitHub API that FFmpeg's release is looked up at.</summary>
     public string GitHubApiBaseUrl { get; set; } = "https://api.github.com";
 }
 

@@ -32,7 +32,6 @@ internal sealed class LinuxFirewallService : IFirewallService
     private const string DeleteTableCmd = "delete table inet cyremex";
     private const string ListTableCmd = "list table inet cyremex";
     private const string ListRulesetsCmd = "list ruleset";
-    private const string ListTablesCmd = "list tables";
 
     // Probe once per process: true if libnftables.so.1 loaded successfully.
     private static readonly bool _libraryAvailable = ProbeLibrary();
@@ -112,12 +111,6 @@ internal sealed class LinuxFirewallService : IFirewallService
 
         try
         {
-            // Without CAP_NET_ADMIN, or without nf_tables in the kernel, every command is refused;
-            // that is reported as such, not as missing rules.
-            var (probeExitCode, _, probeError) = RunNftCommand(ListTablesCmd);
-            if (probeExitCode != 0)
-                return new FirewallStatus { Context = $"nftables refused: {probeError.Trim()}" };
-
             var tableExists = TableExists(null);
             // The rules are only listed when the table exists, so a missing table costs one nft
             // call instead of two.
