@@ -5,11 +5,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using CyreMex.Avalonia.Services;
 using CyreMex.Avalonia.Services.BinaryManagement;
 using CyreMex.Avalonia.Services.FFmpeg;
 using CyreMex.Avalonia.ViewModels;
+using CyreMex.Avalonia.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -79,8 +79,7 @@ public sealed class FFmpegCheckTests
             app.OnFrameworkInitializationCompleted();
             var splash = invalid.MainWindow!;
             splash.Show();
-            for (var i = 0; i < 600 && splash.OwnedWindows.Count == 0; i++)
-                await Task.Delay(50);
+            await DebugPageTests.WaitUntil(() => splash.OwnedWindows.Count > 0);
 
             var dialog = Assert.Single(splash.OwnedWindows);
             Assert.Equal(new[]
