@@ -122,6 +122,23 @@ public sealed class StreamingTests : IDisposable
         Assert.Single(reported.ClientStats);
     }
 
+    /// <summary>H.264 needs even sizes: a 201x151 window streams as 200x150, and after a resize to 151x101 as 150x100.</summary>
+    [AvaloniaFact]
+    public async Task StreamsAnOddSizedWindowAtStartAndAfterAResizeToOddSize()
+    {
+        var window = X11CaptureTests.ShowWindow(_display, "cyremex-odd-window", 400, 300, 201, 151, 0xFF0000);
+        await StreamTheDisplayToAViewerAsync("cyremex-odd-window");
+        await WaitForLastFrameSizeAsync(200, 150);
+
+        X11CaptureTests.XResizeWindow(_display, window, 151, 101);
+        X11CaptureTests.XSync(_display, false);
+        await WaitForLastFrameSizeAsync(150, 100);
+        await _coordinator.StopStreamingAsync();
+
+        var (width, _, rgb) = LastDecodedFrame();
+        Assert.True(IsRed(rgb, width, 75, 50));
+    }
+
     [Fact]
     public async Task ServesTheTestPageWhoseScriptPostsToTheWhepRoute()
     {
@@ -187,10 +204,10 @@ public sealed class StreamingTests : IDisposable
         Assert.False(await second.StartAsync());
     }
 
-    /// <summary>Selects the display, starts the API, connects a WHEP viewer and starts streaming.</summary>
-    private async Task<string> StreamTheDisplayToAViewerAsync()
+    /// <summary>Selects the display (or the named window), starts the API, connects a WHEP viewer and starts streaming.</summary>
+    private async Task<string> StreamTheDisplayToAViewerAsync(string? window = null)
     {
-        await SelectAsync(CaptureSourceType.Display);
+        await SelectAsync(window == null ? CaptureSourceType.Display : CaptureSourceType.Window, window);
         Assert.True(await _api.StartAsync());
         Assert.Equal(HttpStatusCode.Created, (await PostOfferAsync(Offer)).StatusCode);
         return await _coordinator.StartStreamingAsync();
@@ -212,13 +229,27 @@ public sealed class StreamingTests : IDisposable
         Assert.True(new FileInfo(_dump).Length > 20_000, "the stand-in received no video");
     }
 
+    private async Task WaitForLastFrameSizeAsync(int width, int height)
+    {
+        for (var i = 0; i < 100 && !(File.Exists(_dump) && LastFrameSize() == (width, height)); i++)
+            await Task.Delay(100);
+        Assert.Equal((width, height), LastFrameSize());
+    }
+
     /// <summary>Decodes the dump with FFmpeg 7.1's programs; returns its last frame as RGB24.</summary>
     private (int Width, int Height, byte[] Rgb) LastDecodedFrame()
     {
-        var size = Run("ffprobe", "-v", "error", "-show_entries", "frame=width,height", "-of", "csv=p=0", _dump);
-        var wh = Encoding.ASCII.GetString(size).Split('\n', StringSplitOptions.RemoveEmptyEntries)[^1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+        var (width, height) = LastFrameSize();
         var rgb = Run("ffmpeg", "-v", "error", "-i", _dump, "-noautoscale", "-f", "rawvideo", "-pix_fmt", "rgb24", "-");
-        return (wh[0], wh[1], rgb[^(wh[0] * wh[1] * 3)..]);
+        return (width, height, rgb[^(width * height * 3)..]);
+    }
+
+    /// <summary>The size of the dump's last decoded frame, (0, 0) before one decodes.</summary>
+    private (int Width, int Height) LastFrameSize()
+    {
+        var size = Run("ffprobe", "-v", "error", "-show_entries", "frame=width,height", "-of", "csv=p=0", _dump);
+        var wh = Encoding.ASCII.GetString(size).Split('\n', StringSplitOptions.RemoveEmptyEntries).DefaultIfEmpty("0,0").Last().Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+        return (wh[0], wh[1]);
     }
 
     private byte[] Run(string program, params string[] args)

@@ -61,6 +61,26 @@ public sealed class VideoEncodingTests
             }
     }
 
+    /// <summary>Mock capture raises frames at the configured 30 fps, so the limiter keeps all of them.</summary>
+    [Fact]
+    public async Task CaptureAtTheConfiguredRateIsEncodedAtThatRate()
+    {
+        var capture = new MockCaptureService("test");
+        using var encoder = (await new VideoEncoderFactory().CreateEncoderAsync("ffmpeg"))!;
+        var source = new EncodedVideoSource(capture, encoder, new StreamingConfiguration { MaxStreamWidth = 320, Preset = "UltraFast" });
+        source.SetCaptureSource((await capture.GetCaptureSourcesAsync()).First());
+        var (captured, encoded) = (0, 0);
+
+        await source.StartVideo();
+        capture.FrameCaptured += (_, _) => Interlocked.Increment(ref captured);
+        source.OnEncodedSample += (_, _) => Interlocked.Increment(ref encoded);
+        for (var i = 0; i < 200 && Volatile.Read(ref captured) < 60; i++) await Task.Delay(50);
+        await source.DisposeAsync();
+        await capture.StopCaptureAsync();
+
+        Assert.InRange((double)encoded / captured, 0.9, 1.1);
+    }
+
     [Fact]
     public void ConverterScalesBgra1080pTo720pI420WithBt601Colours()
     {

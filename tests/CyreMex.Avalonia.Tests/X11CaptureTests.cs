@@ -153,4 +153,5 @@ public sealed class X11CaptureTests : IDisposable
     [DllImport("libX11.so.6")] internal static extern int XMapWindow(nint display, nint window);
     [DllImport("libX11.so.6")] internal static extern int XDestroyWindow(nint display, nint window);
     [DllImport("libX11.so.6")] internal static extern int XSync(nint display, bool discard);
+    [DllImport("libX11.so.6")] internal static extern int XResizeWindow(nint display, nint window, uint width, uint height);
 }

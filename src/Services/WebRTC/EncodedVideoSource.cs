@@ -30,8 +30,9 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
     private bool _nativeConverterFailed = false;
     private const int FrameLogInterval = 30;
 
-    // Event-driven capture — rate limiting via timestamp
+    // Event-driven capture — rate limiting via a schedule of due times on the stopwatch
     private long _minFrameIntervalTicks = 0;
+    private long _nextFrameDueTicks = 0;
     private readonly Stopwatch _frameRateStopwatch = new();
 
     // Pre-allocated reusable buffers for BGRA→I420 conversion
@@ -58,7 +59,7 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
     /// <summary>
     /// Computes the target stream dimensions based on the configured max resolution.
     /// Caps width and derives height from the source aspect ratio, ensuring even dimensions
-    /// (required by H.264). Returns source dimensions unchanged when no cap is needed.
+    /// (required by H.264). Returns source dimensions rounded down to even when no cap is needed.
     /// </summary>
     private (int Width, int Height) ComputeTargetDimensions(int sourceWidth, int sourceHeight)
     {
@@ -74,9 +75,10 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         }
 
         // No cap (zero or negative), a source already within the cap, or a failed native converter
-        // all keep source size, because only the native converter can scale on the CPU path.
+        // all keep source size (rounded down to even), because only the native converter can scale
+        // on the CPU path.
         if (maxWidth <= 0 || sourceWidth <= maxWidth || _nativeConverterFailed)
-            return (sourceWidth, sourceHeight);
+            return (sourceWidth & ~1, sourceHeight & ~1);
 
         // Height follows the source aspect ratio, e.g. a 3840x2160 capture with a 1920 cap gives
         // scale 0.5 and 1920x1080. Both results are rounded down to even by clearing the low bit.
@@ -318,9 +320,11 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         // A zero or negative configured rate would divide by zero, so it falls back to 30 fps. At
         // 30 fps the minimum gap is Stopwatch.Frequency/30 ticks, about 33 ms.
         if (targetFrameRate <= 0) targetFrameRate = DefaultFrameRate;
-        // Only this interval limits the rate. Frames that arrive sooner are disposed, not queued.
+        // Only this interval limits the rate. Frames that arrive before the next due time are
+        // disposed, not queued; each kept frame moves the due time on by one interval.
         _minFrameIntervalTicks = Stopwatch.Frequency / targetFrameRate;
 
+        _nextFrameDueTicks = 0;
         _frameRateStopwatch.Restart();
 
         // The started flag is set before a capture event is subscribed, so handlers never see a
@@ -361,12 +365,13 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         if (!_isStarted) return;
 
         // Rate limiting: capture events fire as fast as frames are produced (uncapped for gaming)
-        if (_frameRateStopwatch.ElapsedTicks < _minFrameIntervalTicks)
+        if (_frameRateStopwatch.ElapsedTicks < _nextFrameDueTicks)
         {
             e.Frame.Dispose();
             return;
         }
-        _frameRateStopwatch.Restart();
+        // A due time more than one interval behind (after a pause) is moved up, so no burst follows.
+        _nextFrameDueTicks = Math.Max(_nextFrameDueTicks, _frameRateStopwatch.ElapsedTicks - _minFrameIntervalTicks) + _minFrameIntervalTicks;
 
         var eventNum = Interlocked.Increment(ref _frameCapturedEventCount);
         if (eventNum <= 3 || eventNum % 100 == 0)
@@ -442,12 +447,13 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         }
 
         // Rate limiting: capture events fire as fast as frames are produced (uncapped for gaming)
-        if (_frameRateStopwatch.ElapsedTicks < _minFrameIntervalTicks)
+        if (_frameRateStopwatch.ElapsedTicks < _nextFrameDueTicks)
         {
             e.GpuFrame.Release();
             return;
         }
-        _frameRateStopwatch.Restart();
+        // A due time more than one interval behind (after a pause) is moved up, so no burst follows.
+        _nextFrameDueTicks = Math.Max(_nextFrameDueTicks, _frameRateStopwatch.ElapsedTicks - _minFrameIntervalTicks) + _minFrameIntervalTicks;
 
         var eventNum = Interlocked.Increment(ref _gpuFrameEventCount);
         if (eventNum <= 3 || eventNum % 100 == 0)
@@ -874,9 +880,10 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
             }
         }
 
-        // Fallback: pre-allocated buffer reused across frames (no scaling support)
-        var width = source.Width;
-        var height = source.Height;
+        // Fallback: pre-allocated buffer reused across frames (no scaling support; an odd source
+        // loses its last column or row)
+        var width = targetWidth;
+        var height = targetHeight;
 
         var lumaStride = width;
         var lumaSize = lumaStride * height;

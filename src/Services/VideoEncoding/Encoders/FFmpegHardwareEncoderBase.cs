@@ -233,10 +233,9 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
                     return Task.FromResult<EncodedVideoFrame?>(null);
                 }
 
-                // Microseconds to milliseconds, so the encoder time base is taken to be 1/1000;
-                // for example 33_366 µs becomes pts 33. Output timestamps are multiplied back by
-                // 1000.
-                _hwFrame->pts = frame.TimestampUs / 1000;
+                // Microseconds become frame ticks in the 1/fps time base, as in PrepareFrame; for
+                // example 2,500,000 µs at 30 fps gives pts 75. CreateEncodedFrame converts back.
+                _hwFrame->pts = frame.TimestampUs * _codecContext->framerate.num / _codecContext->framerate.den / 1000000;
 
                 if (forceKeyFrame)
                 {
@@ -270,19 +269,7 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
                     return Task.FromResult<EncodedVideoFrame?>(null);
                 }
 
-                // Copied into a managed array because the packet buffer is unreffed and reused on
-                // the next call.
-                var data = new byte[_packet->size];
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)_packet->data, data, 0, _packet->size);
-
-                var encodedFrame = new EncodedVideoFrame
-                {
-                    Data = data,
-                    IsKeyFrame = (_packet->flags & ffmpeg.AV_PKT_FLAG_KEY) != 0,
-                    TimestampUs = _packet->pts * 1000,
-                    DurationUs = _packet->duration * 1000,
-                    Codec = CurrentSettings?.Codec ?? VideoCodec.H264
-                };
+                var encodedFrame = CreateEncodedFrame(_packet);
 
                 ffmpeg.av_packet_unref(_packet);
                 return Task.FromResult<EncodedVideoFrame?>(encodedFrame);
@@ -326,15 +313,13 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
 
         if (_swsContext != null && _frame != null)
         {
-            // Only plane 0 is passed, so the input is expected to be a single packed plane with
-            // Stride bytes per row.
+            // Every plane of the tight input layout is passed, e.g. Y, U and V for I420.
             fixed (byte* pFrameData = frame.Data)
             {
-                byte_ptrArray8 srcData   = default;
-                int_array8    srcLinesize = default;
+                byte_ptrArray4 srcData   = default;
+                int_array4    srcLinesize = default;
 
-                srcData[0]   = pFrameData;
-                srcLinesize[0] = frame.Stride;
+                ffmpeg.av_image_fill_arrays(ref srcData, ref srcLinesize, pFrameData, _swsSrcFormat, frame.Width, frame.Height, 1);
 
                 ffmpeg.sws_scale(
                     _swsContext,

@@ -357,9 +357,9 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
                     return null;
                 }
 
-                // Converts microseconds to milliseconds, for example 33,333 µs becomes pts 33; the
-                // codec time base must be 1/1000 for this to stay right.
-                destFrame->pts = gpuFrame.TimestampUs / 1000;
+                // Microseconds become frame ticks in the 1/fps time base, as in PrepareFrame; for
+                // example 2,500,000 µs at 30 fps gives pts 75.
+                destFrame->pts = gpuFrame.TimestampUs * _codecContext->framerate.num / _codecContext->framerate.den / 1000000;
 
                 // Send mapped frame to encoder
                 var sendRet = avcodec_send_frame(_codecContext, destFrame);
@@ -398,20 +398,8 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
                 return null;
             }
 
-            // Extract encoded data
-            var encodedData = new byte[_packet->size];
-            // Copies into managed memory before av_packet_unref, since the packet data is reused
-            // on the next receive.
-            Marshal.Copy((nint)_packet->data, encodedData, 0, _packet->size);
-
-            var result = new EncodedVideoFrame
-            {
-                Data = encodedData,
-                IsKeyFrame = (_packet->flags & ffmpeg.AV_PKT_FLAG_KEY) != 0,
-                TimestampUs = _packet->pts * 1000,
-                DurationUs = _packet->duration * 1000,
-                Codec = CurrentSettings?.Codec ?? VideoCodec.H264
-            };
+            // Copies into managed memory before av_packet_unref and converts pts back to µs
+            var result = CreateEncodedFrame(_packet);
 
             av_packet_unref(_packet);
 
