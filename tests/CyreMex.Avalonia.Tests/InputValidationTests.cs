@@ -37,8 +37,8 @@ public class InputValidationTests
     [InlineData("../etc/passwd", false)]
     [InlineData("~/secret", false)]
     [InlineData("bad\0name", false)] // NUL is invalid on every platform
-    public void FilePath_RejectsEmptyTraversalAndInvalidChars(string? path, bool valid)
-        => Assert.Equal(valid, InputValidation.IsValidFilePath(path!));
+    public void FilePath_RejectsEmptyTraversalAndInvalidChars(string path, bool valid)
+        => Assert.Equal(valid, InputValidation.IsValidFilePath(path));
 
     [Theory]
     [InlineData(InputValidation.MaxPathLength, true)]

@@ -58,20 +58,20 @@ public sealed class ScreensTests : IDisposable
     {
         _window.Show();
         _page.AllowInitialization();
-        await WaitUntil(() => _page.CaptureSources.Count == 4 && !_page.IsLoading);
+        await DebugPageTests.WaitUntil(() => _page.CaptureSources.Count == 4 && !_page.IsLoading);
 
         foreach (var (key, id) in new[] { (PhysicalKey.ArrowRight, "mock_display_1"), (PhysicalKey.ArrowRight, "mock_window_1"), (PhysicalKey.ArrowLeft, "mock_display_1") })
         {
             Press(key, RawInputModifiers.Alt);
-            await WaitUntil(() => _coordinator.SelectedSource?.Id == id);
+            await DebugPageTests.WaitUntil(() => _coordinator.SelectedSource?.Id == id);
         }
         _page.CaptureSources.Clear();
         Press(PhysicalKey.F5);
-        await WaitUntil(() => _page.CaptureSources.Count == 4);
+        await DebugPageTests.WaitUntil(() => _page.CaptureSources.Count == 4);
 
         _webRtc.ServerUrl = "https://127.0.0.1:8585/";
         Press(PhysicalKey.F9);
-        await WaitUntil(() => _page.IsStreaming);
+        await DebugPageTests.WaitUntil(() => _page.IsStreaming);
         _window.Close();
     }
 
@@ -178,12 +178,5 @@ public sealed class ScreensTests : IDisposable
             }
             window.Close();
         }
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
     }
 }
