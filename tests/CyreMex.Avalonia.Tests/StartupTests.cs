@@ -174,7 +174,7 @@ public class StartupTests
     }
 
     [AvaloniaFact]
-    public void EachNotificationTypeShowsTheToastInItsColourWithItsDuration()
+    public async Task EachNotificationTypeShowsTheToastInItsColourWithItsDuration()
     {
         var config = Config(0);
         config.Configuration.Notifications.MaxMessageLength = 12;
@@ -201,8 +201,9 @@ public class StartupTests
             Assert.Equal(((ISolidColorBrush)brush!).Color, ((ISolidColorBrush)border.Background!).Color);
             Assert.Equal(Colors.White, ((ISolidColorBrush)text.Foreground!).Color);
         }
-        window.UpdateLayout(); // the toast sits below the window's top, but for the slide-in's margin
-        Assert.Equal(window.Toast.Margin.Top, border.TranslatePoint(default, window)!.Value.Y - border.Margin.Top);
+        await DebugPageTests.WaitUntil(() => border.Margin.Top == 0); // the slide-in has ended
+        window.UpdateLayout(); // the toast sits below the window's top
+        Assert.Equal(window.Toast.Margin.Top, border.TranslatePoint(default, window)!.Value.Y);
         notifications.ShowWarning("x", 1234);
         var defaults = config.Configuration.Notifications.DefaultDurationMs;
         Assert.Equal(new[] { defaults.Success, defaults.Error, defaults.Warning, defaults.Info, 1234 }, durations);
