@@ -27,7 +27,7 @@ public sealed class FFmpegCheckTests
     /// A desktop lifetime whose Shutdown, as App calls it, only records the code (the real one would end
     /// the test session's dispatcher); the splash is its main window.
     /// </summary>
-    private sealed class Lifetime : ClassicDesktopStyleApplicationLifetime, IClassicDesktopStyleApplicationLifetime
+    internal sealed class Lifetime : ClassicDesktopStyleApplicationLifetime, IClassicDesktopStyleApplicationLifetime
     {
         public Lifetime() => MainWindow = new Window();
 
@@ -46,7 +46,7 @@ public sealed class FFmpegCheckTests
     private static string Folder() => Directory.CreateTempSubdirectory("cyremex-ffmpeg-").FullName;
 
     /// <summary>Starts App's check with the splash shown as the main window; runs until the check first waits.</summary>
-    private static Task<bool> CheckAsync(IFFmpegManager manager, Lifetime desktop)
+    internal static Task<bool> CheckAsync(IFFmpegManager manager, Lifetime desktop)
     {
         Program.Services = new ServiceCollection().AddSingleton(manager).BuildServiceProvider();
         desktop.MainWindow!.Show();
@@ -74,11 +74,7 @@ public sealed class FFmpegCheckTests
 
             // The whole start-up, as Program joins it.
             Program.Services = services.BuildServiceProvider();
-            var app = new App { ApplicationLifetime = invalid };
-            app.Initialize();
-            app.OnFrameworkInitializationCompleted();
-            var splash = invalid.MainWindow!;
-            splash.Show();
+            var splash = StartupTests.StartApp(invalid);
             await DebugPageTests.WaitUntil(() => splash.OwnedWindows.Count > 0);
 
             var dialog = Assert.Single(splash.OwnedWindows);

@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using CyreMex.Avalonia.Services;
@@ -30,14 +27,6 @@ public sealed class FFmpegDownloadTests
         Path.Combine(Environment.GetEnvironmentVariable("CYREMEX_RELEASES_DIR") ?? "/var/cache/cyremex/releases", "7.1");
     private static readonly string AssetName = $"ffmpeg-7.1-{PlatformInfo.GetPlatform()}-{PlatformInfo.GetArchitecture()}-shared.tar.gz";
     private const string Corrupted = "FFmpeg extraction failed. The downloaded file may be corrupted.\n\nPlease try again.";
-
-    /// <summary>A desktop lifetime whose Shutdown, as App calls it, only records the code.</summary>
-    private sealed class Lifetime : ClassicDesktopStyleApplicationLifetime, IClassicDesktopStyleApplicationLifetime
-    {
-        public int? ExitCode { get; private set; }
-
-        public new void Shutdown(int exitCode = 0) => ExitCode = exitCode;
-    }
 
     private static string Folder() => Directory.CreateTempSubdirectory("cyremex-release-").FullName;
 
@@ -70,13 +59,10 @@ public sealed class FFmpegDownloadTests
             indeterminate.Add(download.Progress.IsIndeterminate);
             download.PropertyChanged += (_, _) => indeterminate.Add(download.Progress.IsIndeterminate);
         });
-        var desktop = new Lifetime();
-        var app = new App { ApplicationLifetime = desktop };
-        app.Initialize();
+        var desktop = new FFmpegCheckTests.Lifetime();
         try
         {
-            app.OnFrameworkInitializationCompleted();
-            desktop.MainWindow!.Show();
+            StartupTests.StartApp(desktop);
             for (var i = 0; i < 600 && desktop.MainWindow is not MainWindow; i++)
                 await Task.Delay(50);
 
@@ -135,15 +121,11 @@ public sealed class FFmpegDownloadTests
             server.WaitForExit();
         }
         var saved = Program.Services;
-        var desktop = new Lifetime { MainWindow = new Window() };
+        var desktop = new FFmpegCheckTests.Lifetime();
         try
         {
-            var manager = new FFmpegManager(config, NullLogger<FFmpegManager>.Instance, Folder());
-            Program.Services = new ServiceCollection().AddSingleton<IFFmpegManager>(manager).BuildServiceProvider();
-            desktop.MainWindow.Show();
-            var check = (Task<bool>)typeof(App).GetMethod("CheckDependenciesOnStartupAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(Application.Current, [desktop, new SplashViewModel()])!;
-            var dialog = Assert.IsType<BinaryDownloadDialog>(Assert.Single(desktop.MainWindow.OwnedWindows));
+            var check = FFmpegCheckTests.CheckAsync(new FFmpegManager(config, NullLogger<FFmpegManager>.Instance, Folder()), desktop);
+            var dialog = Assert.IsType<BinaryDownloadDialog>(Assert.Single(desktop.MainWindow!.OwnedWindows));
             var result = new TaskCompletionSource<BinaryCheckResult>();
             ((BinaryDownloadViewModel)dialog.DataContext!).Completed += (_, r) => result.TrySetResult(r);
             if (close)

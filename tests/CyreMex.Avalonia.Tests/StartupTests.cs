@@ -72,15 +72,10 @@ public class StartupTests
         services.AddSingleton<ICaptureService>(new MockCaptureService("test"));
         var saved = Program.Services;
         Program.Services = services.BuildServiceProvider();
-        // A second App: the headless one can't take a desktop lifetime once set up.
         var desktop = new Lifetime();
-        var app = new App { ApplicationLifetime = desktop };
-        app.Initialize();
         try
         {
-            app.OnFrameworkInitializationCompleted();
-            var splash = desktop.MainWindow!;
-            splash.Show();
+            var splash = StartApp(desktop);
             ((SplashViewModel)splash.DataContext!).PropertyChanged += (s, _) => steps.Add(((SplashViewModel)s!).StatusText);
             for (var i = 0; i < 300 && desktop.MainWindow is not MainWindow; i++)
                 await Task.Delay(50);
@@ -93,6 +88,19 @@ public class StartupTests
             await Program.Services.DisposeAsync();
             Program.Services = saved;
         }
+    }
+
+    /// <summary>
+    /// Starts a second App on <paramref name="desktop"/> (the headless one can't take a desktop lifetime once
+    /// set up) and shows its splash, which it returns; the start-up steps go on from there.
+    /// </summary>
+    internal static Window StartApp(IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        var app = new App { ApplicationLifetime = desktop };
+        app.Initialize();
+        app.OnFrameworkInitializationCompleted();
+        desktop.MainWindow!.Show();
+        return desktop.MainWindow;
     }
 
     [AvaloniaFact]
