@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using CyreMex.Avalonia.Models;
 using CyreMex.Avalonia.Services;
 using CyreMex.Avalonia.Services.Linux;
+using CyreMex.Avalonia.Services.macOS;
 using CyreMex.Avalonia.Services.VideoEncoding.Encoders.MediaFoundation;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -12,8 +13,9 @@ namespace CyreMex.Avalonia.Tests;
 
 /// <summary>
 /// The platform paths as far as they run without a compositor, a Mac or Windows: the session
-/// decision, XWayland windows, the PipeWire/SPA formats and layouts, the Media Foundation vtables
-/// and the nftables firewall. In the X11 collection because it changes DISPLAY in this process.
+/// decision, XWayland windows, the PipeWire/SPA formats and layouts, the macOS block descriptor,
+/// the Media Foundation vtables and the nftables firewall. In the X11 collection because it changes
+/// DISPLAY in this process.
 /// </summary>
 [Collection("X11")]
 public sealed class PlatformTests
@@ -99,6 +101,15 @@ public sealed class PlatformTests
         Assert.Equal((96, 16, 40, 64), (Marshal.SizeOf<PipeWireInterop.PwStreamEvents>(), Offset<PipeWireInterop.PwStreamEvents>("StateChanged"),
             Offset<PipeWireInterop.PwStreamEvents>("ParamChanged"), Offset<PipeWireInterop.PwStreamEvents>("Process")));
         Assert.Equal(1u << 7, (uint)PwStreamFlags.DontReconnect);
+    }
+
+    [Fact]
+    public void MacOSBlockDescriptorHoldsTheSignatureItsFlagsClaim()
+    {
+        // CreateBlock sets BLOCK_HAS_SIGNATURE, so the runtime reads Block_descriptor_3 (signature,
+        // layout) right after reserved and size (libclosure's Block_private.h, 64-bit).
+        Assert.Equal((32, 16, 24), (Marshal.SizeOf<ObjCInterop.BlockDescriptor>(),
+            Offset<ObjCInterop.BlockDescriptor>("Signature"), Offset<ObjCInterop.BlockDescriptor>("Layout")));
     }
 
     [Fact]

@@ -151,6 +151,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     [DllImport("/usr/lib/libSystem.B.dylib")]
     private static extern nint dispatch_queue_create(string label, nint attr);
 
+    [DllImport("/usr/lib/libSystem.B.dylib")]
+    private static extern void dispatch_release(nint obj);
+
     public MacOSScreenCaptureKitService(
         ILogger<MacOSScreenCaptureKitService>? logger = null,
         int targetFrameRate = 30)
@@ -283,8 +286,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                     var height = (int)ObjCInterop.msgSend_long(display, SelHeight);
                     var isPrimary = i == 0; // main = first in list
 
-                    // Each display is retained for NativeDisplay. DisposeAsync releases these
-                    // retains.
+                    // Each display is retained for NativeDisplay. The next refresh or DisposeAsync
+                    // releases these retains.
                     displays.Add(new SCDisplayInfo(
                         ObjCInterop.Retain(display),
                         displayId,
@@ -293,6 +296,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                         0, 0, // Origin not read; 0,0 for every display
                         isPrimary));
                 }
+                _displays?.ForEach(d => ObjCInterop.Release(d.NativeDisplay));
                 _displays = displays;
 
                 // Enumerate windows
@@ -346,7 +350,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                 }
 
                 // Sorts by owner name, then title. The default string comparer puts windows with a
-                // null OwnerName first.
+                // null OwnerName first. The windows of the previous list are released.
+                _windows?.ForEach(w => ObjCInterop.Release(w.NativeWindow));
                 _windows = windows.OrderBy(w => w.OwnerName).ThenBy(w => w.Title).ToList();
                 tcs.TrySetResult();
             }
@@ -359,7 +364,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
         // The GCHandle keeps the delegate alive while the native block can still call it.
         var pinnedHandler = GCHandle.Alloc(handler);
-        var blockPtr = ObjCInterop.CreateBlock(handler);
+        var blockPtr = ObjCInterop.CreateBlock(handler, "v@?@@");
 
         try
         {
@@ -375,6 +380,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             pinnedHandler.Free();
             ObjCInterop.FreeBlock(blockPtr);
             tcs.TrySetResult();
+            // Both are freed already, so the continuation below must not free them again.
+            return tcs.Task;
         }
 
         // Frees the pin and the block once the handler has completed the task.
@@ -391,6 +398,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     /// Returns without throwing when already capturing, when the source is not in the cached lists,
     /// or when adding the stream output fails. Throws InvalidOperationException only when
     /// ScreenCaptureKit reports a start error. A timeout is logged, and _isCapturing is left false.
+    /// When adding the output or starting fails, the stream objects made for it are released.
     /// </summary>
     public async Task StartCaptureAsync(CaptureSource source)
     {
@@ -450,11 +458,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
         // Set frame interval (CMTime struct)
         var frameInterval = ObjCInterop.CMTime.Make(1, _targetFrameRate);
-        // The CMTime is copied to unmanaged memory only for the duration of the setter call.
-        var frameIntervalPtr = Marshal.AllocHGlobal(Marshal.SizeOf<ObjCInterop.CMTime>());
-        Marshal.StructureToPtr(frameInterval, frameIntervalPtr, false);
-        ObjCInterop.msgSend_void(streamConfig, SelSetMinimumFrameInterval, frameIntervalPtr);
-        Marshal.FreeHGlobal(frameIntervalPtr);
+        // minimumFrameInterval is a CMTime property, so its setter takes the struct by value.
+        ObjCInterop.msgSend_void_cmtime(streamConfig, SelSetMinimumFrameInterval, frameInterval);
 
         // Pixel format: kCVPixelFormatType_32BGRA = 'BGRA'
         const ulong kCVPixelFormatType_32BGRA = 0x42475241; // 'BGRA'
@@ -486,11 +491,15 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         var errorPtr = Marshal.AllocHGlobal(nint.Size);
         Marshal.WriteIntPtr(errorPtr, nint.Zero);
         ObjCInterop.msgSend(_scStream, SelAddStreamOutput, outputObj, (nint)SCStreamOutputTypeScreen, queue, errorPtr);
+        // The stream keeps its own reference to the queue; this one from dispatch_queue_create is
+        // dropped.
+        dispatch_release(queue);
         var error = Marshal.ReadIntPtr(errorPtr);
         Marshal.FreeHGlobal(errorPtr);
         if (error != nint.Zero)
         {
             _logger?.LogError("Failed to add stream output");
+            CleanupCaptureResources();
             return;
         }
 
@@ -518,7 +527,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         // Stored in a field so the delegate is not collected while the native block still points
         // at it.
         _startCompletionDelegate = startHandler;
-        var startBlock = ObjCInterop.CreateBlock(startHandler);
+        var startBlock = ObjCInterop.CreateBlock(startHandler, "v@?@");
         ObjCInterop.msgSend_void(_scStream, SelStartCaptureWithCompletionHandler, startBlock);
 
         try
@@ -533,6 +542,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         finally
         {
             ObjCInterop.FreeBlock(startBlock);
+            // A start error or timeout leaves nothing for StopCaptureAsync to stop, so the stream
+            // objects are released here.
+            if (!_isCapturing) CleanupCaptureResources();
         }
     }
 
@@ -555,7 +567,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             stopTcs.TrySetResult();
         });
         _stopCompletionDelegate = stopHandler;
-        var stopBlock = ObjCInterop.CreateBlock(stopHandler);
+        var stopBlock = ObjCInterop.CreateBlock(stopHandler, "v@?@");
         ObjCInterop.msgSend_void(_scStream, SelStopCaptureWithCompletionHandler, stopBlock);
 
         try
@@ -1036,9 +1048,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     public void Dispose()
     {
         if (_disposed) return;
-        // Blocks on the async stop. Unlike DisposeAsync, this path does not release the display,
-        // window or shareable content objects.
-        try { StopCaptureAsync().GetAwaiter().GetResult(); }
+        // Blocks on DisposeAsync, which stops and releases the display, window and shareable
+        // content objects.
+        try { DisposeAsync().AsTask().GetAwaiter().GetResult(); }
         catch (Exception ex) { _logger?.LogError(ex, "Error stopping capture during disposal"); }
         _disposed = true;
         GC.SuppressFinalize(this);

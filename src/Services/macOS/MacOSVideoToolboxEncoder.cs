@@ -364,21 +364,12 @@ internal sealed class MacOSVideoToolboxEncoder : VideoEncoderBase, IGpuVideoEnco
 
             bool isKeyFrame = IsKeyFrame(dataPointer, totalLength);
 
-            // For H.264 key frames, prepend SPS/PPS from the format description
+            // For key frames, prepend SPS/PPS (H.265: VPS/SPS/PPS) from the format description
             // so mpegts muxer can dump valid headers
             byte[] annexBData;
-            // Only H.264 key frames get SPS/PPS prepended; H.265 key frames go out without
-            // VPS/SPS/PPS because ExtractParameterSet reads H.264 parameter sets only.
             if (isKeyFrame && formatDesc != IntPtr.Zero)
             {
-                if (CurrentSettings?.Codec == VideoCodec.H264)
-                {
-                    annexBData = ConvertAvccToAnnexBWithParameterSets(dataPointer, totalLength, formatDesc);
-                }
-                else
-                {
-                    annexBData = ConvertAvccToAnnexB(dataPointer, totalLength);
-                }
+                annexBData = ConvertAvccToAnnexBWithParameterSets(dataPointer, totalLength, formatDesc);
             }
             else
             {
@@ -487,29 +478,39 @@ internal sealed class MacOSVideoToolboxEncoder : VideoEncoderBase, IGpuVideoEnco
     }
 
     /// <summary>
-    /// Prepend SPS/PPS parameter sets from format description before Annex B data.
-    /// Required for mpegts muxer to dump valid codec headers.
+    /// Prepend VPS (H.265 only), SPS and PPS parameter sets from format description before Annex B
+    /// data. Required for mpegts muxer to dump valid codec headers.
     /// </summary>
     byte[] ConvertAvccToAnnexBWithParameterSets(nint avccData, uint length, nint formatDesc)
     {
-        // Index 0 is the SPS and index 1 the PPS in the H.264 format description; either may come
-        // back null, and whatever is present is placed ahead of the frame data.
-        byte[]? sps = ExtractParameterSet(formatDesc, 0);
-        byte[]? pps = ExtractParameterSet(formatDesc, 1);
+        // Index 0 is the SPS and index 1 the PPS in the H.264 format description, and H.265 has
+        // VPS, SPS and PPS at 0, 1 and 2; any may come back null, and whatever is present is
+        // placed ahead of the frame data.
+        bool hevc = CurrentSettings?.Codec == VideoCodec.H265;
+        byte[]? vps = hevc ? ExtractParameterSet(formatDesc, 0) : null;
+        byte[]? sps = ExtractParameterSet(formatDesc, hevc ? 1u : 0u);
+        byte[]? pps = ExtractParameterSet(formatDesc, hevc ? 2u : 1u);
         byte[] frameData = ConvertAvccToAnnexB(avccData, length);
 
-        if (sps == null && pps == null)
+        if (vps == null && sps == null && pps == null)
             return frameData;
 
         // Each parameter set costs a 4-byte start code plus its payload, e.g. a 20-byte SPS and a
         // 4-byte PPS add 32 bytes.
         int paramSetSize = 0;
+        if (vps != null) paramSetSize += 4 + vps.Length;
         if (sps != null) paramSetSize += 4 + sps.Length;
         if (pps != null) paramSetSize += 4 + pps.Length;
 
         var result = new byte[paramSetSize + frameData.Length];
         int pos = 0;
 
+        if (vps != null)
+        {
+            result[pos++] = 0; result[pos++] = 0; result[pos++] = 0; result[pos++] = 1;
+            vps.CopyTo(result, pos);
+            pos += vps.Length;
+        }
         if (sps != null)
         {
             result[pos++] = 0; result[pos++] = 0; result[pos++] = 0; result[pos++] = 1;
@@ -529,12 +530,13 @@ internal sealed class MacOSVideoToolboxEncoder : VideoEncoderBase, IGpuVideoEnco
 
     byte[]? ExtractParameterSet(nint formatDesc, uint index)
     {
-        int err = VideoToolboxInterop.CMVideoFormatDescriptionGetH264ParameterSetAtIndex(
-            formatDesc, index,
-            out nint paramSetPtr,
-            out nuint paramSetSize,
-            out _,
-            out _);
+        nint paramSetPtr;
+        nuint paramSetSize;
+        int err = CurrentSettings?.Codec == VideoCodec.H265
+            ? VideoToolboxInterop.CMVideoFormatDescriptionGetHEVCParameterSetAtIndex(
+                formatDesc, index, out paramSetPtr, out paramSetSize, out _, out _)
+            : VideoToolboxInterop.CMVideoFormatDescriptionGetH264ParameterSetAtIndex(
+                formatDesc, index, out paramSetPtr, out paramSetSize, out _, out _);
 
         // A failed lookup or an empty set gives null, so the caller drops just that set instead of
         // writing a bare start code.

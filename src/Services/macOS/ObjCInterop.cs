@@ -27,8 +27,8 @@ internal static class ObjCInterop
     /// </summary>
     private const int BLOCK_HAS_STRET        = 1 << 29;  // 0x20000000
     /// <summary>
-    /// CreateBlock sets only this bit, yet the descriptor carries no signature field, so nothing
-    /// may read one through it.
+    /// CreateBlock sets only this bit, so its descriptor carries the signature (and a null layout)
+    /// right after the size.
     /// </summary>
     private const int BLOCK_HAS_SIGNATURE    = 1 << 30;  // 0x40000000
 
@@ -36,11 +36,13 @@ internal static class ObjCInterop
     internal struct BlockDescriptor
     {
         /// <summary>
-        /// Both descriptor fields are 64-bit, matching the pointer-sized fields the block ABI
-        /// expects on 64-bit macOS.
+        /// All descriptor fields are 64-bit, matching the pointer-sized fields the block ABI
+        /// expects on 64-bit macOS. Signature and Layout are the part BLOCK_HAS_SIGNATURE requires.
         /// </summary>
         public ulong Reserved;
         public ulong Size;
+        public nint Signature;
+        public nint Layout;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -144,6 +146,13 @@ internal static class ObjCInterop
     /// </summary>
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     internal static extern void msgSend_void_double(nint receiver, nint selector, double arg1);
+
+    /// <summary>
+    /// A CMTime setter takes the 24-byte struct by value: on the stack on x64, through a pointer to
+    /// a caller-made copy on arm64. The marshaller passes it either way.
+    /// </summary>
+    [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
+    internal static extern void msgSend_void_cmtime(nint receiver, nint selector, CMTime arg1);
 
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     internal static extern void msgSend_void_int(nint receiver, nint selector, int arg1);
@@ -310,18 +319,20 @@ internal static class ObjCInterop
     /// <summary>
     /// Creates an Objective-C block from a C# delegate.
     /// The delegate must be a static method for P/Invoke compatibility.
+    /// The signature is the block's type encoding, e.g. "v@?@" for void (^)(NSError *).
     /// </summary>
-    internal static nint CreateBlock(Delegate invokeDelegate)
+    internal static nint CreateBlock(Delegate invokeDelegate, string signature)
     {
         // Create a heap-allocated block literal
         var descriptor = new BlockDescriptor
         {
             Reserved = 0,
-            Size = (ulong)Marshal.SizeOf<BlockLiteral>()
+            Size = (ulong)Marshal.SizeOf<BlockLiteral>(),
+            Signature = Marshal.StringToHGlobalAnsi(signature)
         };
 
-        // The descriptor sits in unmanaged memory so its address stays fixed while native code
-        // holds the block. FreeBlock frees it.
+        // The descriptor and its signature sit in unmanaged memory so their addresses stay fixed
+        // while native code holds the block. FreeBlock frees them.
         var descriptorPtr = Marshal.AllocHGlobal(Marshal.SizeOf<BlockDescriptor>());
         Marshal.StructureToPtr(descriptor, descriptorPtr, false);
 
@@ -354,7 +365,10 @@ internal static class ObjCInterop
         // would lose it.
         var block = Marshal.PtrToStructure<BlockLiteral>(blockPtr);
         if (block.Descriptor != nint.Zero)
+        {
+            Marshal.FreeHGlobal(Marshal.PtrToStructure<BlockDescriptor>(block.Descriptor).Signature);
             Marshal.FreeHGlobal(block.Descriptor);
+        }
         Marshal.FreeHGlobal(blockPtr);
     }
 

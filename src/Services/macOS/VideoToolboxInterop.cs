@@ -134,6 +134,18 @@ internal static class VideoToolboxInterop
         out nuint parameterSetCountOut,
         out int nalUnitHeaderLengthOut);
 
+    /// <summary>
+    /// The H.265 counterpart: VPS, SPS and PPS at indexes 0, 1 and 2, with the same size_t outputs.
+    /// </summary>
+    [DllImport(CoreMediaLib)]
+    internal static extern int CMVideoFormatDescriptionGetHEVCParameterSetAtIndex(
+        nint videoDesc,
+        nuint parameterSetIndex,
+        out nint parameterSetPointerOut,
+        out nuint parameterSetSizeOut,
+        out nuint parameterSetCountOut,
+        out int nalUnitHeaderLengthOut);
+
     // ---------------------------------------------------------------
     // CoreFoundation helpers (needed for VT session properties)
     // ---------------------------------------------------------------
@@ -226,18 +238,19 @@ internal static class VideoToolboxInterop
     internal static nint kVTProfileLevel_HEVC_Main_AutoLevel { get; private set; }
 
     /// <summary>
-    /// volatile makes the flag visible across threads, but the flag is set before LoadSymbols ends.
-    /// A concurrent caller may therefore see zero keys.
+    /// volatile makes the flag visible across threads, and it is set only once LoadSymbols has
+    /// ended, so a caller that sees it set also sees the keys. Concurrent first callers may each
+    /// load the symbols; they read the same values.
     /// </summary>
     private static volatile bool _initialized;
 
     internal static void EnsureInitialized()
     {
         if (_initialized) return;
-        _initialized = true;
 
         // Load framework symbols
         LoadSymbols();
+        _initialized = true;
     }
 
     private static void LoadSymbols()
@@ -299,9 +312,6 @@ internal static class VideoToolboxInterop
 
     // Codec types
     internal const uint kCMVideoCodecType_H264 = 0x61766331; // 'avc1'
-    /// <summary>
-    /// HEVC output would need a different parameter-set accessor than the H.264 one declared here.
-    /// </summary>
     internal const uint kCMVideoCodecType_HEVC = 0x68766331; // 'hvc1'
 
     // ---------------------------------------------------------------
