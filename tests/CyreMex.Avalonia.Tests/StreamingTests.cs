@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Avalonia.Headless.XUnit;
@@ -9,6 +10,8 @@ using CyreMex.Avalonia.Models.Configuration;
 using CyreMex.Avalonia.Services;
 using CyreMex.Avalonia.Services.Api;
 using CyreMex.Avalonia.Services.FFmpeg;
+using CyreMex.Avalonia.Services.VideoEncoding;
+using CyreMex.Avalonia.Services.VideoEncoding.Encoders;
 using CyreMex.Avalonia.Services.WebRTC;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -137,6 +140,60 @@ public sealed class StreamingTests : IDisposable
 
         var (width, _, rgb) = LastDecodedFrame();
         Assert.True(IsRed(rgb, width, 75, 50));
+    }
+
+    /// <summary>The viewers' tracks are H.264, so a DefaultCodec of VP9 still streams H.264.</summary>
+    [AvaloniaFact]
+    public async Task StreamsH264WhateverTheDefaultCodecSetting()
+    {
+        _config.SetValue("Streaming:DefaultCodec", "VP9");
+        await StreamTheDisplayToAViewerAsync();
+        await WaitForVideoAsync();
+        await _coordinator.StopStreamingAsync();
+
+        Assert.Equal((1280, 720), LastFrameSize());
+    }
+
+    /// <summary>CloseVideo returns only after the frame being encoded is out: no sample follows it.</summary>
+    [Fact]
+    public async Task CloseVideoWaitsForTheFrameBeingEncoded()
+    {
+        var capture = new MockCaptureService("test");
+        using var encoder = new SlowEncoder();
+        await using var video = new EncodedVideoSource(capture, encoder);
+        video.SetCaptureSource((await capture.GetCaptureSourcesAsync()).First());
+        var samples = 0;
+        video.OnEncodedSample += (_, _) => Interlocked.Increment(ref samples);
+
+        await video.StartVideo();
+        await encoder.Encoding.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await video.CloseVideo();
+        var atClose = Volatile.Read(ref samples);
+        await Task.Delay(600);
+        await capture.StopCaptureAsync();
+
+        Assert.Equal(atClose, Volatile.Read(ref samples));
+    }
+
+    /// <summary>Frames encoded one after another reach the viewer's track, and so the dump, in that order.</summary>
+    [Fact]
+    public async Task SendsEncodedFramesToAViewerInTheirOrder()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        await _webRtc.StartServerAsync(); // so that Dispose's cleanup closes the dump
+        Assert.True(await _api.StartAsync());
+        Assert.Equal(HttpStatusCode.Created, (await PostOfferAsync(Offer)).StatusCode);
+        typeof(LibDataChannelService).GetField("_rtpClock", Private)!.SetValue(_webRtc, new RtpClock());
+        var send = typeof(LibDataChannelService).GetMethod("OnEncodedVideoSample", Private)!;
+        void Send(int n) => send.Invoke(_webRtc, [new byte[] { 0, 0, 0, 1, 0x41, (byte)(n >> 8), (byte)n }, false]);
+
+        await DebugPageTests.WaitUntil(() => { Send(0xFFFF); return File.Exists(_dump) && new FileInfo(_dump).Length > 0; }); // the track is open
+        for (var n = 0; n < 500; n++)
+            Send(n);
+
+        await DebugPageTests.WaitUntil(() => File.ReadAllBytes(_dump).Chunk(7).Count(c => c[5] != 0xFF) == 500);
+        var order = File.ReadAllBytes(_dump).Chunk(7).Select(c => c[5] << 8 | c[6]).Where(n => n != 0xFFFF);
+        Assert.Equal(Enumerable.Range(0, 500), order);
     }
 
     [Fact]
@@ -310,6 +367,19 @@ public sealed class StreamingTests : IDisposable
         a=rtpmap:0 PCMU/8000
 
         """;
+
+    /// <summary>MockVideoEncoder whose every encode takes 300 ms; signals when the first starts.</summary>
+    private sealed class SlowEncoder : MockVideoEncoder
+    {
+        public readonly TaskCompletionSource Encoding = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override async Task<EncodedVideoFrame> EncodeFrameInternalAsync(RawVideoFrame frame, bool forceKeyFrame)
+        {
+            Encoding.TrySetResult();
+            await Task.Delay(300);
+            return await base.EncodeFrameInternalAsync(frame, forceKeyFrame);
+        }
+    }
 
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
 }

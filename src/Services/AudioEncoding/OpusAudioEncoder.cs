@@ -44,33 +44,37 @@ public sealed class OpusAudioEncoder : IAudioEncoder
     {
         try
         {
-            _encoder?.Dispose();
-            _encoder = null;
-
-            // Concentus requires explicit application mode
-            var application = settings.ApplicationMode switch
+            // The lock keeps an encode from using the encoder while it is replaced
+            lock (_encoderLock)
             {
-                OpusApplicationMode.Voice => OpusApplication.OPUS_APPLICATION_VOIP,
-                OpusApplicationMode.LowDelay => OpusApplication.OPUS_APPLICATION_RESTRICTED_LOWDELAY,
-                _ => OpusApplication.OPUS_APPLICATION_AUDIO
-            };
+                _encoder?.Dispose();
+                _encoder = null;
 
-            // Create Concentus encoder directly (no P/Invoke or DLL resolution needed)
-            _encoder = OpusCodecFactory.CreateEncoder(
-                settings.SampleRate,
-                settings.Channels,
-                application);
+                // Concentus requires explicit application mode
+                var application = settings.ApplicationMode switch
+                {
+                    OpusApplicationMode.Voice => OpusApplication.OPUS_APPLICATION_VOIP,
+                    OpusApplicationMode.LowDelay => OpusApplication.OPUS_APPLICATION_RESTRICTED_LOWDELAY,
+                    _ => OpusApplication.OPUS_APPLICATION_AUDIO
+                };
 
-            // Concentus uses properties, not ctl() calls (no opus_defines.h needed)
-            _encoder.Bitrate = settings.Bitrate;
-            _encoder.Complexity = Math.Clamp(settings.Complexity, 0, 10);
-            _encoder.SignalType = settings.ApplicationMode == OpusApplicationMode.Voice
-                ? OpusSignal.OPUS_SIGNAL_VOICE
-                : OpusSignal.OPUS_SIGNAL_MUSIC;
-            _encoder.UseDTX = settings.EnableDtx;
-            _encoder.UseInbandFEC = settings.EnableFec;
+                // Create Concentus encoder directly (no P/Invoke or DLL resolution needed)
+                _encoder = OpusCodecFactory.CreateEncoder(
+                    settings.SampleRate,
+                    settings.Channels,
+                    application);
 
-            _settings = settings;
+                // Concentus uses properties, not ctl() calls (no opus_defines.h needed)
+                _encoder.Bitrate = settings.Bitrate;
+                _encoder.Complexity = Math.Clamp(settings.Complexity, 0, 10);
+                _encoder.SignalType = settings.ApplicationMode == OpusApplicationMode.Voice
+                    ? OpusSignal.OPUS_SIGNAL_VOICE
+                    : OpusSignal.OPUS_SIGNAL_MUSIC;
+                _encoder.UseDTX = settings.EnableDtx;
+                _encoder.UseInbandFEC = settings.EnableFec;
+
+                _settings = settings;
+            }
             _stopwatch.Start();
 
             _logger?.LogInformation(

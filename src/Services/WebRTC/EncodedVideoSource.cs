@@ -140,18 +140,13 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         _logger?.LogDebug("Encoder: {EncoderName}, SupportedCodecs: {SupportedCodecs}",
             _encoder.Name, string.Join(", ", _encoder.SupportedCodecs));
 
-        // Parse the configured default codec (defaults to H264)
-        var preferredCodec = Enum.TryParse<VideoCodec>(_streamingConfig.DefaultCodec, true, out var configCodec)
-            ? configCodec : VideoCodec.H264;
-
-        // Fall back to H264 if the encoder doesn't support the configured codec
-        preferredCodec = _encoder.SupportedCodecs.Contains(preferredCodec)
-            ? preferredCodec
-            : _encoder.SupportedCodecs.Contains(VideoCodec.H264)
-                ? VideoCodec.H264
-                : _encoder.SupportedCodecs.Contains(VideoCodec.VP8)
-                    ? VideoCodec.VP8
-                    : _encoder.SupportedCodecs.FirstOrDefault();
+        // The samples go out on H.264 tracks, so Streaming.DefaultCodec does not choose the codec;
+        // an encoder without H264 falls back to VP8, then to its first codec
+        var preferredCodec = _encoder.SupportedCodecs.Contains(VideoCodec.H264)
+            ? VideoCodec.H264
+            : _encoder.SupportedCodecs.Contains(VideoCodec.VP8)
+                ? VideoCodec.VP8
+                : _encoder.SupportedCodecs.FirstOrDefault();
 
         // FirstOrDefault on an empty codec list yields the enum default. This check assumes None
         // is that default value.
@@ -185,6 +180,7 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
             {
                 captureWidth = testFrame.Width;
                 captureHeight = testFrame.Height;
+                testFrame.Dispose();
                 _logger?.LogDebug("Detected native resolution: {Width}x{Height} (attempt {Attempt})",
                     captureWidth, captureHeight, attempt + 1);
                 break;
@@ -405,21 +401,21 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
                 // Convert captured frame to encoder's expected format (with scaling if needed)
                 convertedFrame = ConvertBGRAToEncoderFormat(e.Frame, targetWidth, targetHeight);
 
-                // Copy I420 data so we can release the pooled frame immediately
+                // Copy I420 data out of the buffer that the next conversion reuses
                 if (convertedFrame.Data == _i420ConversionBuffer)
                 {
                     convertedFrame.Data = [.. convertedFrame.Data];
                 }
+
+                // Encode and send the converted frame while holding the semaphore, so a resize or
+                // CloseVideo waits for it
+                await EncodeAndSendConvertedFrameAsync(convertedFrame);
             }
             finally
             {
-                // Release pooled frame immediately
                 e.Frame.Dispose();
                 _conversionSemaphore.Release();
             }
-
-            // Encode and send the converted frame
-            await EncodeAndSendConvertedFrameAsync(convertedFrame);
         }
         catch (ObjectDisposedException)
         {
@@ -785,9 +781,8 @@ public partial class EncodedVideoSource : IDisposable, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // Encoding errors are only written to the trace log here and never reach the handler's
-            // error logging.
             DiagLog("Error encoding frame: " + ex.Message);
+            _logger?.LogError(ex, "Error encoding frame");
         }
     }
 

@@ -74,9 +74,9 @@ public class H264RtpPacketizer : RtpPacketizerBase
             }
         }
 
-        // An empty frame yields no NAL units and no packets, but its zero length is still
-        // recorded.
-        RecordPacketSent(annexBFrame.Length);
+        // Counts each RTP packet, with its payload as octets; an empty frame yields no packets.
+        foreach (var packet in packets)
+            RecordPacketSent(packet.Length - RtpConstants.RtpHeaderSize);
         return packets;
     }
 

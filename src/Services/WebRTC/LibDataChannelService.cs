@@ -32,6 +32,9 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
     private volatile bool _isRunning;
     private CaptureSource? _currentSource;
     private long _totalBytesSent;
+    // The last queued fan-out of each kind; the next one runs after it
+    private Task _videoSend = Task.CompletedTask;
+    private Task _audioSend = Task.CompletedTask;
     
     // WHEP peer connections
     private readonly ConcurrentDictionary<string, LibDataChannel.PeerConnectionContext> _peers = new();
@@ -154,8 +157,9 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
             var streamingConfig = _configurationService.Configuration.Streaming;
 
             var encoderFactory = new VideoEncoderFactory(null);
-            // An unparsable or empty codec name falls back to H264 rather than failing.
-            var requestedCodec = Enum.TryParse<VideoCodec>(streamingConfig.DefaultCodec, true, out var c) ? c : VideoCodec.H264;
+            // Peers are negotiated and fed H.264 tracks only, so Streaming.DefaultCodec does not
+            // choose the codec here.
+            var requestedCodec = VideoCodec.H264;
             _encoder = await encoderFactory.CreateEncoderAsync(new EncoderRequirements
             {
                 Codec = requestedCodec,
@@ -195,10 +199,11 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
             catch (InvalidOperationException) when (_encoder.IsHardwareAccelerated)
             {
                 _logger.LogWarning("Hardware encoder {Name} failed, falling back to software FFmpeg", _encoder.Name);
+                _videoSource.OnEncodedSample -= OnEncodedVideoSample;
+                await _videoSource.CloseVideo();
                 _encoder.Dispose();
                 _encoder = await encoderFactory.CreateEncoderAsync("ffmpeg")
                     ?? throw new InvalidOperationException("No video encoder available after hardware fallback.");
-                // The first source is replaced without closing it or detaching its handler.
                 _videoSource = new EncodedVideoSource(_captureService, _encoder, streamingConfig, null);
                 _videoSource.SetCaptureSource(source);
                 _videoSource.OnEncodedSample += OnEncodedVideoSample;
@@ -374,21 +379,23 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
         if (isKeyFrame)
             CacheSpsAndPps(data);
 
-        // A null clock means the pipeline is being torn down.
-        if (_peers.IsEmpty || _rtpClock == null)
+        // A null clock means the pipeline is being torn down; it is read once, as teardown may
+        // clear the field at any time.
+        var clock = _rtpClock;
+        if (_peers.IsEmpty || clock == null)
             return;
 
         // Prepend SPS/PPS before IDR frames
         var frameData = isKeyFrame ? EnsureSpsAndPps(data) : data;
 
         // 90 kHz is the RTP clock rate for H.264 video.
-        var timestamp = _rtpClock.GetTimestamp(90_000);
+        var timestamp = clock.GetTimestamp(90_000);
 
         // Counts bytes once per peer, e.g. a 10,000 byte frame to 3 peers adds 30,000.
         Interlocked.Add(ref _totalBytesSent, frameData.Length * _peers.Count);
 
-        // Fan-out to all connected peers
-        _ = Task.Run(() =>
+        // Fan-out to all connected peers, after the previous frame's, so frames reach a peer in order
+        _videoSend = _videoSend.ContinueWith(_ =>
         {
             var span = frameData.AsSpan();
             foreach (var peer in _peers.Values)
@@ -402,7 +409,7 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
                     _logger.LogDebug("Error sending video to {SessionId}: {Message}", peer.SessionId, ex.Message);
                 }
             }
-        });
+        }, TaskScheduler.Default);
     }
 
     private void CacheSpsAndPps(byte[] data)
@@ -510,12 +517,13 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
 
     private void OnEncodedAudioSample(byte[] data, bool isKeyFrame)
     {
-        if (_peers.IsEmpty || _rtpClock == null) return;
+        var clock = _rtpClock;
+        if (_peers.IsEmpty || clock == null) return;
 
         // Timestamp at the Opus clock rate (48kHz)
-        var timestamp = _rtpClock.GetTimestamp(48000);
+        var timestamp = clock.GetTimestamp(48000);
 
-        _ = Task.Run(() =>
+        _audioSend = _audioSend.ContinueWith(_ =>
         {
             var span = data.AsSpan();
             foreach (var peer in _peers.Values)
@@ -529,7 +537,7 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
                     _logger.LogDebug("Error sending audio to {SessionId}: {Message}", peer.SessionId, ex.Message);
                 }
             }
-        });
+        }, TaskScheduler.Default);
     }
 
     // --- Pipeline lifecycle ---

@@ -67,9 +67,9 @@ public class VP9RtpPacketizer : RtpPacketizerBase
             }
         }
 
-        // Counts one packet per frame however many fragments were produced, with the frame length
-        // as octets.
-        RecordPacketSent(frame.Length);
+        // Counts each RTP packet, with its payload (descriptor and fragment) as octets.
+        foreach (var packet in rtpPackets)
+            RecordPacketSent(packet.Length - RtpHeaderSize);
 
         return rtpPackets;
     }

@@ -253,9 +253,9 @@ internal sealed class PeerConnectionContext : IDisposable
 
         // --- Video track ---
         var videoMid = Marshal.StringToCoTaskMemUTF8(offerInfo.VideoMid);
-        // This profile string is fixed and does not depend on which fmtp the offer chose. Only the
-        // payload type follows the negotiated entry.
-        var videoProfile = Marshal.StringToCoTaskMemUTF8("profile-level-id=42e01f;packetization-mode=1;level-asymmetry-allowed=1");
+        // The answer repeats the fmtp of the chosen payload type; an entry without one gets
+        // constrained baseline.
+        var videoProfile = Marshal.StringToCoTaskMemUTF8(offerInfo.H264Fmtp ?? "profile-level-id=42e01f;packetization-mode=1;level-asymmetry-allowed=1");
         // _sessionId[..8] throws if the session id is shorter than 8 characters.
         var videoName = Marshal.StringToCoTaskMemUTF8($"cyremex-video-{_sessionId[..8]}");
         var videoMsid = Marshal.StringToCoTaskMemUTF8("cyremex");
