@@ -135,6 +135,84 @@ public sealed class VideoEncodingTests
         Assert.True(await software!.InitializeAsync(settings));
     }
 
+    /// <summary>
+    /// A red NV12 or YV12 frame (BT.601 Y 82, U 90, V 240) into the software encoder, whose own
+    /// format is I420, decodes red.
+    /// </summary>
+    [Fact]
+    public async Task SoftwareEncoderConvertsNv12AndYv12Input()
+    {
+        var settings = new VideoEncoderSettings { Codec = VideoCodec.H264, Width = 320, Height = 240, FrameRate = 30, Bitrate = 1_000_000, KeyFrameInterval = 30, Preset = VideoEncoderPreset.UltraFast };
+        var (luma, quarter) = (Enumerable.Repeat((byte)82, 320 * 240), 320 * 240 / 4);
+        var frames = new Dictionary<VideoPixelFormat, byte[]>
+        {
+            [VideoPixelFormat.NV12] = [.. luma, .. Enumerable.Repeat(new byte[] { 90, 240 }, quarter).SelectMany(uv => uv)],
+            [VideoPixelFormat.YV12] = [.. luma, .. Enumerable.Repeat((byte)240, quarter), .. Enumerable.Repeat((byte)90, quarter)],
+        };
+        foreach (var (format, data) in frames)
+        {
+            using var encoder = new FFmpegAutoGenEncoder();
+            Assert.True(await encoder.InitializeAsync(settings));
+            var encoded = await encoder.EncodeFrameAsync(new RawVideoFrame { Data = data, Width = 320, Height = 240, Stride = 320, PixelFormat = format });
+
+            var rgb = DecodeFirstFrame(encoded!.Data, 320, 240);
+            Assert.InRange(rgb[(120 * 320 + 160) * 3], 240, 255);
+            Assert.InRange(rgb[(120 * 320 + 160) * 3 + 1], 0, 15);
+            Assert.InRange(rgb[(120 * 320 + 160) * 3 + 2], 0, 15);
+        }
+    }
+
+    /// <summary>
+    /// An encode that holds the encoder's lock past Dispose's five-second wait: neither Dispose nor
+    /// DisposeAsync tears the encoder down under it or disposes the lock it holds, and both tear it
+    /// down once it ends.
+    /// </summary>
+    [Fact]
+    public async Task DisposeDuringALongEncodeTearsDownAfterIt()
+    {
+        var settings = new VideoEncoderSettings { Codec = VideoCodec.H264, Width = 16, Height = 16, FrameRate = 30, Bitrate = 100_000, KeyFrameInterval = 30 };
+        GatedEncoder[] encoders = [new(), new()];
+        var encodes = new List<Task<EncodedVideoFrame?>>();
+        foreach (var encoder in encoders)
+        {
+            await encoder.InitializeAsync(settings);
+            encodes.Add(encoder.EncodeFrameAsync(new RawVideoFrame { Data = new byte[16 * 16 * 3 / 2], Width = 16, Height = 16, PixelFormat = VideoPixelFormat.I420 }));
+        }
+
+        var disposing = encoders[1].DisposeAsync().AsTask();
+        await Task.Run(encoders[0].Dispose);
+        Assert.All(encoders, encoder => Assert.Equal(0, encoder.TornDown));
+        foreach (var encoder in encoders)
+            encoder.Gate.SetResult();
+
+        foreach (var encode in encodes)
+            Assert.NotNull(await encode);
+        await disposing;
+        await DebugPageTests.WaitUntil(() => encoders.All(encoder => encoder.TornDown == 1));
+    }
+
+    /// <summary>Its encode waits for <see cref="Gate"/>; <see cref="TornDown"/> counts DisposeEncoder calls.</summary>
+    private sealed class GatedEncoder : VideoEncoderBase
+    {
+        public TaskCompletionSource Gate { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int TornDown;
+
+        public override string Name => "Gated";
+        public override string Description => "";
+        public override bool IsHardwareAccelerated => false;
+        public override IReadOnlyList<VideoCodec> SupportedCodecs => [VideoCodec.H264];
+
+        protected override Task<bool> InitializeEncoderAsync(VideoEncoderSettings settings) => Task.FromResult(true);
+
+        protected override async Task<EncodedVideoFrame?> EncodeFrameInternalAsync(RawVideoFrame frame, bool forceKeyFrame)
+        {
+            await Gate.Task;
+            return new EncodedVideoFrame { Data = [1] };
+        }
+
+        protected override void DisposeEncoder() => Interlocked.Increment(ref TornDown);
+    }
+
     private static byte[] Bgra(int width, int height, Func<int, int, (byte R, byte G, byte B)> colour) =>
         Enumerable.Range(0, width * height)
             .SelectMany(i => colour(i % width, i / width) is var (r, g, b) ? new[] { b, g, r, (byte)255 } : []).ToArray();

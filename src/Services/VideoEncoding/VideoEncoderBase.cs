@@ -352,8 +352,10 @@ public abstract class VideoEncoderBase : IVideoEncoder
     {
         if (!_disposed)
         {
-            // Acquire lock with short timeout to prevent deadlock on shutdown
-            if (await _encoderLock.WaitAsync(TimeSpan.FromSeconds(5)))
+            // Waits, without blocking a thread, for an encode or reinitialize in progress to
+            // release the lock, so the encoder is never torn down under it and the lock is not
+            // disposed while held.
+            if (await _encoderLock.WaitAsync(Timeout.InfiniteTimeSpan))
             {
                 try
                 {
@@ -396,8 +398,13 @@ public abstract class VideoEncoderBase : IVideoEncoder
     {
         if (!_disposed)
         {
-            // Try to acquire lock with timeout to prevent hanging
-            _encoderLock.Wait(TimeSpan.FromSeconds(5));
+            // Try to acquire lock with timeout to prevent hanging; when an encode or reinitialize
+            // still holds it, DisposeAsync tears the encoder down once that releases the lock.
+            if (!_encoderLock.Wait(TimeSpan.FromSeconds(5)))
+            {
+                _ = DisposeAsync().AsTask();
+                return;
+            }
             try
             {
                 if (IsInitialized)
@@ -420,8 +427,6 @@ public abstract class VideoEncoderBase : IVideoEncoder
             }
             finally
             {
-                // The wait result above is ignored, so this releases even when the lock was never
-                // acquired.
                 _encoderLock.Release();
             }
             

@@ -215,18 +215,18 @@ public abstract unsafe class FFmpegEncoderBase : VideoEncoderBase
     /// </summary>
     protected override Task<EncodedVideoFrame?> EncodeFrameInternalAsync(RawVideoFrame frame, bool forceKeyFrame)
     {
-        // This is checked outside the lock, so calls made before init or after Cleanup return null
-        // instead of touching freed pointers.
-        if (!_initialized || _codecContext == null || _frame == null || _packet == null)
-        {
-            _logger?.LogError("Encoder not initialized");
-            return Task.FromResult<EncodedVideoFrame?>(null);
-        }
-
         // One lock guards init, encode, flush and dispose, because the native context is not
         // shared across concurrent calls.
         lock (_encodeLock)
         {
+            // This is checked inside the lock, so calls made before init or after Cleanup return
+            // null instead of touching freed pointers.
+            if (!_initialized || _codecContext == null || _frame == null || _packet == null)
+            {
+                _logger?.LogError("Encoder not initialized");
+                return Task.FromResult<EncodedVideoFrame?>(null);
+            }
+
             try
             {
                 // Prepare frame - returns false to skip
@@ -321,7 +321,27 @@ public abstract unsafe class FFmpegEncoderBase : VideoEncoderBase
         }
         else if (_swsContext != null)
         {
-            CopyI420ToFrame(frame.Data, _frame);
+            // Other formats are converted by swscale from their own layout; the cached context is
+            // rebuilt when the source format is not the one it was made for. YV12 is I420 with the
+            // chroma planes the other way round.
+            var srcFormat = FFmpegEncoderUtils.MapPixelFormat(frame.PixelFormat);
+            _swsContext = ffmpeg.sws_getCachedContext(_swsContext,
+                frame.Width, frame.Height, srcFormat,
+                _frame->width, _frame->height, (AVPixelFormat)_frame->format,
+                ffmpeg.SWS_BICUBIC, null, null, null);
+            fixed (byte* pFrameData = frame.Data)
+            {
+                byte_ptrArray4 srcData = default;
+                int_array4 srcLinesize = default;
+                ffmpeg.av_image_fill_arrays(ref srcData, ref srcLinesize, pFrameData, srcFormat, frame.Width, frame.Height, 1);
+                if (frame.PixelFormat == VideoPixelFormat.YV12)
+                {
+                    var vPlane = srcData[1];
+                    srcData[1] = srcData[2];
+                    srcData[2] = vPlane;
+                }
+                ffmpeg.sws_scale(_swsContext, srcData, srcLinesize, 0, frame.Height, _frame->data, _frame->linesize);
+            }
         }
         else
         {

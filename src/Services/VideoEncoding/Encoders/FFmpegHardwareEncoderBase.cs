@@ -183,7 +183,7 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
                 return Task.FromResult(false);
             }
 
-            // One surface is taken from the pool once and reused for every frame.
+            // A first surface is taken from the pool here; each encode takes a fresh one.
             ret = ffmpeg.av_hwframe_get_buffer(_codecContext->hw_frames_ctx, _hwFrame, 0);
             if (ret < 0)
             {
@@ -215,18 +215,31 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
     /// </summary>
     protected sealed override Task<EncodedVideoFrame?> EncodeFrameInternalAsync(RawVideoFrame frame, bool forceKeyFrame)
     {
-        if (!_initialized || _codecContext == null || _frame == null || _hwFrame == null || _packet == null)
-            return Task.FromResult<EncodedVideoFrame?>(null);
-
         lock (_encodeLock)
         {
+            // Checked inside the lock, so a Cleanup on another thread cannot free the pointers
+            // between this check and their use.
+            if (!_initialized || _codecContext == null || _frame == null || _hwFrame == null || _packet == null)
+                return Task.FromResult<EncodedVideoFrame?>(null);
+
             try
             {
                 ConvertPixelFormat(frame);
 
+                // Each frame goes to a surface of its own from the pool: an encoder that holds
+                // frames back (lookahead, B-frames, async depth) keeps its reference to the
+                // surfaces it was sent, and they are not overwritten.
+                ffmpeg.av_frame_unref(_hwFrame);
+                int ret = ffmpeg.av_hwframe_get_buffer(_codecContext->hw_frames_ctx, _hwFrame, 0);
+                if (ret < 0)
+                {
+                    _logger?.LogError("Failed to get hardware frame buffer: {Error}", GetErrorMessage(ret));
+                    return Task.FromResult<EncodedVideoFrame?>(null);
+                }
+
                 // Copies the system-memory NV12 frame into the GPU surface; it has to finish
                 // before send_frame reads _hwFrame.
-                int ret = ffmpeg.av_hwframe_transfer_data(_hwFrame, _frame, 0);
+                ret = ffmpeg.av_hwframe_transfer_data(_hwFrame, _frame, 0);
                 if (ret < 0)
                 {
                     _logger?.LogError("Failed to upload frame to GPU: {Error}", GetErrorMessage(ret));
@@ -244,8 +257,7 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
                 }
                 else
                 {
-                    // Both fields are reset because _hwFrame is reused; otherwise a forced key
-                    // frame would stay forced on later frames.
+                    // The encoder chooses the picture type of a frame that is not forced.
                     _hwFrame->pict_type = AVPictureType.AV_PICTURE_TYPE_NONE;
                     _hwFrame->flags &= unchecked((int)~ffmpeg.AV_FRAME_FLAG_KEY);
                 }

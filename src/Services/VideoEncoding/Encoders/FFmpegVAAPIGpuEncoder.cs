@@ -215,25 +215,26 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
     /// </summary>
     public unsafe Task<EncodedVideoFrame?> EncodeGpuFrameAsync(GpuCaptureFrame gpuFrame)
     {
-        // A null result means "not encoded here"; callers cannot tell a not-ready encoder from a
-        // non-DMA-BUF frame.
-        if (!_gpuEncodingActive || !_initialized || _codecContext == null
-            || _packet == null || _hwFramesContext == null)
-        {
-            gpuFrame.Release();
-            return Task.FromResult<EncodedVideoFrame?>(null);
-        }
-
-        if (!gpuFrame.IsDmaBuf)
-        {
-            // Not a DMA-BUF frame, fall back to software path
-            return Task.FromResult<EncodedVideoFrame?>(null);
-        }
-
         // Shares _encodeLock with the base class so the GPU path and the software path never drive
-        // _codecContext and _packet at the same time.
+        // _codecContext and _packet at the same time, and a Cleanup cannot free them between the
+        // check below and their use.
         lock (_encodeLock)
         {
+            // A null result means "not encoded here"; callers cannot tell a not-ready encoder from a
+            // non-DMA-BUF frame.
+            if (!_gpuEncodingActive || !_initialized || _codecContext == null
+                || _packet == null || _hwFramesContext == null)
+            {
+                gpuFrame.Release();
+                return Task.FromResult<EncodedVideoFrame?>(null);
+            }
+
+            if (!gpuFrame.IsDmaBuf)
+            {
+                // Not a DMA-BUF frame, fall back to software path
+                return Task.FromResult<EncodedVideoFrame?>(null);
+            }
+
             try
             {
                 return Task.FromResult(EncodeGpuFrameInternal(gpuFrame));
@@ -383,11 +384,10 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
 
             // Receive encoded packet
             var recvRet = avcodec_receive_packet(_codecContext, _packet);
-            // With async_depth 1 the encoder may still hold this frame; EAGAIN is counted as a
-            // drop even though its packet can come out on a later call.
+            // With async_depth 1 the encoder may still hold this frame; EAGAIN is not a drop, as
+            // its packet can come out on a later call.
             if (recvRet == ffmpeg.AVERROR(ffmpeg.EAGAIN) || recvRet == ffmpeg.AVERROR_EOF)
             {
-                RecordFrameDropped();
                 return null;
             }
 
