@@ -23,6 +23,16 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
     private bool _isHardwareAccelerated;
     private string? _hardwareDeviceName;
     private uint _outputBufferSize;
+    // Set when the MFT allocates its own output samples, as hardware encoders do.
+    private bool _mftProvidesSamples;
+    // Set when the encoder took IYUV (planar I420) input after refusing NV12.
+    private bool _iyuvInput;
+
+    // An asynchronous (hardware) MFT's event generator, and the METransformNeedInput and
+    // METransformHaveOutput events it has sent that no ProcessInput / ProcessOutput has answered.
+    private IMFMediaEventGenerator? _asyncEvents;
+    private int _asyncNeedInput;
+    private int _asyncHaveOutput;
 
     // Reusable buffer for I420 → NV12 conversion to avoid per-frame allocations
     private byte[]? _nv12ConversionBuffer;
@@ -89,7 +99,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
 
     public override bool IsHardwareAccelerated => _isHardwareAccelerated;
 
-    public override VideoPixelFormat PreferredInputFormat => VideoPixelFormat.NV12;
+    public override VideoPixelFormat PreferredInputFormat => _iyuvInput ? VideoPixelFormat.I420 : VideoPixelFormat.NV12;
 
     /// <summary>
     /// H.264 is the only codec this encoder offers.
@@ -152,6 +162,17 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 }
                 _logger?.LogDebug("[MediaFoundation] H.264 encoder found successfully");
 
+                // A hardware MFT is asynchronous: it stays locked until MF_TRANSFORM_ASYNC_UNLOCK is
+                // set, and then takes input and gives output only in answer to its events.
+                _asyncEvents = null;
+                _asyncNeedInput = _asyncHaveOutput = 0;
+                if (_transform.GetAttributes(out var asyncAttrs) == 0
+                    && asyncAttrs.GetUINT32(MFInterop.MF_TRANSFORM_ASYNC, out var isAsync) == 0 && isAsync != 0)
+                {
+                    asyncAttrs.SetUINT32(MFInterop.MF_TRANSFORM_ASYNC_UNLOCK, 1);
+                    _asyncEvents = (IMFMediaEventGenerator)_transform;
+                }
+
                 // Configure low-latency mode for real-time streaming
                 try
                 {
@@ -198,6 +219,8 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 // example 1280x720 -> 1,843,200. The value sizes the buffer of each output sample
                 // in GetOutputSample.
                 _outputBufferSize = outputInfo.cbSize > 0 ? (uint)outputInfo.cbSize : (uint)(settings.Width * settings.Height * 2);
+                // MFT_OUTPUT_STREAM_PROVIDES_SAMPLES (0x100) or CAN_PROVIDE_SAMPLES (0x200).
+                _mftProvidesSamples = (outputInfo.dwFlags & 0x300) != 0;
                 _logger?.LogDebug("[MediaFoundation] Output buffer size: {BufferSize}", _outputBufferSize);
 
                 // Send BEGIN_STREAMING message to start the encoder
@@ -362,8 +385,11 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
         {
             _logger?.LogDebug(ex, "[MediaFoundation] Error activating encoder");
             _logger?.LogError(ex, "Failed to activate encoder");
-            // On failure only the array memory is freed. The activators it points to are not
-            // released on this path.
+            // On failure the activators are released as well as the array memory.
+            for (uint i = 0; i < count; i++)
+            {
+                Marshal.Release(Marshal.ReadIntPtr(activatesPtr, (int)(i * IntPtr.Size)));
+            }
             Marshal.FreeCoTaskMem(activatesPtr);
             return null;
         }
@@ -371,6 +397,8 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
 
     private void ConfigureOutputType(VideoEncoderSettings settings)
     {
+        // The GPU path configures the output again; the type made before is released first.
+        if (_outputType != null) Marshal.ReleaseComObject(_outputType);
         int hr = MFInterop.MFCreateMediaType(out _outputType);
         if (hr != 0)
         {
@@ -420,8 +448,9 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
         _inputType.SetUINT32(MFInterop.MF_MT_INTERLACE_MODE, 2u); // MFVideoInterlace_Progressive
 
         hr = _transform!.SetInputType(0, _inputType, 0);
-        // When this fallback is taken, the encoder expects planar IYUV. CreateInputSample,
-        // however, always hands it NV12-laid-out bytes.
+        // When this fallback is taken, the encoder expects planar IYUV: PreferredInputFormat then
+        // asks for I420, which CreateInputSample hands over as it is.
+        _iyuvInput = false;
         if (hr != 0)
         {
             _logger?.LogDebug("[MediaFoundation] NV12 input type failed (0x{HR:X8}), trying IYUV...", hr);
@@ -434,6 +463,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 _logger?.LogDebug("[MediaFoundation] SetInputType failed: 0x{HR:X8}", hr);
                 throw new InvalidOperationException($"Failed to set input type: 0x{hr:X8}");
             }
+            _iyuvInput = true;
         }
     }
 
@@ -525,16 +555,23 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 inputSample.SetSampleDuration(_frameDuration);
 
                 // Force keyframe if requested
-                if (forceKeyFrame)
+                if (forceKeyFrame && _transform is ICodecAPI codecApi)
                 {
-                    // CleanPoint is set on the input sample when a keyframe is asked for. The
-                    // returned frame is marked as a keyframe whether or not the encoder honoured
-                    // it.
-                    inputSample.SetUINT32(MFInterop.MFSampleExtension_CleanPoint, 1);
+                    // CODECAPI_AVEncVideoForceKeyFrame, a VT_UI4 of 1 laid out as in
+                    // ConfigureGopSize, makes the encoder code its next input as a key frame. The
+                    // returned frame is marked as a keyframe only when the encoder marks it so.
+                    var forceKeyFramePropKey = MFInterop.CODECAPI_AVEncVideoForceKeyFrame;
+                    nint propVariant = Marshal.AllocCoTaskMem(24);
+                    Marshal.Copy(new byte[24], 0, propVariant, 24);
+                    Marshal.WriteInt16(propVariant, 0, 19);
+                    Marshal.WriteInt32(propVariant, 8, 1);
+                    codecApi.SetValue(ref forceKeyFramePropKey, propVariant);
+                    Marshal.FreeCoTaskMem(propVariant);
                 }
 
-                // Process input
-                int hr = _transform.ProcessInput(0, inputSample, 0);
+                // Process input; an asynchronous MFT that has only output pending does not take
+                // this frame, and that output is still collected below.
+                int hr = MftTakesInput() ? _transform.ProcessInput(0, inputSample, 0) : 0;
                 if (hr != 0)
                 {
                     DiagLog($"ProcessInput failed: 0x{hr:X8}, frame {frame.Width}x{frame.Height}");
@@ -567,7 +604,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                     Data = encodedData,
                     TimestampUs = frame.TimestampUs,
                     DurationUs = 1000000 / CurrentSettings!.FrameRate,
-                    IsKeyFrame = isKeyFrame || forceKeyFrame,
+                    IsKeyFrame = isKeyFrame,
                     Codec = VideoCodec.H264,
                     Metadata = new Dictionary<string, object>
                     {
@@ -595,8 +632,9 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
         // Convert frame data to appropriate format if needed
         var data = frame.PixelFormat switch
         {
+            VideoPixelFormat.I420 when _iyuvInput => frame.Data,
             VideoPixelFormat.I420 => ConvertI420ToNV12(frame.Data, frame.Width, frame.Height),
-            VideoPixelFormat.NV12 => frame.Data,
+            VideoPixelFormat.NV12 when !_iyuvInput => frame.Data,
             _ => throw new NotSupportedException($"Pixel format {frame.PixelFormat} not supported by MediaFoundation encoder")
         };
 
@@ -630,23 +668,36 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
 
     private IMFSample? GetOutputSample()
     {
-        // Create output sample with pre-allocated buffer
-        int hr = MFInterop.MFCreateSample(out var sample);
-        if (hr != 0)
+        // An asynchronous MFT gives output only in answer to METransformHaveOutput.
+        if (_asyncEvents != null)
         {
-            return null;
+            PumpAsyncEvents(wait: false);
+            if (_asyncHaveOutput == 0) return null;
+            _asyncHaveOutput--;
         }
 
-        hr = MFInterop.MFCreateMemoryBuffer(_outputBufferSize, out var buffer);
-        if (hr != 0)
+        // Create output sample with pre-allocated buffer, unless the MFT provides its own
+        IMFSample? sample = null;
+        int hr;
+        if (!_mftProvidesSamples)
         {
-            Marshal.ReleaseComObject(sample);
-            return null;
-        }
+            hr = MFInterop.MFCreateSample(out sample);
+            if (hr != 0)
+            {
+                return null;
+            }
 
-        sample.AddBuffer(buffer);
-        // Sample now owns its own COM reference — release ours to avoid leak.
-        Marshal.ReleaseComObject(buffer);
+            hr = MFInterop.MFCreateMemoryBuffer(_outputBufferSize, out var buffer);
+            if (hr != 0)
+            {
+                Marshal.ReleaseComObject(sample);
+                return null;
+            }
+
+            sample.AddBuffer(buffer);
+            // Sample now owns its own COM reference — release ours to avoid leak.
+            Marshal.ReleaseComObject(buffer);
+        }
 
         // Get output
         var outputBuffers = new[]
@@ -660,20 +711,20 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
             }
         };
 
-        // The sample is supplied by the caller side here. This assumes the MFT does not allocate
+        // The sample is supplied by the caller side here, or is null for an MFT that allocates
         // its own output samples.
         hr = _transform!.ProcessOutput(0, 1, outputBuffers, out _);
         if (hr == unchecked((int)0xC00D6D72)) // MF_E_TRANSFORM_NEED_MORE_INPUT
         {
             // Encoder needs more input - release the sample we created
-            Marshal.ReleaseComObject(sample);
+            if (sample != null) Marshal.ReleaseComObject(sample);
             return null;
         }
 
         if (hr != 0)
         {
             // Release the sample — the encoder did not take ownership on failure
-            Marshal.ReleaseComObject(sample);
+            if (sample != null) Marshal.ReleaseComObject(sample);
             throw new COMException($"ProcessOutput failed: 0x{hr:X8}", hr);
         }
 
@@ -685,6 +736,35 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
         // (which releases it after extracting data).
 
         return outputSample;
+    }
+
+    /// <summary>
+    /// True when the MFT takes input now: always for a synchronous MFT; for an asynchronous one in
+    /// answer to a METransformNeedInput event, waiting for one while it has no output pending either.
+    /// </summary>
+    private bool MftTakesInput()
+    {
+        if (_asyncEvents == null) return true;
+        PumpAsyncEvents(wait: true);
+        if (_asyncNeedInput == 0) return false;
+        _asyncNeedInput--;
+        return true;
+    }
+
+    /// <summary>
+    /// Counts an asynchronous MFT's queued METransformNeedInput (601) and METransformHaveOutput
+    /// (602) events; with <paramref name="wait"/> it first waits for one while both counts are zero.
+    /// GetEvent with MF_EVENT_FLAG_NO_WAIT fails (MF_E_NO_EVENTS) once the queue is empty.
+    /// </summary>
+    private void PumpAsyncEvents(bool wait)
+    {
+        while (_asyncEvents!.GetEvent(wait && _asyncNeedInput == 0 && _asyncHaveOutput == 0 ? 0u : 1u, out var mediaEvent) == 0)
+        {
+            mediaEvent.GetType(out var type);
+            Marshal.ReleaseComObject(mediaEvent);
+            if (type == 601) _asyncNeedInput++;
+            else if (type == 602) _asyncHaveOutput++;
+        }
     }
 
     private byte[] ExtractEncodedData(IMFSample sample, out bool isKeyFrame)
@@ -980,9 +1060,10 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
 
                 // This must precede the media type setup. Once the manager is set, the MFT can
                 // accept DXGI surface buffers as input.
-                hr = _transform.ProcessMessage(
-                    MFT_MESSAGE_TYPE.SET_D3D_MANAGER,
-                    Marshal.GetIUnknownForObject(_dxgiDeviceManager));
+                // GetIUnknownForObject adds a reference for the call; the MFT takes its own.
+                var deviceManagerPtr = Marshal.GetIUnknownForObject(_dxgiDeviceManager);
+                hr = _transform.ProcessMessage(MFT_MESSAGE_TYPE.SET_D3D_MANAGER, deviceManagerPtr);
+                Marshal.Release(deviceManagerPtr);
 
                 if (hr < 0)
                 {
@@ -1069,6 +1150,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 {
                     _outputBufferSize = outputInfo.cbSize;
                 }
+                if (outputInfoHr == 0) _mftProvidesSamples = (outputInfo.dwFlags & 0x300) != 0;
 
                 // Send streaming control messages
                 _transform.ProcessMessage(MFT_MESSAGE_TYPE.NOTIFY_BEGIN_STREAMING, nint.Zero);
@@ -1237,7 +1319,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                         // repeated timestamp.
                         _frameTimestamp += _frameDuration;
 
-                        hr2 = _transform.ProcessInput(0, sample, 0);
+                        hr2 = MftTakesInput() ? _transform.ProcessInput(0, sample, 0) : 0;
                         if (hr2 != 0)
                         {
                             DiagLog($"GPU ProcessInput failed: 0x{hr2:X8}");

@@ -43,6 +43,9 @@ internal static class MFInterop
     public static readonly Guid MF_LOW_LATENCY = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
     public static readonly Guid MFSampleExtension_CleanPoint = new("9cdf01d8-a0f0-43ba-b077-eaa06cbd728a");
     public static readonly Guid CODECAPI_AVEncMPVGOPSize = new("95f31b26-95a4-41aa-9303-246a7fc6eef1");
+    public static readonly Guid CODECAPI_AVEncVideoForceKeyFrame = new("398c1b98-8353-475a-9ef2-8f265d260345");
+    public static readonly Guid MF_TRANSFORM_ASYNC = new("f81a699a-649a-497d-8c73-29f8fed6ad7a");
+    public static readonly Guid MF_TRANSFORM_ASYNC_UNLOCK = new("e5666d6b-3422-4eb6-a421-da7db1f8e207");
 
     [Flags]
     public enum MFT_ENUM_FLAG : uint
@@ -266,6 +269,51 @@ internal interface IMFTransform
     [PreserveSig] int ProcessMessage(MFT_MESSAGE_TYPE message, nint param);
     [PreserveSig] int ProcessInput(uint streamId, IMFSample sample, uint flags);
     [PreserveSig] int ProcessOutput(uint flags, uint outputBufferCount, [In, Out] MFT_OUTPUT_DATA_BUFFER[] outputSamples, out uint status);
+}
+
+/// <summary>An asynchronous MFT's out-of-band events (mfobjects.h); flags 1 is MF_EVENT_FLAG_NO_WAIT.</summary>
+[ComImport, Guid("2cd0bd52-bcd5-4b89-b62c-eadc0c031e7d"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IMFMediaEventGenerator
+{
+    [PreserveSig] int GetEvent(uint flags, out IMFMediaEvent mediaEvent);
+}
+
+[ComImport, Guid("df598932-f10c-4e39-bba2-c308f101daa3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IMFMediaEvent
+{
+    // IMFAttributes
+    [PreserveSig] int GetItem(in Guid key, nint value);
+    [PreserveSig] int GetItemType(in Guid key, out int type);
+    [PreserveSig] int CompareItem(in Guid key, nint value, out int result);
+    [PreserveSig] int Compare(IMFAttributes theirs, int matchType, out int result);
+    [PreserveSig] int GetUINT32(in Guid key, out uint value);
+    [PreserveSig] int GetUINT64(in Guid key, out ulong value);
+    [PreserveSig] int GetDouble(in Guid key, out double value);
+    [PreserveSig] int GetGUID(in Guid key, out Guid value);
+    [PreserveSig] int GetStringLength(in Guid key, out uint length);
+    [PreserveSig] int GetString(in Guid key, nint value, uint size, out uint length);
+    [PreserveSig] int GetAllocatedString(in Guid key, [MarshalAs(UnmanagedType.LPWStr)] out string value, out uint length);
+    [PreserveSig] int GetBlobSize(in Guid key, out uint size);
+    [PreserveSig] int GetBlob(in Guid key, nint buffer, uint size, out uint blobSize);
+    [PreserveSig] int GetAllocatedBlob(in Guid key, out nint buffer, out uint size);
+    [PreserveSig] int GetUnknown(in Guid key, in Guid riid, out nint value);
+    [PreserveSig] int SetItem(in Guid key, nint value);
+    [PreserveSig] int DeleteItem(in Guid key);
+    [PreserveSig] int DeleteAllItems();
+    [PreserveSig] int SetUINT32(in Guid key, uint value);
+    [PreserveSig] int SetUINT64(in Guid key, ulong value);
+    [PreserveSig] int SetDouble(in Guid key, double value);
+    [PreserveSig] int SetGUID(in Guid key, in Guid value);
+    [PreserveSig] int SetString(in Guid key, [MarshalAs(UnmanagedType.LPWStr)] string value);
+    [PreserveSig] int SetBlob(in Guid key, nint buffer, uint size);
+    [PreserveSig] int SetUnknown(in Guid key, [MarshalAs(UnmanagedType.IUnknown)] object? value);
+    [PreserveSig] int LockStore();
+    [PreserveSig] int UnlockStore();
+    [PreserveSig] int GetCount(out uint count);
+    [PreserveSig] int GetItemByIndex(uint index, out Guid key, nint value);
+    [PreserveSig] int CopyAllItems(IMFAttributes destination);
+    // IMFMediaEvent
+    [PreserveSig] int GetType(out uint type);
 }
 
 [ComImport, Guid("eb533d5d-2db6-40f8-97a9-494692014f07"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
