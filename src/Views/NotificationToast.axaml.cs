@@ -13,6 +13,7 @@ public partial class NotificationToast : UserControl
     private TextBlock? _messageText;
     private Button? _closeButton;
     private DispatcherTimer? _autoCloseTimer;
+    private int _showCount;
 
     public NotificationToast()
     {
@@ -53,6 +54,7 @@ public partial class NotificationToast : UserControl
         _toastBorder.Classes.Add(type.ToString());
 
         // Show with animation
+        _showCount++;
         IsVisible = true;
         await AnimateInAsync();
 
@@ -147,9 +149,11 @@ public partial class NotificationToast : UserControl
     {
         _autoCloseTimer?.Stop();
         // The fade-out finishes before the control is collapsed, so it does not vanish
-        // mid-animation.
+        // mid-animation; a message shown meanwhile keeps it visible.
+        var showCount = _showCount;
         await AnimateOutAsync();
-        IsVisible = false;
+        if (showCount == _showCount)
+            IsVisible = false;
     }
 
     /// <summary>

@@ -245,6 +245,7 @@ internal static class TestClientHtml
             } catch (error) {
                 console.error('Connection error:', error);
                 updateStatus('Failed: ' + error.message, 'disconnected');
+                if (sessionUrl) fetch(sessionUrl, { method: 'DELETE' }).catch(() => {});
                 cleanup();
             }
         }

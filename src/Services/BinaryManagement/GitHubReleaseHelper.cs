@@ -98,14 +98,24 @@ public static class GitHubReleaseHelper
         long totalBytesRead = 0;
         int bytesRead;
 
-        while ((bytesRead = await contentStream.ReadAsync(buffer, ct)) > 0)
+        try
         {
-            await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead), ct);
-            totalBytesRead += bytesRead;
-            if (totalBytes > 0)
+            while ((bytesRead = await contentStream.ReadAsync(buffer, ct)) > 0)
             {
-                progress?.Report(BinaryDownloadProgress.Determinate($"Downloading {label}...", totalBytesRead, totalBytes));
+                await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead), ct);
+                totalBytesRead += bytesRead;
+                if (totalBytes > 0)
+                {
+                    progress?.Report(BinaryDownloadProgress.Determinate($"Downloading {label}...", totalBytesRead, totalBytes));
+                }
             }
+        }
+        catch
+        {
+            // The caller never gets the path of a partial file, so it is deleted here.
+            await fileStream.DisposeAsync();
+            CleanupTempFile(tempPath);
+            throw;
         }
 
         return tempPath;

@@ -17,7 +17,8 @@ public static class PlatformInfo
     {
         if (!IsWindows)
         {
-            Process.Start(new ProcessStartInfo("chmod") { ArgumentList = { "+x", filePath } })?.WaitForExit();
+            using var chmod = Process.Start(new ProcessStartInfo("chmod") { ArgumentList = { "+x", filePath } });
+            chmod?.WaitForExit();
         }
     }
 

@@ -115,7 +115,7 @@ public class AudioChannelsPreview : Control
                 // The sweep direction flips together with the x offsets so that mirrored arcs
                 // bulge the same way relative to their own speaker.
                 ctx.ArcTo(new Point(ex, ey), new Size(r, r), 0, false,
-                    mirrored ? SweepDirection.CounterClockwise : SweepDirection.Clockwise);
+                    mirrored ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
                 ctx.EndFigure(false);
                 context.DrawGeometry(null, wavePen, geo);
             }
