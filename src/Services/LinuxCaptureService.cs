@@ -149,6 +149,7 @@ public class LinuxCaptureService : ICaptureService
 		{
 			var sources = new List<CaptureSource>();
 			nint display = IntPtr.Zero;
+			nint previousHandler = IntPtr.Zero;
 
 			try
 			{
@@ -167,6 +168,10 @@ public class LinuxCaptureService : ICaptureService
 							_logger.LogWarning("Failed to open X11 display");
 							return sources;
 						}
+
+						// A window destroyed during the walk fails its calls with BadWindow; with
+						// errors ignored those calls return failure and the window is skipped.
+						previousHandler = X11Interop.XSetErrorHandler(X11Interop.IgnoreErrors);
 
 						// Displays must be enumerated before windows, because GetDisplays
 						// publishes the _displayGeometries that GetWindows reads to assign each
@@ -192,6 +197,7 @@ public class LinuxCaptureService : ICaptureService
 				if (display != IntPtr.Zero)
 				{
 					X11Interop.XCloseDisplay(display);
+					X11Interop.XSetErrorHandler(previousHandler);
 				}
 			}
 

@@ -4,6 +4,7 @@ using CyreMex.Avalonia.Models;
 using CyreMex.Avalonia.Services;
 using CyreMex.Avalonia.Services.Linux;
 using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SkiaSharp;
 using Xunit;
@@ -81,6 +82,10 @@ public sealed class X11CaptureTests : IDisposable
             await multi.StartCaptureAsync(sources[0]);
             var frame = await NextFrameAsync(multi);
             Assert.Equal((1920, 1080, 2), (frame.Width, frame.Height, multi.CurrentLayout!.DisplayCount));
+            // The shared segments holding the screen are this user's alone (mode 600).
+            var modes = File.ReadLines("/proc/sysvipc/shm").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Where(f => f[4] == $"{Environment.ProcessId}").Select(f => f[2][^3..]);
+            Assert.Equal(["600"], modes.Distinct());
             await multi.StopCaptureAsync();
         }
         finally
@@ -117,6 +122,32 @@ public sealed class X11CaptureTests : IDisposable
         Assert.Equal(Red, Pixel(frame, 199, 149));
         await Assert.ThrowsAsync<ArgumentException>(() => coordinator.SelectSourceAsync("separator_windows"));
         await Assert.ThrowsAsync<ArgumentException>(() => coordinator.SelectSourceAsync("no-such-source"));
+    }
+
+    [AvaloniaFact]
+    public async Task WindowsDestroyedDuringTheWalkAreSkipped()
+    {
+        // Destroyed as the walk logs it, so its thumbnail, children and position are read from a window that is gone.
+        var gone = ShowWindow(_display, "cyremex-gone-window", 0, 0, 50, 50, 0);
+        var capture = new LinuxCaptureService(new LogHook<LinuxCaptureService>(message =>
+        {
+            if (message.Contains("cyremex-gone-window")) { XDestroyWindow(_display, gone); XSync(_display, false); }
+        }));
+        Assert.Contains(await capture.GetCaptureSourcesAsync(includeThumbnails: true), s => s.Name == WindowName);
+
+        // Windows closed one a millisecond, from the top, while the XWayland list walks up to them.
+        var windows = Enumerable.Range(0, 150).Select(i => ShowWindow(_display, $"cyremex-closing-{i}", i, 0, 20, 20, 0)).ToList();
+        var walk = Task.Run(X11WindowEnumerator.EnumerateWindows);
+        foreach (var window in Enumerable.Reverse(windows)) { XDestroyWindow(_display, window); XSync(_display, false); Thread.Sleep(1); }
+        Assert.Contains(await walk, s => s.Name == WindowName);
+    }
+
+    /// <summary>Hands each logged message to onLog, on the thread that logs it.</summary>
+    internal sealed class LogHook<T>(Action<string> onLog) : ILogger<T>
+    {
+        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? error, Func<TState, Exception?, string> format) => onLog(format(state, error));
+        public bool IsEnabled(LogLevel level) => true;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
     }
 
     private static readonly (byte B, byte G, byte R) Red = (0, 0, 255);

@@ -524,7 +524,7 @@ public class LinuxMultiDisplayCaptureService : ICaptureService, IAsyncDisposable
             // row fits.
             nuint segSize = (nuint)(xi.bytes_per_line * height);
 
-            shmInfo.shmid = LinuxCaptureService.shmget(0, segSize, LinuxCaptureService.IPC_PRIVATE | 0x3FF);
+            shmInfo.shmid = LinuxCaptureService.shmget(LinuxCaptureService.IPC_PRIVATE, segSize, LinuxCaptureService.IPC_CREAT | 0x180);
             if (shmInfo.shmid < 0)
             {
                 _logger.LogDebug("Loop SHM: shmget failed");

@@ -36,6 +36,19 @@ internal static class X11Interop
     [DllImport("libX11.so.6", SetLastError = false)]
     internal static extern int XFree(IntPtr data);
 
+    /// <summary>
+    /// Sets the process-wide Xlib error handler and returns the previous one. Xlib's default
+    /// handler ends the process, e.g. on BadWindow for a window destroyed while it is read.
+    /// </summary>
+    [DllImport("libX11.so.6", SetLastError = false)]
+    internal static extern IntPtr XSetErrorHandler(IntPtr handler);
+
+    /// <summary>An error handler that ignores the error, so the failed call just returns its failure.</summary>
+    internal static readonly unsafe IntPtr IgnoreErrors = (IntPtr)(delegate* unmanaged<IntPtr, IntPtr, int>)&IgnoreError;
+
+    [UnmanagedCallersOnly]
+    private static int IgnoreError(IntPtr display, IntPtr errorEvent) => 0;
+
     [DllImport("libX11.so.6", SetLastError = false)]
     internal static extern int XGetWindowAttributes(
         IntPtr display,

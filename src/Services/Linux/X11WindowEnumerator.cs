@@ -25,6 +25,9 @@ internal static class X11WindowEnumerator
             return windows;
         }
 
+        // A window destroyed during the walk fails its calls with BadWindow; with errors ignored
+        // those calls return failure and the window is skipped.
+        var previousHandler = X11Interop.XSetErrorHandler(X11Interop.IgnoreErrors);
         try
         {
             var root = X11Interop.XDefaultRootWindow(display);
@@ -35,6 +38,7 @@ internal static class X11WindowEnumerator
             // The display is closed even if enumeration throws, so each call opens and releases
             // its own connection.
             X11Interop.XCloseDisplay(display);
+            X11Interop.XSetErrorHandler(previousHandler);
         }
 
         return windows;
@@ -124,6 +128,9 @@ internal static class X11WindowEnumerator
             return name;
         }
 
+        // An empty or differently typed property still comes back in a buffer to free.
+        if (status == 0 && prop != IntPtr.Zero)
+            X11Interop.XFree(prop);
         return null;
     }
 
@@ -141,6 +148,9 @@ internal static class X11WindowEnumerator
             X11Interop.XFree(prop);
             return pid;
         }
+        // An empty or differently typed property still comes back in a buffer to free.
+        if (status == 0 && prop != IntPtr.Zero)
+            X11Interop.XFree(prop);
         return null;
     }
 
