@@ -25,6 +25,8 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
 
     private const int PA_CONTEXT_NOFLAGS = 0;
     private const int PA_CONTEXT_READY = 4;
+    private const int PA_CONTEXT_FAILED = 5;
+    private const int PA_CONTEXT_TERMINATED = 6;
     private const int PA_STREAM_CREATING = 1;
     private const int PA_STREAM_READY = 2;
     private const int PA_STREAM_ADJUST_LATENCY = 0x2000;
@@ -66,6 +68,9 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
 
     [DllImport("pulse", EntryPoint = "pa_mainloop_iterate")]
     private static extern int pa_mainloop_iterate(IntPtr m, int block, IntPtr retval);
+
+    [DllImport("pulse", EntryPoint = "pa_mainloop_quit")]
+    private static extern void pa_mainloop_quit(IntPtr m, int retval);
 
     [DllImport("pulse", EntryPoint = "pa_context_new")]
     private static extern IntPtr pa_context_new(IntPtr mainloop_api, [MarshalAs(UnmanagedType.LPStr)] string name);
@@ -223,21 +228,18 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
     {
         _isCapturing = false;
 
-        // The stream is torn down under the lock so this cannot race with CleanupResources on the
-        // capture thread; zeroing the handle makes whichever runs second skip it.
+        // Only the capture thread touches the stream, context and mainloop; quitting the mainloop
+        // ends its blocking iterate at once. Under the lock, so CleanupResources cannot free the
+        // mainloop meanwhile.
         lock (_lock)
         {
-            if (_paStream != IntPtr.Zero)
-            {
-                pa_stream_disconnect(_paStream);
-                pa_stream_unref(_paStream);
-                _paStream = IntPtr.Zero;
-            }
+            if (_paMainLoop != IntPtr.Zero)
+                pa_mainloop_quit(_paMainLoop, 0);
         }
 
-        // Waits at most one second for the capture thread to leave its loop and free the context
-        // and mainloop; if it takes longer, the thread keeps running in the background.
-        _captureThread?.Join(1000);
+        // Waits for the capture thread to leave its loop and free the stream, context and
+        // mainloop, so a new start cannot share them with it.
+        _captureThread?.Join();
         _captureThread = null;
 
         await Task.CompletedTask;
@@ -269,12 +271,19 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
             }
 
             // Wait for context to be ready
-            while (pa_context_get_state(_paContext) != PA_CONTEXT_READY)
+            int contextState;
+            while ((contextState = pa_context_get_state(_paContext)) != PA_CONTEXT_READY)
             {
                 // Checked on every pass so a stop during connection ends the wait instead of
                 // blocking on an unreachable server.
                 if (!_isCapturing)
                     return;
+                // A refused or dropped connection leaves the context failed or terminated for good.
+                if (contextState is PA_CONTEXT_FAILED or PA_CONTEXT_TERMINATED)
+                {
+                    _logger?.LogError("Failed to connect to PulseAudio");
+                    return;
+                }
                 pa_mainloop_iterate(_paMainLoop, 1, IntPtr.Zero);
             }
 
@@ -336,8 +345,9 @@ public class LinuxAudioCaptureService : AudioCaptureServiceBase
         finally
         {
             // Runs on every exit path, including each early return after a failed native call, so
-            // partly created handles are still freed.
+            // partly created handles are still freed; a failed capture then lets a new start run.
             CleanupResources();
+            _isCapturing = false;
         }
     }
 

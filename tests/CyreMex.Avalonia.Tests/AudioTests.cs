@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Concentus;
 using Concentus.Structs;
@@ -13,8 +14,10 @@ namespace CyreMex.Avalonia.Tests;
 
 /// <summary>
 /// Audio on the PulseAudio server that scripts/services.sh starts: a 1 kHz tone played into the
-/// default sink (a null sink) comes back from its monitor, raw and through Opus.
+/// default sink (a null sink) comes back from its monitor, raw and through Opus. In the X11
+/// collection (with the other users of audio) because it points PULSE_SERVER elsewhere for a while.
 /// </summary>
+[Collection("X11")]
 public sealed class AudioTests
 {
     private const int ToneHz = 1000;
@@ -115,6 +118,68 @@ public sealed class AudioTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(source.StartAudio);
         Assert.Contains("no-such-source", error.Message);
         Assert.Null(capture.Settings);
+    }
+
+    [Fact]
+    public async Task AFailedCaptureEndsSoTheNextStartCaptures()
+    {
+        var (capture, logged, frames) = CaptureWithLog();
+        var settings = new AudioCaptureSettings { Channels = 1 };
+
+        await capture.StartCaptureAsync(new AudioDevice { Id = "no-such-source", Name = "" }, settings);
+        await DebugPageTests.WaitUntil(() => logged("no-such-source failed"));
+        await DebugPageTests.WaitUntil(() => { capture.StartCaptureAsync(Monitor, settings).Wait(); return frames() > 0; });
+        await capture.StopCaptureAsync();
+    }
+
+    [Fact]
+    public async Task AServerThatDropsOrNeverAnswersTheConnectionDoesNotHoldTheCaptureThread()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"cyremex-pulse-{Guid.NewGuid():N}");
+        using var server = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        server.Bind(new UnixDomainSocketEndPoint(path));
+        server.Listen();
+        var pulse = Environment.GetEnvironmentVariable("PULSE_SERVER");
+        var (capture, logged, _) = CaptureWithLog();
+        var settings = new AudioCaptureSettings { Channels = 1 };
+        setenv("PULSE_SERVER", $"unix:{path}", 1);
+        try
+        {
+            // Never answered: stop ends the wait and returns once the thread has let go of it (closed
+            // its connection), so a new start shares nothing with that thread.
+            await capture.StartCaptureAsync(Monitor, settings);
+            using (var silent = await server.AcceptAsync().WaitAsync(TimeSpan.FromSeconds(10)))
+            {
+                await capture.StopCaptureAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                silent.ReceiveTimeout = 100;
+                while (silent.Receive(new byte[4096]) > 0) { }
+            }
+
+            // Dropped: the context fails and the wait for it ends with an error.
+            await capture.StartCaptureAsync(Monitor, settings);
+            (await server.AcceptAsync().WaitAsync(TimeSpan.FromSeconds(10))).Dispose();
+            await DebugPageTests.WaitUntil(() => logged("Failed to connect to PulseAudio"));
+        }
+        finally
+        {
+            _ = pulse is null ? unsetenv("PULSE_SERVER") : setenv("PULSE_SERVER", pulse, 1);
+            File.Delete(path);
+        }
+    }
+
+    private static readonly AudioDevice Monitor = new() { Id = "@DEFAULT_MONITOR@", Name = "" };
+
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
+
+    /// <summary>A capture whose log can be searched and whose captured frames are counted.</summary>
+    private static (LinuxAudioCaptureService, Func<string, bool> Logged, Func<int> Frames) CaptureWithLog()
+    {
+        var log = new List<string>();
+        var frames = 0;
+        var capture = new LinuxAudioCaptureService(new X11CaptureTests.LogHook<LinuxAudioCaptureService>(m => { lock (log) log.Add(m); }));
+        capture.AudioFrameCaptured += (_, _) => Interlocked.Increment(ref frames);
+        return (capture, text => { lock (log) return log.Any(m => m.Contains(text)); }, () => Volatile.Read(ref frames));
     }
 
     /// <summary>
