@@ -102,11 +102,11 @@ internal static class PipeWireInterop
     public delegate void PwStreamParamChangedCallback(IntPtr userData, uint id, IntPtr param);
 
     /// <summary>
-    /// events is passed by reference, so the native side receives a pointer to this struct for the
-    /// duration of the call.
+    /// PipeWire keeps the events pointer: events (a PwStreamEvents) must stay in place until the
+    /// stream is destroyed.
     /// </summary>
     [DllImport(LibPipeWire)]
-    public static extern IntPtr pw_stream_new_simple(IntPtr loop, string name, IntPtr props, ref PwStreamEvents events, IntPtr userData);
+    public static extern IntPtr pw_stream_new_simple(IntPtr loop, string name, IntPtr props, IntPtr events, IntPtr userData);
 
     /// <summary>A stream on an already connected core (such as the portal's remote); props are taken over.</summary>
     [DllImport(LibPipeWire)]
