@@ -441,7 +441,7 @@ public class LinuxCaptureService : ICaptureService
 				if (X11Interop.XGetWindowAttributes(display, childWindow, ref attrs) != 0)
 				{
 					// Check if window is mapped and visible
-					if (attrs.map_state == 2 && attrs.width > 1 && attrs.height > 1)
+					if (attrs.map_state == X11Interop.IsViewable && attrs.width > 1 && attrs.height > 1)
 					{
 						// Skip our own app's windows using X11 standard property
 						int? pid = X11WindowEnumerator.GetWindowPid(display, childWindow);
@@ -504,7 +504,7 @@ public class LinuxCaptureService : ICaptureService
 			// Capture the region at full resolution starting from (srcX, srcY).
 			nint ximagePtr = X11Interop.XGetImage(display, drawable,
 				srcX, srcY, srcWidth, srcHeight,
-				0xFFFFFFFFUL, 2 /* ZPixmap */);
+				0xFFFFFFFFUL, X11Interop.ZPixmap);
 			if (ximagePtr == IntPtr.Zero) return null;
 
 			try
@@ -681,7 +681,7 @@ public class LinuxCaptureService : ICaptureService
 		{
 			_shmInfo = new XShmSegmentInfo();
 
-			_shmImage = XShmCreateImage(display, visual, depth, 2 /* ZPixmap */,
+			_shmImage = XShmCreateImage(display, visual, depth, X11Interop.ZPixmap,
 				IntPtr.Zero, ref _shmInfo, (uint)width, (uint)height);
 			if (_shmImage == IntPtr.Zero)
 			{
@@ -1012,7 +1012,7 @@ public class LinuxCaptureService : ICaptureService
 
 				// Standard XGetImage fallback
 				nint img = X11Interop.XGetImage(_display, drawable, ox, oy,
-					width, height, 0xFFFFFFFFUL, 2 /* ZPixmap */);
+					width, height, 0xFFFFFFFFUL, X11Interop.ZPixmap);
 				if (img == IntPtr.Zero) return null;
 
 				try
