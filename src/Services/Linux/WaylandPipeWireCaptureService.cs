@@ -250,7 +250,7 @@ public class WaylandPipeWireCaptureService : ICaptureService, IAsyncDisposable, 
 
     private void OnPipeWireStateChanged(object? sender, PipeWireStreamStateEventArgs e)
     {
-        if (e.State == -1) // Error
+        if (e.State == PwStreamState.Error)
         {
             _logger.LogError("PipeWire stream error: {Error}", e.Error ?? "unknown");
         }
