@@ -431,7 +431,7 @@ public class LinuxCaptureService : ICaptureService
 
 		if (childrenPtr != IntPtr.Zero)
 		{
-			for (int i = 0; i < (long)numChildren; i++)
+			for (int i = 0; i < numChildren; i++)
 			{
 				nint childWindow = Marshal.ReadIntPtr(childrenPtr, i * IntPtr.Size);
 
@@ -765,10 +765,10 @@ public class LinuxCaptureService : ICaptureService
 			return null;
 
 		var ximage = Marshal.PtrToStructure<X11Interop.XImage>(_shmImage);
-		int width2 = ximage.width;
+		int imageWidth = ximage.width;
 		// Output rows are packed at 4 bytes per pixel. For a 1920-wide image the stride is 7680,
 		// and a padded server row is copied row by row.
-		int stride = width2 * 4;
+		int stride = imageWidth * 4;
 		int len = stride * ximage.height;
 
 		// The shared segment is overwritten by the next grab, so each frame gets its own copy in a
