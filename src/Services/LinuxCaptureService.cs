@@ -176,17 +176,15 @@ public class LinuxCaptureService : ICaptureService
 						// Displays must be enumerated before windows, because GetDisplays
 						// publishes the _displayGeometries that GetWindows reads to assign each
 						// window's DisplayId.
-						var displaySources = GetDisplays(display, includeThumbnails);
-				sources.AddRange(displaySources);
+				sources.AddRange(GetDisplays(display, includeThumbnails));
 
 				// The separator is added even when no windows are found.
-				var windowSource = new CaptureSource
+				sources.Add(new CaptureSource
 				{
 					Id = "separator_windows",
 					Type = CaptureSourceType.Separator,
 					Name = "Windows"
-				};
-				sources.Add(windowSource);
+				});
 
 					var windows = GetWindows(display, includeThumbnails);
 					_logger.LogDebug("Found {Count} windows", windows.Count);
