@@ -197,15 +197,15 @@ public class LinuxMultiDisplayCaptureService : ICaptureService, IAsyncDisposable
         else if (_primary.IsCapturing)
             await _primary.StopCaptureAsync();
 
-        var allSources = (await _primary.GetCaptureSourcesAsync(false))
+        var allDisplays = (await _primary.GetCaptureSourcesAsync(false))
             .Where(s => s.Type == CaptureSourceType.Display)
             .ToList();
 
         // Displays can change between listing and starting, so the count is checked again here.
         // Fewer than two throws rather than starting an empty layout.
-        if (allSources.Count < 2)
+        if (allDisplays.Count < 2)
         {
-            _logger.LogWarning("Multi-display capture requires 2+ displays, found {Count}", allSources.Count);
+            _logger.LogWarning("Multi-display capture requires 2+ displays, found {Count}", allDisplays.Count);
             throw new InvalidOperationException("Multi-display capture requires at least 2 displays");
         }
 
@@ -214,12 +214,12 @@ public class LinuxMultiDisplayCaptureService : ICaptureService, IAsyncDisposable
         List<CaptureSource> displays;
         if (configuredOrder.Length > 0)
         {
-            displays = OrderByConfig(allSources, configuredOrder);
+            displays = OrderByConfig(allDisplays, configuredOrder);
         }
         else
         {
             // With no configured order, displays are ordered left to right by X.
-            displays = allSources.OrderBy(d => d.X ?? 0).ToList();
+            displays = allDisplays.OrderBy(d => d.X ?? 0).ToList();
         }
 
         int minX = displays.Min(d => d.X ?? 0);
