@@ -17,10 +17,10 @@ public class OpusRtpPacketizer : RtpPacketizerBase
     {
         SampleTimestamp();
 
-        var packet = new byte[12 + opusFrame.Length];
+        var packet = new byte[RtpHeaderSize + opusFrame.Length];
         // The marker bit is set on every packet because each Opus frame is complete in one packet.
         WriteRtpHeader(packet, marker: true);
-        opusFrame.CopyTo(packet.AsSpan(12));
+        opusFrame.CopyTo(packet.AsSpan(RtpHeaderSize));
 
         RecordPacketSent(opusFrame.Length);
         return [packet];

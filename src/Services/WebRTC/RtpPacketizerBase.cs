@@ -8,7 +8,7 @@ namespace CyreMex.Avalonia.Services.WebRTC;
 /// </summary>
 public abstract class RtpPacketizerBase : IRtpPacketizer
 {
-    protected const int RtpHeaderSize = 12;
+    protected const int RtpHeaderSize = RtpConstants.RtpHeaderSize;
     /// <summary>
     /// Payload cap keeps each datagram near 1412 bytes plus descriptor, under a typical 1500-byte
     /// Ethernet MTU.

@@ -76,9 +76,7 @@ public class VP9RtpPacketizer : RtpPacketizerBase
 
     private byte[] CreatePacket(ReadOnlySpan<byte> payload, bool isKeyFrame, ushort pictureId, bool isStart, bool isEnd, bool marker)
     {
-        // The 3 here matches PayloadDescriptorSize; header, descriptor and payload offsets 12,
-        // 13-14 and 15 depend on it.
-        var packet = new byte[RtpHeaderSize + 3 + payload.Length];
+        var packet = new byte[RtpHeaderSize + PayloadDescriptorSize + payload.Length];
         WriteRtpHeader(packet, marker);
 
         // VP9 payload descriptor (3 bytes)
@@ -94,14 +92,14 @@ public class VP9RtpPacketizer : RtpPacketizerBase
             byte0 |= 0x08; // B = 1 for start of frame
         if (isEnd)
             byte0 |= 0x04; // E = 1 for end of frame
-        packet[12] = byte0;
+        packet[RtpHeaderSize] = byte0;
 
         // Bytes 1-2 (offset 13-14): Picture ID (15-bit with M=1)
-        packet[13] = (byte)(0x80 | ((pictureId >> 8) & 0x7F)); // First byte with M=1
-        packet[14] = (byte)(pictureId & 0xFF);                                // Second byte
+        packet[RtpHeaderSize + 1] = (byte)(0x80 | ((pictureId >> 8) & 0x7F)); // First byte with M=1
+        packet[RtpHeaderSize + 2] = (byte)(pictureId & 0xFF);                                // Second byte
 
         // Payload (VP9 frame data)
-        payload.CopyTo(packet.AsSpan(15));
+        payload.CopyTo(packet.AsSpan(RtpHeaderSize + PayloadDescriptorSize));
 
         return packet;
     }
