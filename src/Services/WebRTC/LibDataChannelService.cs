@@ -389,7 +389,7 @@ public class LibDataChannelService : IWebRTCService, IWebRTCSignaling, IAsyncDis
         var frameData = isKeyFrame ? EnsureSpsAndPps(data) : data;
 
         // 90 kHz is the RTP clock rate for H.264 video.
-        var timestamp = clock.GetTimestamp(90_000);
+        var timestamp = clock.GetTimestamp(RtpConstants.H264ClockRate);
 
         // Counts bytes once per peer, e.g. a 10,000 byte frame to 3 peers adds 30,000.
         Interlocked.Add(ref _totalBytesSent, frameData.Length * _peers.Count);

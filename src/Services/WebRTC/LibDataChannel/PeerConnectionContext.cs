@@ -286,7 +286,7 @@ internal sealed class PeerConnectionContext : IDisposable
                 Ssrc = videoSsrc,
                 Cname = videoName,
                 PayloadType = (byte)h264Pt,
-                ClockRate = 90000,
+                ClockRate = RtpConstants.H264ClockRate,
                 NalSeparator = RtcNalUnitSeparator.StartSequence,
                 MaxFragmentSize = 1400,
             };
