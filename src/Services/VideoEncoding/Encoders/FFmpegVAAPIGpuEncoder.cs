@@ -30,9 +30,6 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
     private bool _gpuEncodingActive;
     private string _renderNodePath = string.Empty;
 
-    // Pixel format value used for DRM PRIME (DMA-BUF) source frames
-    private const int AV_PIX_FMT_DRM_PRIME = 178;
-
     /// <summary>
     /// DRM/VA-API flags for av_hwframe_map.
     /// </summary>
@@ -274,7 +271,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
         {
             // DRM_PRIME tells av_hwframe_map that data[0] holds an AVDRMFrameDescriptor, not pixel
             // data.
-            sourceFrame->format = AV_PIX_FMT_DRM_PRIME;
+            sourceFrame->format = (int)AVPixelFormat.AV_PIX_FMT_DRM_PRIME;
             sourceFrame->width = gpuFrame.Width;
             sourceFrame->height = gpuFrame.Height;
 
