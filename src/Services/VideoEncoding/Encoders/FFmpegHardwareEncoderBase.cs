@@ -259,7 +259,7 @@ public abstract unsafe class FFmpegHardwareEncoderBase : FFmpegEncoderBase
                 {
                     // The encoder chooses the picture type of a frame that is not forced.
                     _hwFrame->pict_type = AVPictureType.AV_PICTURE_TYPE_NONE;
-                    _hwFrame->flags &= unchecked((int)~ffmpeg.AV_FRAME_FLAG_KEY);
+                    _hwFrame->flags &= ~ffmpeg.AV_FRAME_FLAG_KEY;
                 }
 
                 ret = ffmpeg.avcodec_send_frame(_codecContext, _hwFrame);

@@ -293,7 +293,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
             drm.objects[0].fd = gpuFrame.DmaBufFd;
             // Size assumes one plane of stride × height bytes, for example 7680 × 1080 = 8,294,400
             // for a 1920-wide 4-byte format; it leaves out DmaBufOffset and any extra planes.
-            drm.objects[0].size = (uint)((int)gpuFrame.DmaBufStride * gpuFrame.Height);
+            drm.objects[0].size = (uint)(gpuFrame.DmaBufStride * gpuFrame.Height);
             // A zero modifier declares a linear buffer; tiled or compressed buffers from capture
             // would be read wrongly.
             drm.objects[0].format_modifier = 0; // Linear layout

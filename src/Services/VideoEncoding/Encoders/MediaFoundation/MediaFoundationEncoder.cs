@@ -218,7 +218,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 // If the encoder reports no size, this falls back to width * height * 2 bytes, for
                 // example 1280x720 -> 1,843,200. The value sizes the buffer of each output sample
                 // in GetOutputSample.
-                _outputBufferSize = outputInfo.cbSize > 0 ? (uint)outputInfo.cbSize : (uint)(settings.Width * settings.Height * 2);
+                _outputBufferSize = outputInfo.cbSize > 0 ? outputInfo.cbSize : (uint)(settings.Width * settings.Height * 2);
                 // MFT_OUTPUT_STREAM_PROVIDES_SAMPLES (0x100) or CAN_PROVIDE_SAMPLES (0x200).
                 _mftProvidesSamples = (outputInfo.dwFlags & 0x300) != 0;
                 _logger?.LogDebug("[MediaFoundation] Output buffer size: {BufferSize}", _outputBufferSize);
