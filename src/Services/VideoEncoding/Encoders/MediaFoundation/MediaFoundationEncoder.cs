@@ -908,7 +908,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 };
 
                 var vtbl = Marshal.ReadIntPtr(_videoDevice);
-                var createEnumPtr = Marshal.ReadIntPtr(vtbl, 10 * IntPtr.Size);
+                var createEnumPtr = Marshal.ReadIntPtr(vtbl, D3D11VideoProcessorInterop.Slot_CreateVideoProcessorEnumerator * IntPtr.Size);
                 var createEnum = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.CreateVideoProcessorEnumeratorDelegate>(createEnumPtr);
 
                 hr = createEnum(_videoDevice, ref contentDesc, out _videoProcessorEnum);
@@ -920,7 +920,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 }
 
                 // Create video processor
-                var createProcPtr = Marshal.ReadIntPtr(vtbl, 4 * IntPtr.Size);
+                var createProcPtr = Marshal.ReadIntPtr(vtbl, D3D11VideoProcessorInterop.Slot_CreateVideoProcessor * IntPtr.Size);
                 var createProc = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.CreateVideoProcessorDelegate>(createProcPtr);
                 hr = createProc(_videoDevice, _videoProcessorEnum, 0, out _videoProcessor);
                 if (hr < 0)
@@ -932,7 +932,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
 
                 // Set stream frame format on video context
                 var contextVtbl = Marshal.ReadIntPtr(_videoContext);
-                var setFmtPtr = Marshal.ReadIntPtr(contextVtbl, 27 * IntPtr.Size);
+                var setFmtPtr = Marshal.ReadIntPtr(contextVtbl, D3D11VideoProcessorInterop.Slot_VideoProcessorSetStreamFrameFormat * IntPtr.Size);
                 var setFmt = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.VideoProcessorSetStreamFrameFormatDelegate>(setFmtPtr);
                 setFmt(_videoContext, _videoProcessor, 0, 0); // Progressive frames
 
@@ -972,7 +972,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                     ArraySize = 0
                 };
 
-                var createOutViewPtr = Marshal.ReadIntPtr(vtbl, 9 * IntPtr.Size);
+                var createOutViewPtr = Marshal.ReadIntPtr(vtbl, D3D11VideoProcessorInterop.Slot_CreateVideoProcessorOutputView * IntPtr.Size);
                 var createOutView = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.CreateVideoProcessorOutputViewDelegate>(createOutViewPtr);
 
                 hr = createOutView(_videoDevice, _scaledTexture, _videoProcessorEnum, ref outputViewDesc, out _scaledOutputView);
@@ -1211,7 +1211,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                 {
                     // GPU scaling: create input view for this capture texture, then VideoProcessorBlt
                     var vtbl = Marshal.ReadIntPtr(_videoDevice);
-                    var createInViewPtr = Marshal.ReadIntPtr(vtbl, 8 * IntPtr.Size); // CreateVideoProcessorInputView
+                    var createInViewPtr = Marshal.ReadIntPtr(vtbl, D3D11VideoProcessorInterop.Slot_CreateVideoProcessorInputView * IntPtr.Size);
                     var createInView = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.CreateVideoProcessorInputViewDelegate>(createInViewPtr);
 
                     var inputViewDesc = new D3D11VideoProcessorInterop.D3D11_VIDEO_PROCESSOR_INPUT_VIEW_DESC
@@ -1249,7 +1249,7 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
 
                         // VideoProcessorBlt is vtable slot 53 on ID3D11VideoContext
                         var contextVTbl = Marshal.ReadIntPtr(_videoContext);
-                        var bltPtr = Marshal.ReadIntPtr(contextVTbl, 53 * IntPtr.Size);
+                        var bltPtr = Marshal.ReadIntPtr(contextVTbl, D3D11VideoProcessorInterop.Slot_VideoProcessorBlt * IntPtr.Size);
                         var blt = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.VideoProcessorBltDelegate>(bltPtr);
 
                         // This writes the scaled frame into the single shared scaled texture.
