@@ -339,11 +339,10 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
         {
             _logger?.LogDebug("[MediaFoundation] Getting first encoder from array...");
             // Get the first activator
-            IMFActivate? activate = null;
             // Only the first activator is used. SortAndFilter puts the preferred encoder first, so
             // the order of the array decides which encoder is picked.
-            var activatesArray = Marshal.ReadIntPtr(activatesPtr);
-            activate = (IMFActivate?)Marshal.GetObjectForIUnknown(activatesArray);
+            var firstActivatePtr = Marshal.ReadIntPtr(activatesPtr);
+            var activate = (IMFActivate?)Marshal.GetObjectForIUnknown(firstActivatePtr);
 
             // Get friendly name for diagnostics
             try
@@ -1248,8 +1247,8 @@ public class MediaFoundationEncoder : VideoEncoderBase, IGpuVideoEncoder
                         };
 
                         // VideoProcessorBlt is vtable slot 53 on ID3D11VideoContext
-                        var contextVTbl = Marshal.ReadIntPtr(_videoContext);
-                        var bltPtr = Marshal.ReadIntPtr(contextVTbl, D3D11VideoProcessorInterop.Slot_VideoProcessorBlt * IntPtr.Size);
+                        var videoContextVtbl = Marshal.ReadIntPtr(_videoContext);
+                        var bltPtr = Marshal.ReadIntPtr(videoContextVtbl, D3D11VideoProcessorInterop.Slot_VideoProcessorBlt * IntPtr.Size);
                         var blt = Marshal.GetDelegateForFunctionPointer<D3D11VideoProcessorInterop.VideoProcessorBltDelegate>(bltPtr);
 
                         // This writes the scaled frame into the single shared scaled texture.
