@@ -42,7 +42,7 @@ public abstract class VideoEncoderBase : IVideoEncoder
     
     /// <summary>
     /// Get the preferred input pixel format for optimal performance.
-    /// Default is I420. Override in native encoders to return BGRA to avoid B ↔ I420 ↔ B round-trip.
+    /// Default is I420. Override in native encoders to return BGRA to avoid a BGRA ↔ I420 ↔ BGRA round-trip.
     /// </summary>
     public virtual VideoPixelFormat PreferredInputFormat => VideoPixelFormat.I420;
     

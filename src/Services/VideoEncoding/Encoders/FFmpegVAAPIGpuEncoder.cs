@@ -145,7 +145,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
     public Task<bool> InitializeGpuAsync(VideoEncoderSettings settings, nint d3d11Device)
     {
         // This method exists to satisfy the interface but is not the right
-        // path on Linux. The agent should check RuntimeInformation and call
+        // path on Linux. The caller should check RuntimeInformation and call
         // InitializeGpuDmaBufAsync instead.
         return Task.FromResult(false);
     }
