@@ -30,9 +30,6 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
     private bool _gpuEncodingActive;
     private string _renderNodePath = string.Empty;
 
-    // Pixel format value used for DRM PRIME (DMA-BUF) source frames
-    private const int AV_PIX_FMT_DRM_PRIME = 178;
-
     /// <summary>
     /// DRM/VA-API flags for av_hwframe_map.
     /// </summary>
@@ -148,7 +145,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
     public Task<bool> InitializeGpuAsync(VideoEncoderSettings settings, nint d3d11Device)
     {
         // This method exists to satisfy the interface but is not the right
-        // path on Linux. The agent should check RuntimeInformation and call
+        // path on Linux. The caller should check RuntimeInformation and call
         // InitializeGpuDmaBufAsync instead.
         return Task.FromResult(false);
     }
@@ -274,7 +271,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
         {
             // DRM_PRIME tells av_hwframe_map that data[0] holds an AVDRMFrameDescriptor, not pixel
             // data.
-            sourceFrame->format = AV_PIX_FMT_DRM_PRIME;
+            sourceFrame->format = (int)AVPixelFormat.AV_PIX_FMT_DRM_PRIME;
             sourceFrame->width = gpuFrame.Width;
             sourceFrame->height = gpuFrame.Height;
 
@@ -296,7 +293,7 @@ public sealed partial class FFmpegVAAPIGpuEncoder : FFmpegHardwareEncoderBase, I
             drm.objects[0].fd = gpuFrame.DmaBufFd;
             // Size assumes one plane of stride × height bytes, for example 7680 × 1080 = 8,294,400
             // for a 1920-wide 4-byte format; it leaves out DmaBufOffset and any extra planes.
-            drm.objects[0].size = (uint)((int)gpuFrame.DmaBufStride * gpuFrame.Height);
+            drm.objects[0].size = (uint)(gpuFrame.DmaBufStride * gpuFrame.Height);
             // A zero modifier declares a linear buffer; tiled or compressed buffers from capture
             // would be read wrongly.
             drm.objects[0].format_modifier = 0; // Linear layout
