@@ -368,11 +368,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
         try
         {
-            var cls = SCShareableContentClass;
-            var sel = ObjCInterop.sel_registerName("getShareableContentExcludingDesktopWindows:onScreenWindowsOnly:completionHandler:");
             // Both flags are passed as YES, which excludes desktop windows and lists only
             // on-screen windows.
-            ObjCInterop.msgSend(cls, sel, (nint)1, (nint)1, blockPtr);
+            ObjCInterop.msgSend(SCShareableContentClass, SelGetShareableContent, (nint)1, (nint)1, blockPtr);
         }
         catch (Exception ex)
         {
