@@ -460,8 +460,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         ObjCInterop.msgSend_void_cmtime(streamConfig, SelSetMinimumFrameInterval, frameInterval);
 
         // Pixel format: kCVPixelFormatType_32BGRA = 'BGRA'
-        const ulong kCVPixelFormatType_32BGRA = 0x42475241; // 'BGRA'
-        ObjCInterop.msgSend_void_ulong(streamConfig, SelSetPixelFormat, kCVPixelFormatType_32BGRA);
+        ObjCInterop.msgSend_void_ulong(streamConfig, SelSetPixelFormat, ObjCInterop.kCVPixelFormatType_32BGRA);
 
         ObjCInterop.msgSend_void_bool(streamConfig, SelSetShowsCursor, true);
         // Queue depth 3 bounds how many frame buffers the stream keeps in flight. GPU frames held
