@@ -699,8 +699,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
             // Also keep a CPU frame for CaptureFrameAsync and emit it for preview/fallback
             {
-                // Flag 1 locks read-only. The unlock in finally must pass the same flag.
-                ObjCInterop.CVPixelBufferLockBaseAddress(pixelBuffer, 1); // kCVPixelBufferLock_ReadOnly
+                // Locks read-only. The unlock in finally must pass the same flag.
+                ObjCInterop.CVPixelBufferLockBaseAddress(pixelBuffer, ObjCInterop.kCVPixelBufferLock_ReadOnly);
                 try
                 {
                     var baseAddress = ObjCInterop.CVPixelBufferGetBaseAddress(pixelBuffer);
@@ -750,7 +750,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                 }
                 finally
                 {
-                    ObjCInterop.CVPixelBufferUnlockBaseAddress(pixelBuffer, 1);
+                    ObjCInterop.CVPixelBufferUnlockBaseAddress(pixelBuffer, ObjCInterop.kCVPixelBufferLock_ReadOnly);
                 }
             }
         }
