@@ -40,7 +40,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     private CompletionCallback? _stopCompletionDelegate;
 
     // Singleton ObjC class for SCStreamOutput implementation
-    private static nint _outputClassRegistered;
+    private static nint _outputClass;
     private static readonly object _classRegistrationLock = new();
 
     public string CaptureMethodName => "ScreenCaptureKit";
@@ -472,7 +472,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         // 3. Register SCStreamOutput protocol ObjC class and create instance
         EnsureOutputClassRegistered();
         // A new output object is created on each start. CleanupCaptureResources releases it.
-        var outputObj = ObjCInterop.AllocInit(_outputClassRegistered);
+        var outputObj = ObjCInterop.AllocInit(_outputClass);
         _scStreamOutput = outputObj;
 
         // 4. Create and configure SCStream
@@ -598,7 +598,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         // registered class.
         lock (_classRegistrationLock)
         {
-            if (_outputClassRegistered != nint.Zero) return;
+            if (_outputClass != nint.Zero) return;
 
             // Create a new class that inherits from NSObject
             var cls = ObjCInterop.objc_allocateClassPair(ObjCInterop.NSObjectClass, "WVScreenCaptureOutput", nint.Zero);
@@ -607,8 +607,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             if (cls == nint.Zero)
             {
                 // Class may already exist from a previous process lifetime or re-initialization
-                _outputClassRegistered = ObjCInterop.objc_getClass("WVScreenCaptureOutput");
-                if (_outputClassRegistered != nint.Zero)
+                _outputClass = ObjCInterop.objc_getClass("WVScreenCaptureOutput");
+                if (_outputClass != nint.Zero)
                 {
                     return;
                 }
@@ -631,7 +631,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             }
 
             ObjCInterop.objc_registerClassPair(cls);
-            _outputClassRegistered = cls;
+            _outputClass = cls;
         }
     }
 
