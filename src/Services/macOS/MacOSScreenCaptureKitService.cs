@@ -40,7 +40,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
     private CompletionCallback? _stopCompletionDelegate;
 
     // Singleton ObjC class for SCStreamOutput implementation
-    private static nint _outputClassRegistered;
+    private static nint _outputClass;
     private static readonly object _classRegistrationLock = new();
 
     public string CaptureMethodName => "ScreenCaptureKit";
@@ -368,11 +368,9 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
         try
         {
-            var cls = SCShareableContentClass;
-            var sel = ObjCInterop.sel_registerName("getShareableContentExcludingDesktopWindows:onScreenWindowsOnly:completionHandler:");
             // Both flags are passed as YES, which excludes desktop windows and lists only
             // on-screen windows.
-            ObjCInterop.msgSend(cls, sel, (nint)1, (nint)1, blockPtr);
+            ObjCInterop.msgSend(SCShareableContentClass, SelGetShareableContent, (nint)1, (nint)1, blockPtr);
         }
         catch (Exception ex)
         {
@@ -462,8 +460,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         ObjCInterop.msgSend_void_cmtime(streamConfig, SelSetMinimumFrameInterval, frameInterval);
 
         // Pixel format: kCVPixelFormatType_32BGRA = 'BGRA'
-        const ulong kCVPixelFormatType_32BGRA = 0x42475241; // 'BGRA'
-        ObjCInterop.msgSend_void_ulong(streamConfig, SelSetPixelFormat, kCVPixelFormatType_32BGRA);
+        ObjCInterop.msgSend_void_ulong(streamConfig, SelSetPixelFormat, ObjCInterop.kCVPixelFormatType_32BGRA);
 
         ObjCInterop.msgSend_void_bool(streamConfig, SelSetShowsCursor, true);
         // Queue depth 3 bounds how many frame buffers the stream keeps in flight. GPU frames held
@@ -475,7 +472,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         // 3. Register SCStreamOutput protocol ObjC class and create instance
         EnsureOutputClassRegistered();
         // A new output object is created on each start. CleanupCaptureResources releases it.
-        var outputObj = ObjCInterop.AllocInit(_outputClassRegistered);
+        var outputObj = ObjCInterop.AllocInit(_outputClass);
         _scStreamOutput = outputObj;
 
         // 4. Create and configure SCStream
@@ -601,7 +598,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
         // registered class.
         lock (_classRegistrationLock)
         {
-            if (_outputClassRegistered != nint.Zero) return;
+            if (_outputClass != nint.Zero) return;
 
             // Create a new class that inherits from NSObject
             var cls = ObjCInterop.objc_allocateClassPair(ObjCInterop.NSObjectClass, "WVScreenCaptureOutput", nint.Zero);
@@ -610,8 +607,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             if (cls == nint.Zero)
             {
                 // Class may already exist from a previous process lifetime or re-initialization
-                _outputClassRegistered = ObjCInterop.objc_getClass("WVScreenCaptureOutput");
-                if (_outputClassRegistered != nint.Zero)
+                _outputClass = ObjCInterop.objc_getClass("WVScreenCaptureOutput");
+                if (_outputClass != nint.Zero)
                 {
                     return;
                 }
@@ -634,7 +631,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
             }
 
             ObjCInterop.objc_registerClassPair(cls);
-            _outputClassRegistered = cls;
+            _outputClass = cls;
         }
     }
 
@@ -702,8 +699,8 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
 
             // Also keep a CPU frame for CaptureFrameAsync and emit it for preview/fallback
             {
-                // Flag 1 locks read-only. The unlock in finally must pass the same flag.
-                ObjCInterop.CVPixelBufferLockBaseAddress(pixelBuffer, 1); // kCVPixelBufferLock_ReadOnly
+                // Locks read-only. The unlock in finally must pass the same flag.
+                ObjCInterop.CVPixelBufferLockBaseAddress(pixelBuffer, ObjCInterop.kCVPixelBufferLock_ReadOnly);
                 try
                 {
                     var baseAddress = ObjCInterop.CVPixelBufferGetBaseAddress(pixelBuffer);
@@ -753,7 +750,7 @@ public class MacOSScreenCaptureKitService : ICaptureService, IAsyncDisposable, I
                 }
                 finally
                 {
-                    ObjCInterop.CVPixelBufferUnlockBaseAddress(pixelBuffer, 1);
+                    ObjCInterop.CVPixelBufferUnlockBaseAddress(pixelBuffer, ObjCInterop.kCVPixelBufferLock_ReadOnly);
                 }
             }
         }
