@@ -97,9 +97,7 @@ namespace CyreMex.Avalonia.Services
         /// </summary>
         public static bool IsValidFrameRate(int frameRate)
         {
-            // Same bounds as MinFrameRate and MaxFrameRate, written out as literals; both pairs
-            // must be changed together.
-            return frameRate >= 1 && frameRate <= 120;
+            return frameRate >= MinFrameRate && frameRate <= MaxFrameRate;
         }
 
         /// <summary>
@@ -107,9 +105,7 @@ namespace CyreMex.Avalonia.Services
         /// </summary>
         public static bool IsValidBitrate(int bitrate)
         {
-            // Same bounds as MinBitrate and MaxBitrate, written out as literals; both pairs must
-            // be changed together.
-            return bitrate >= 100_000 && bitrate <= 50_000_000;
+            return bitrate >= MinBitrate && bitrate <= MaxBitrate;
         }
 
         /// <summary>
