@@ -44,8 +44,8 @@ public class AudioQualityPreview : Control
         double slotW = usableW / barCount;
         // Each bar is as wide as its slot minus 15% of the slot, with a 0.5px minimum for that
         // gap. For example, a slot of 10px gives a 1.5px gap and an 8.5px bar.
-        double barW = Math.Max(0.5, slotW * 0.15);
-        double totalBarW = slotW - barW;
+        double gapW = Math.Max(0.5, slotW * 0.15);
+        double barW = slotW - gapW;
 
         for (int i = 0; i < barCount; i++)
         {
@@ -61,8 +61,8 @@ public class AudioQualityPreview : Control
             double h = Math.Abs(snapped) * usableH;
             // Bars where the wave is near zero still show as a 2px stub.
             if (h < 1) h = 1; // min stub
-            double x = pad + i * slotW + barW / 2.0;
-            var rect = new Rect(x, midY - h, totalBarW, h * 2);
+            double x = pad + i * slotW + gapW / 2.0;
+            var rect = new Rect(x, midY - h, barW, h * 2);
             context.DrawRectangle(accent, null, rect, 1, 1);
         }
     }
