@@ -68,8 +68,8 @@ public partial class QRCodeDialog : Window
             }
 
             using var image = SKImage.FromBitmap(skBitmap);
-            using var data2 = image.Encode(SKEncodedImageFormat.Png, 100);
-            using var stream = new MemoryStream(data2.ToArray());
+            using var pngData = image.Encode(SKEncodedImageFormat.Png, 100);
+            using var stream = new MemoryStream(pngData.ToArray());
             _bitmapSource = new Bitmap(stream);
             QRCodeImage.Source = _bitmapSource;
         }
