@@ -123,8 +123,8 @@ public class MockCaptureService : ICaptureService
         }
 
         // 创建假的帧数据（1920x1080 的测试图案）
-        var width = 1920;
-        var height = 1080;
+        var width = InputValidation.DefaultWidth;
+        var height = InputValidation.DefaultHeight;
         // Four bytes per pixel with no row padding, so stride is 7680 and the buffer is 8,294,400
         // bytes.
         var stride = width * 4; // BGRA
