@@ -80,7 +80,7 @@ public static class PlatformInfo
     }
 
     /// <summary>
-    /// Finds a DRI render node path for Linux hardware acceleration (NVENC).
+    /// Finds a DRI render node path for Linux hardware acceleration (VAAPI, QSV, DMA-BUF capture).
     /// Returns null on non-Linux or when no render nodes are available.
     /// </summary>
     public static string? FindRenderNode()
